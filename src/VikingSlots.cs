@@ -83,7 +83,7 @@ namespace VelriRen
                                                 StringComparer.Ordinal);
                 // Any kind other than "gear" in any case, including null, becomes a bag slot.
                 var k = string.Equals(kind, "gear", StringComparison.OrdinalIgnoreCase)
-                    ? SlotKind.Gear : SlotKind.Bag;
+                    ? SlotKind.Gear : SlotKind.Holder;
                 Anatomy a;
                 // A null anatomy is parsed as an empty string, which fails, so it falls back to
                 // Satchel. Parsing ignores case.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using VelriRen.Utils;
 using BepInEx.Logging;
 using HarmonyLib;
 using Splatform;

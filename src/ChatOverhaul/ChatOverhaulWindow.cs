@@ -18,7 +18,7 @@ namespace VelriRen.ChatOverhaul
     /// </summary>
     internal static class ChatOverhaulWindow
     {
-        private static readonly ManualLogSource Log = Logger.CreateLogSource("VikingOS.ChatOverhaulWindow");
+        private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("VikingOS.ChatOverhaulWindow");
 
         public const string WindowId = "VikingOS_ChatOverhaulWindow";
 

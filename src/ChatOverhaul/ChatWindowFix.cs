@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using VelriRen.SharedUI;
 
 namespace VelriRen.ChatOverhaul
 {

@@ -25,7 +25,7 @@ namespace VelriRen.ChatOverhaul
     /// </summary>
     internal static class EmojiPicker
     {
-        static readonly ManualLogSource Log = Logger.CreateLogSource("VikingOS.EmojiPicker");
+        static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("VikingOS.EmojiPicker");
 
         public const string WindowId = "VikingOS_EmojiPicker";
 

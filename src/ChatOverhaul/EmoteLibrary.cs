@@ -27,7 +27,7 @@ namespace VelriRen.ChatOverhaul
     /// </summary>
     internal static class EmoteLibrary
     {
-        static readonly ManualLogSource Log = Logger.CreateLogSource("VikingOS.Emotes");
+        static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("VikingOS.Emotes");
 
         static readonly CustomSyncedValue<string> SyncedCatalogue =
             new CustomSyncedValue<string>(ConfigManager.Sync, "vikingos_emotecatalogue", "");
@@ -102,14 +102,14 @@ namespace VelriRen.ChatOverhaul
         // and the sharing gate; the transport is SharedNet.BlobLibrary's.
 
         public static readonly BlobLibrary Library = new BlobLibrary(
-            featureLabel: "emote",
-            wirePrefix: "VikingOS_Emote",
-            syncedCatalogue: SyncedCatalogue,
-            serverFolder: () => ModPaths.InConfigDir("emotes"),
-            clientCacheRoot: ModPaths.InConfigDir("emotecache"),
+            name: "emote",
+            rpcPrefix: "VikingOS_Emote",
+            catalogue: SyncedCatalogue,
+            packFolder: () => ModPaths.InConfigDir("emotes"),
+            cacheDir: ModPaths.InConfigDir("emotecache"),
             limits: new BlobLibrary.Limits { MaxBytes = 4194304, MaxWidth = 512, MaxHeight = 256, MaxCount = 256, AcceptGif = true, OversizeRewriter = TranscodeOversizeGif },
-            advertise: () => ChatFeatures.Enabled && (ConfigManager.shareEmotes == null || ConfigManager.shareEmotes.Value),
-            hostMonoBehaviour: () => Plugin.Instance,
+            sharingEnabled: () => ChatFeatures.Enabled && (ConfigManager.shareEmotes == null || ConfigManager.shareEmotes.Value),
+            coroutineHost: () => Plugin.Instance,
             logInfo: (msg) => Log.LogInfo(msg),
             logWarning: (msg) => Log.LogWarning(msg),
             logError: (msg) => Log.LogError(msg));

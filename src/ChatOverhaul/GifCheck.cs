@@ -97,8 +97,8 @@ namespace VelriRen.ChatOverhaul
             GifAsset still = GifMedia.Request(SampleStill, false);
             GifAsset anim = GifMedia.Request(SampleGif, true);
             float until = Time.realtimeSinceStartup + StepTimeoutSeconds;
-            // Waits until both assets leave Idle, for at most 20 s.
-            while ((still.State == GifAssetState.Idle || anim.State == GifAssetState.Idle) && Time.realtimeSinceStartup < until)
+            // Waits until both assets leave Loading, for at most 20 s.
+            while ((still.State == GifAssetState.Loading || anim.State == GifAssetState.Loading) && Time.realtimeSinceStartup < until)
             {
                 // Requests only advance when pumped, so it is called each frame while waiting.
                 GifMedia.Pump();

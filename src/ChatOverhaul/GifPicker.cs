@@ -522,7 +522,7 @@ namespace VelriRen.ChatOverhaul
             // hovered for a moment.
             if (_hovered != null && Time.unscaledTime - _hoverSince >= HoverSeconds)
             {
-                MediaPopup.DrawNearPointer(GifMedia.Request(_hovered.PreviewUrl, animated: true), 280f);
+                MediaPopup.DrawNearPointer(GifMedia.Request(_hovered.PreviewUrl, animation: true), 280f);
             }
 
             // The send happens after all drawing, so closing does not cut off this frame's layout.
@@ -699,7 +699,7 @@ namespace VelriRen.ChatOverhaul
                     GifResult item = results[index];
 
                     // Loads lazily, and only while the cell is on screen.
-                    GifAsset asset = GifMedia.Request(item.ThumbUrl, animated: false);
+                    GifAsset asset = GifMedia.Request(item.ThumbUrl, animation: false);
                     if (asset.State == GifAssetState.Ready && asset.Current != null)
                     {
                         GUI.DrawTexture(Fit(cell, asset.Width, asset.Height), asset.Current, ScaleMode.StretchToFill, alphaBlend: true);
@@ -728,7 +728,7 @@ namespace VelriRen.ChatOverhaul
             {
                 _hovered = hoveredNow;
                 _hoverSince = Time.unscaledTime;
-                if (hoveredNow != null) GifMedia.Request(hoveredNow.PreviewUrl, animated: true);
+                if (hoveredNow != null) GifMedia.Request(hoveredNow.PreviewUrl, animation: true);
             }
 
             // Fetched after EndScrollView, so the results list is not changed while it is being

@@ -59,7 +59,7 @@ namespace VelriRen.HallOfArms
             get
             {
                 return RunMode.HasUI && ConfigManager.hallOfArmsEngine != null
-                    && ConfigManager.hallOfArmsEngine.Value == ConfigManager.HallOfArmsEngine.VikingOS
+                    && ConfigManager.hallOfArmsEngine.Value == ArmsEngineMode.Auto
                     && !ArmsEngine.AzuEpiInstalled;
             }
         }

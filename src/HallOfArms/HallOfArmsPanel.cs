@@ -779,7 +779,7 @@ namespace VelriRen.HallOfArms
                 p.UseItem(p.GetInventory(), item, false);
                 return;
             }
-            if (def.Kind == SlotKind.Equip && p.IsItemEquiped(item))
+            if (def.Kind == SlotKind.Gear && p.IsItemEquiped(item))
             {
                 p.UnequipItem(item, true);
                 return;

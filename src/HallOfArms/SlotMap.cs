@@ -42,7 +42,7 @@ internal static class SlotMap
         HashSet<Anatomy> byAnatomy = new HashSet<Anatomy>();
         foreach (SlotIn s in slots)
         {
-            if (s.Kind != SlotKind.Body || byAnatomy.Contains(s.Anatomy)) continue;
+            if (s.Kind != SlotKind.Gear || byAnatomy.Contains(s.Anatomy)) continue;
             int l = Array.IndexOf(LeftColumn, s.Anatomy), rt = Array.IndexOf(RightColumn, s.Anatomy);
             if (l < 0 && rt < 0) continue;
             float x = l >= 0 ? 66f : 474f;

@@ -1,4 +1,3 @@
-using VelriRen.SharedUI;
 using UnityEngine;
 
 namespace VelriRen.Skin

@@ -40,7 +40,7 @@ namespace VelriRen.UI
             public bool Player;
         }
 
-        static readonly ManualLogSource Log = Logger.CreateLogSource("VikingOS.CompassPins");
+        static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("VikingOS.CompassPins");
 
         public static IList<Mark> Marks => _marks;
 
