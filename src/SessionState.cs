@@ -1,7 +1,9 @@
 using System;
 using VelriRen.ChatOverhaul;
 using VelriRen.Skin;
+using VelriRen.Quests;
 using VelriRen.Trading;
+using VelriRen.UI;
 using BepInEx.Logging;
 using HarmonyLib;
 using SharedUI;

@@ -2,6 +2,7 @@ using BepInEx.Logging;
 using VelriRen.Configuration;
 using VelriRen.Layout;
 using HarmonyLib;
+using SharedUI;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

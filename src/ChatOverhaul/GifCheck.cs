@@ -284,7 +284,8 @@ namespace VelriRen.ChatOverhaul
             if (real)
             {
                 // Read the real answer properly: the mod's own list reader is the check that matters, since it is what draws.
-                if (got != null && GifKlipy.TryParse(Encoding.UTF8.GetString(got), out List<GifResult> results, out _, out string bad))
+                string bad = null;
+                if (got != null && GifKlipy.TryParse(Encoding.UTF8.GetString(got), out List<GifResult> results, out _, out bad))
                 {
                     Check("the KLIPY API answered the real key with trending GIFs", results.Count > 0,
                         results.Count + " results" + (results.Count > 0 ? ", first: " + results[0].Title : string.Empty));

@@ -1,3 +1,4 @@
+using SharedUI;
 using UnityEngine;
 
 namespace VelriRen.Skin
