@@ -6,7 +6,7 @@ using System.Text;
 namespace UnityEngine
 {
     /// One IMGUI control drawn in a frame; Rect is in screen (GUI) coordinates, top-left origin.
-    public sealed class GUIControlRecord
+    public sealed partial class GUIControlRecord
     {
         public string Kind;
         public string Text;
@@ -49,7 +49,7 @@ namespace UnityEngine
         static readonly Stack<Vector2> _offsets = new Stack<Vector2>();
         static readonly HashSet<int> _buttonsHeld = new HashSet<int>();
         static bool _controlTook;
-        static KeyCode _keyUp, _keyUpNext;
+        static KeyCode _keyUp;
         static string _typeKey, _typeText, _typeKeyNext, _typeTextNext;
         internal static string NextControlName;
         internal static string FocusedName = "";
@@ -91,14 +91,14 @@ namespace UnityEngine
             Event.current = null;
             _offsets.Clear();
             _typeKey = null; _typeText = null;
-            _keyUp = _keyUpNext; _keyUpNext = KeyCode.None;
+            _keyUp = KeyCode.None;
             if (_queue.Count == 0) return;
             Pending p = _queue[0];
             _queue.RemoveAt(0);
             if (IsMouse(p.Type)) MousePosition = p.Pos;
             if (p.Type == EventType.MouseDown) _buttonsHeld.Add(p.Button);
             if (p.Type == EventType.MouseUp) _buttonsHeld.Remove(p.Button);
-            if (p.Type == EventType.KeyDown) _keyUpNext = p.Key;
+            if (p.Type == EventType.KeyDown) _keyUp = p.Key;
         }
 
         /// Clicks the control drawn last frame with this text (button, toggle, text field; else whatever
@@ -158,7 +158,13 @@ namespace UnityEngine
         {
             var rec = new GUIControlRecord { Kind = kind, Text = text ?? "", Rect = ToScreen(localRect), Name = NextControlName };
             NextControlName = null;
-            _drawing.Add(rec);
+            // A label drawn twice a pixel or two apart is one shadowed label: keep the last (top) one.
+            GUIControlRecord prev = _drawing.Count > 0 ? _drawing[_drawing.Count - 1] : null;
+            if (kind == "Label" && prev != null && prev.Kind == kind && prev.Text == rec.Text
+                && Mathf.Abs(prev.Rect.x - rec.Rect.x) <= 2f && Mathf.Abs(prev.Rect.y - rec.Rect.y) <= 2f)
+                _drawing[_drawing.Count - 1] = rec;
+            else
+                _drawing.Add(rec);
             return rec;
         }
 

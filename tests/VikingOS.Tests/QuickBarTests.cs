@@ -62,7 +62,7 @@ namespace VikingOS.Tests
             }
             finally
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 Player.m_localPlayer = null;
                 ArmsEngine.Tick();
             }
