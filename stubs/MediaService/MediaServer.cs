@@ -162,7 +162,7 @@ namespace MediaService
         private JObject Item(string name)
         {
             string path = Path.Combine(Folder, name + ".gif");
-            ImageInfo info = Image.Identify(path);
+            IImageInfo info = Image.Identify(path);
             var gif = new JObject { ["url"] = CdnBase + name + ".gif", ["width"] = info.Width, ["height"] = info.Height, ["size"] = new FileInfo(path).Length };
             var jpg = new JObject { ["url"] = CdnBase + name + ".jpg", ["width"] = info.Width, ["height"] = info.Height, ["size"] = Still(path).Length };
             var rendition = new JObject { ["gif"] = gif, ["jpg"] = jpg };

@@ -194,6 +194,20 @@ namespace UnityEngine
             return true;
         }
 
+        /// A key pressed while this named field has focus types into it (Backspace deletes the last character).
+        internal static bool TryKeyTyped(GUIControlRecord rec, string text, out string typed)
+        {
+            typed = text;
+            Event e = Event.current;
+            if (rec.Name == null || rec.Name != FocusedName || e == null || e.type != EventType.KeyDown) return false;
+            text = text ?? "";
+            if (e.keyCode == KeyCode.Backspace) typed = text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+            else if (e.character >= ' ' || (e.character == '\n' && rec.Kind == "TextArea")) typed = text + e.character;
+            else return false;
+            e.Use();
+            return true;
+        }
+
         internal static bool KeyHeld(KeyCode key)
         {
             if (HeldKeys.Contains(key)) return true;

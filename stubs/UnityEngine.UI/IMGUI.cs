@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             GUIControlRecord rec = GUIHost.Record(kind, text, position);
             GUIHost.Hit(rec);
-            if (!enabled || !GUIHost.TryTyped(rec, out string typed)) return text;
+            if (!enabled || !(GUIHost.TryTyped(rec, out string typed) || GUIHost.TryKeyTyped(rec, text, out typed))) return text;
             if (maxLength >= 0 && typed.Length > maxLength) typed = typed.Substring(0, maxLength);
             if (typed != text) changed = true;
             rec.Text = typed;

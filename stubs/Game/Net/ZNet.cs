@@ -57,6 +57,7 @@ public partial class ZNet : MonoBehaviour
     /// Ends the session: drops peers, players and the routed RPC instance.
     public void Shutdown(bool save = true)
     {
+        ZTransport.Stop();
         m_peers.Clear();
         m_players.Clear();
         m_characterID = ZDOID.None;

@@ -33,8 +33,6 @@ public partial class GuiBar : MonoBehaviour
         UpdateBar();
     }
 
-    public float GetSmoothValue() => m_value;
-
     private void UpdateBar()
     {
         if (m_bar == null) return;

@@ -24,7 +24,6 @@ public partial class Inventory
     public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public void SetWidth(int width) { m_width = width; Changed(); }
     public void SetHeight(int height) { m_height = height; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;

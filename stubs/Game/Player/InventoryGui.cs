@@ -233,16 +233,6 @@ public partial class InventoryGui : MonoBehaviour
         m_skillsDialog.gameObject.SetActive(true);
     }
 
-    public void OnOpenTexts()
-    {
-        m_textsDialog.gameObject.SetActive(true);
-    }
-
-    public void OnOpenTrophies()
-    {
-        m_trophiesPanel.SetActive(true);
-    }
-
     /// <summary>Take-all from the open container.</summary>
     public void OnTakeAll()
     {

@@ -44,11 +44,8 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
             public float m_equipDuration = 1f;
             public string m_setName = "";
-            public int m_setSize;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_useDurability;
@@ -57,7 +54,6 @@ public partial class ItemDrop : MonoBehaviour
             public float m_movementModifier;
             public float m_eitrRegenModifier;
             public float m_food;
-            public float m_foodStamina;
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
         }

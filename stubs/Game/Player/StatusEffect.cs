@@ -5,7 +5,6 @@ public partial class StatusEffect
 {
     public string name = "";
     public string m_name = "";
-    public string m_tooltip = "";
     public UnityEngine.Sprite m_icon;
     public float m_ttl;
     public float m_time;

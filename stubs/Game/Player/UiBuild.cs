@@ -1,4 +1,4 @@
-// Helpers that build the stand-in game windows' child objects (the game's prefabs are not available here).
+// Stand-in for the game's UI prefabs: builds the child objects of the stand-in windows (Valheim is not available here).
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,0 +1,406 @@
+// The host example: plays BepInEx's and the game's part around the VikingOS plug-in (neither runs here).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Newtonsoft.Json;
+using UnityEngine;
+using VelriRen;
+
+namespace VikingOS.Host
+{
+    public sealed class HostOptions
+    {
+        public string Root = Path.Combine(Environment.CurrentDirectory, "game");
+        public string Name;               // the character's name; default: the saved one, else "Viking"
+        public bool Title;                // stop at the title screen
+        public bool Server;               // a dedicated server: no graphics, no player, no UI
+        public List<string> Mods = new List<string>();
+        public int FramesPerLine = 3;
+
+        public const string Usage = "usage: Host [--root DIR] [--name NAME] [--title | --server] [--mods a,b]";
+
+        public static HostOptions Parse(string[] args)
+        {
+            var o = new HostOptions();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException(args[i] + " needs a value");
+                switch (args[i])
+                {
+                    case "--root": o.Root = Next(); break;
+                    case "--name": o.Name = Next(); break;
+                    case "--title": o.Title = true; break;
+                    case "--server": o.Server = true; break;
+                    case "--mods": o.Mods.AddRange(Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); break;
+                    default: throw new ArgumentException("unknown option " + args[i]);
+                }
+            }
+            return o;
+        }
+    }
+
+    /// One game in this process: Start, then Run typed lines (each returns what it printed), then Quit.
+    public sealed class GameHost
+    {
+        public HostOptions Options { get; private set; }
+        public bool Running { get; private set; }
+        public Player Player { get; private set; }
+        public string Root { get; private set; }
+        public string CharacterFile => Path.Combine(Root, "character.json");
+
+        private readonly Tee _out = new Tee(System.Console.Out), _err = new Tee(System.Console.Error);
+
+        public GameHost()
+        {
+            System.Console.SetOut(_out);
+            System.Console.SetError(_err);
+        }
+
+        public string Start(HostOptions options) => Capture(() => StartCore(options));
+        public string Run(string line) => Capture(() => { Do(line); if (Running) StubHost.Frames(Options.FramesPerLine); });
+        public string Frames(int n) => Capture(() => StubHost.Frames(n));
+        public string Quit() => Capture(QuitCore);
+
+        // Everything printed meanwhile (console, chat, log, errors) is returned, and still goes to stdout/stderr.
+        private string Capture(Action action)
+        {
+            if (_out.Capture != null) { action(); return ""; }
+            var sb = new StringBuilder();
+            _out.Capture = _err.Capture = sb;
+            try { action(); }
+            finally { _out.Capture = _err.Capture = null; }
+            lock (sb) return sb.ToString();
+        }
+
+        private static void Print(string text) => System.Console.Out.WriteLine(text);
+
+        private void StartCore(HostOptions o)
+        {
+            if (Running) throw new InvalidOperationException("one game per process");
+            Options = o;
+            Root = Path.GetFullPath(o.Root);
+            // The game folder: BepInEx's folders and the game's user data live under the root.
+            Paths.GameRootPath = Root;
+            Paths.BepInExRootPath = Path.Combine(Root, "BepInEx");
+            Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
+            Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Application.persistentDataPath = Path.Combine(Root, "userdata");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            Screen.width = 1920;
+            Screen.height = 1080;
+            StubHost.Headless = o.Server;   // before anything reads the graphics device
+
+            // BepInEx's chainloader: other mods first (VikingOS depends on them softly), then the plug-in.
+            foreach (string mod in o.Mods) ModStandIns.Load(mod);
+            Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            Chainloader.PluginInfos[Plugin.PluginGUID] = plugin.Info;
+
+            // The game's console exists from the title screen on.
+            Add<global::Console>("Console");
+            new Terminal.ConsoleCommand("spawn", "<item> [amount] [level] - spawn an item (into your inventory, the rest on the ground)", Spawn);
+            Running = true;
+            if (o.Title) Add<FejdStartup>("FejdStartup");
+            else EnterWorld(o);
+            StubHost.Frames(o.FramesPerLine);
+        }
+
+        private static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+
+        private void EnterWorld(HostOptions o)
+        {
+            SavedCharacter saved = File.Exists(CharacterFile) ? JsonConvert.DeserializeObject<SavedCharacter>(File.ReadAllText(CharacterFile)) : null;
+            string name = o.Name ?? saved?.name ?? "Viking";
+            ZNet.s_isServer = true;   // a local world is its own server
+            ZNet.s_isDedicated = o.Server;
+            ZNet.s_localPlayerName = name;
+            ZNet.s_dataFolder = Root;
+            World.s_saveRoot = Path.Combine(Root, "worlds");
+            ZNet.World = new World("Midgard", "HostSeed");
+            Add<ZNet>("ZNet");
+            Add<Game>("Game");
+            Add<ZoneSystem>("ZoneSystem");
+            Add<EnvMan>("EnvMan");
+            LoadItems(Add<ObjectDB>("ObjectDB"));
+            if (o.Server) return;
+
+            Add<MessageHud>("MessageHud");
+            Add<Chat>("Chat");
+            Add<Hud>("Hud");
+            Add<InventoryGui>("InventoryGui");
+            Add<Minimap>("Minimap");
+            Add<Menu>("Menu");
+            Add<StoreGui>("StoreGui");
+            Add<GameCamera>("GameCamera");
+
+            // Game.SpawnPlayer: the player object, SetLocalPlayer, the profile's data, then the character id.
+            var go = new GameObject("Player");
+            Player = go.AddComponent<Player>();
+            go.AddComponent<PlayerController>();
+            Player.m_playerName = name;
+            Player.m_playerID = saved != null && saved.id != 0 ? saved.id : ZNet.GetUID();
+            Player.SetLocalPlayer();
+            if (saved != null) Load(Player, saved);
+            Player.EquipInventoryItems();
+            ZNet.instance.AddLocalPlayer(name);
+            Print("[Host] " + name + " entered the world" + (saved != null ? " (character read from " + CharacterFile + ")" : ""));
+        }
+
+        // ObjectDB from items.json: one prefab GameObject (named as the item) with an ItemDrop per item.
+        private static void LoadItems(ObjectDB db)
+        {
+            string file = Path.Combine(Path.GetDirectoryName(typeof(GameHost).Assembly.Location), "items.json");
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            foreach (ItemDef def in JsonConvert.DeserializeObject<List<ItemDef>>(File.ReadAllText(file)))
+            {
+                var go = new GameObject(def.prefab);
+                go.transform.SetParent(prefabs.transform, false);
+                ItemDrop.ItemData data = go.AddComponent<ItemDrop>().m_itemData;
+                string token = "$item_" + def.prefab.ToLowerInvariant();
+                Localization.instance.AddWord(token, def.display ?? def.prefab);
+                data.m_dropPrefab = go;
+                data.m_shared = new ItemDrop.ItemData.SharedData
+                {
+                    m_name = token, m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(def.type), m_maxStackSize = Math.Max(1, def.stack),
+                    m_weight = def.weight, m_maxQuality = Math.Max(1, def.quality), m_armor = def.armor, m_food = def.food,
+                    m_useDurability = def.quality > 1,
+                };
+                db.m_items.Add(go);
+            }
+        }
+
+        private void Do(string line)
+        {
+            line = (line ?? "").Trim();
+            if (line.Length == 0) return;
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (verb)
+            {
+                case "quit": QuitCore(); break;
+                case "frames": StubHost.Frames(int.TryParse(rest, out int n) ? n : 1); break;
+                case "say": if (Chat.instance != null) Chat.instance.Submit(rest); else Print("[Host] there is no chat here"); break;
+                case "inv": PrintInventory(); break;
+                case "equip": Equip(rest); break;
+                case "drag": Drag(rest); break;
+                case "key": Key(rest); break;
+                case "screen": Print(GUIHost.Describe().TrimEnd()); break;
+                case "click": if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
+                default:
+                    if (global::Console.instance != null) global::Console.instance.Submit(line);
+                    else Print("[Host] there is no console here");
+                    break;
+            }
+        }
+
+        private void QuitCore()
+        {
+            if (!Running) return;
+            Running = false;
+            if (Game.instance != null) Game.instance.Logout();
+            if (ZNet.instance != null) ZNet.instance.Shutdown();
+            if (Player != null) Save(Player);
+            StubHost.Frame();
+        }
+
+        // ---- what a player does by hand ----
+
+        private static void Spawn(Terminal.ConsoleEventArgs args)
+        {
+            Player p = Player.m_localPlayer;
+            if (args.Length < 2) { args.Context.AddString("spawn <item> [amount] [level]"); return; }
+            GameObject prefab = ObjectDB.instance?.m_items.FirstOrDefault(g => string.Equals(g.name, args[1], StringComparison.OrdinalIgnoreCase));
+            if (prefab == null || p == null) { args.Context.AddString("Missing object " + args[1]); return; }
+            int count = args.TryParameterInt(2, out int c) ? Math.Max(1, c) : 1;
+            int level = args.TryParameterInt(3, out int l) ? Math.Max(1, l) : 1;
+            int added = 0;
+            while (added < count && p.GetInventory().AddItem(prefab.name, 1, level) != null) added++;
+            if (added < count)
+            {
+                ItemDrop.ItemData rest = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                rest.m_dropPrefab = prefab;
+                rest.m_quality = level;
+                ItemDrop.DropItem(rest, count - added, p.transform.position + Vector3.forward, Quaternion.identity);
+            }
+            args.Context.AddString("Spawned " + count + " " + prefab.name + (added < count ? " (" + (count - added) + " on the ground, the inventory is full)" : ""));
+        }
+
+        private ItemDrop.ItemData FindItem(string name)
+        {
+            if (Player == null) { Print("[Host] there is no player here"); return null; }
+            ItemDrop.ItemData item = Player.GetInventory().GetAllItems().FirstOrDefault(i =>
+                string.Equals(i.m_dropPrefab?.name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
+            if (item == null) Print("[Host] no " + name + " in the inventory");
+            return item;
+        }
+
+        private static string NameOf(ItemDrop.ItemData i) => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name;
+
+        private void PrintInventory()
+        {
+            if (Player == null) { Print("[Host] there is no player here"); return; }
+            Inventory inv = Player.GetInventory();
+            Print($"{Player.GetPlayerName()}'s inventory: {inv.GetWidth()}x{inv.GetHeight()}, weight {inv.GetTotalWeight():0.#}/{Player.GetMaxCarryWeight():0}");
+            for (int y = 0; y < inv.GetHeight(); y++)
+            {
+                var cells = new List<string>();
+                for (int x = 0; x < inv.GetWidth(); x++)
+                {
+                    ItemDrop.ItemData i = inv.GetItemAt(x, y);
+                    cells.Add(i == null ? "." : NameOf(i) + (i.m_stack > 1 ? " x" + i.m_stack : "") + (Player.IsItemEquiped(i) ? " (worn)" : ""));
+                }
+                Print($"  row {y}: " + string.Join(" | ", cells));
+            }
+            foreach (ItemDrop.ItemData i in inv.GetAllItems().Where(i => i.m_gridPos.x >= inv.GetWidth() || i.m_gridPos.y >= inv.GetHeight()))
+                Print($"  outside the grid at ({i.m_gridPos.x},{i.m_gridPos.y}): {NameOf(i)}");
+            var slots = new (string, ItemDrop.ItemData)[] { ("right", Player.m_rightItem), ("left", Player.m_leftItem), ("helmet", Player.m_helmetItem),
+                ("chest", Player.m_chestItem), ("legs", Player.m_legItem), ("shoulder", Player.m_shoulderItem), ("utility", Player.m_utilityItem),
+                ("trinket", Player.m_trinketItem), ("ammo", Player.m_ammoItem) };
+            string worn = string.Join(", ", slots.Where(s => s.Item2 != null).Select(s => s.Item1 + " " + NameOf(s.Item2)));
+            Print("  worn: " + (worn.Length > 0 ? worn : "nothing"));
+        }
+
+        private void Equip(string name)
+        {
+            ItemDrop.ItemData item = FindItem(name);
+            if (item == null) return;
+            Print(Player.EquipItem(item) ? "[Host] equipped " + NameOf(item) : "[Host] could not equip " + NameOf(item));
+        }
+
+        // Picks the item up in the inventory and lets it go over the control showing that text (InventoryGui.OnDropOutside).
+        private void Drag(string rest)
+        {
+            int space = rest.IndexOf(' ');
+            if (space < 0) { Print("[Host] drag <item> <text of a control>"); return; }
+            ItemDrop.ItemData item = FindItem(rest.Substring(0, space));
+            string text = rest.Substring(space + 1).Trim();
+            InventoryGui gui = InventoryGui.instance;
+            if (item == null || gui == null) return;
+            if (!InventoryGui.IsVisible()) { gui.Show(null); StubHost.Frame(); }
+            GUIControlRecord target = FindControl(text);
+            if (target == null) { Print("[Host] no control \"" + text + "\" on screen"); return; }
+            gui.SetupDragItem(item, Player.GetInventory(), item.m_stack);
+            StubHost.Frame();
+            GUIHost.MousePosition = target.Rect.center;
+            StubHost.Frame();
+            if (gui.m_dragGo != null) gui.OnDropOutside();
+            Print("[Host] let " + NameOf(item) + " go over " + target);
+        }
+
+        private static GUIControlRecord FindControl(string text)
+        {
+            static string Flat(string s) => (s ?? "").Replace('\n', ' ').Trim();
+            return GUIHost.LastFrame.FirstOrDefault(r => r.Text == text)
+                   ?? GUIHost.LastFrame.FirstOrDefault(r => Flat(r.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
+                   ?? GUIHost.LastFrame.FirstOrDefault(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static void Key(string rest)
+        {
+            string[] words = rest.Split(new[] { ' ', '+' }, StringSplitOptions.RemoveEmptyEntries);
+            string name = words.Length > 0 ? words[0] : "";
+            if (name.Length == 1 && char.IsDigit(name[0])) name = "Alpha" + name;
+            if (!Enum.TryParse(name, true, out KeyCode key) || int.TryParse(name, out _)) { Print("[Host] key <KeyCode> [shift|ctrl|alt|cmd]"); return; }
+            EventModifiers mods = EventModifiers.None;
+            foreach (string w in words.Skip(1))
+                switch (w.ToLowerInvariant())
+                {
+                    case "shift": mods |= EventModifiers.Shift; break;
+                    case "ctrl": case "control": mods |= EventModifiers.Control; break;
+                    case "alt": mods |= EventModifiers.Alt; break;
+                    case "cmd": case "command": mods |= EventModifiers.Command; break;
+                    default: Print("[Host] unknown modifier " + w); return;
+                }
+            GUIHost.PressKey(key, mods);
+        }
+
+        // ---- the character's save (the game's profile, in short) ----
+
+        private sealed class SavedItem
+        {
+            public string prefab;
+            public int stack = 1, quality = 1, variant, x, y;
+            public float durability;
+            public bool equipped;
+            public Dictionary<string, string> customData;
+        }
+
+        private sealed class SavedCharacter
+        {
+            public string name;
+            public long id;
+            public int width, height;
+            public List<SavedItem> items = new List<SavedItem>();
+            public Dictionary<string, string> customData, uniqueKeys;
+        }
+
+        private sealed class ItemDef
+        {
+            public string prefab, display, type;
+            public int stack = 1, quality = 1;
+            public float weight = 1f, armor, food;
+        }
+
+        private static void Load(Player p, SavedCharacter c)
+        {
+            foreach (var kv in c.customData ?? new Dictionary<string, string>()) p.m_customData[kv.Key] = kv.Value;
+            foreach (var kv in c.uniqueKeys ?? new Dictionary<string, string>()) p.m_uniqueKeyValues[kv.Key] = kv.Value;
+            Inventory inv = p.GetInventory();
+            if (c.width > 0 && c.height > 0) { inv.m_width = c.width; inv.m_height = c.height; }
+            foreach (SavedItem s in c.items)
+            {
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(s.prefab);
+                if (prefab == null) { Print("[Host] the save holds an unknown item " + s.prefab + "; left out"); continue; }
+                ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_dropPrefab = prefab;
+                item.m_stack = s.stack;
+                item.m_quality = s.quality;
+                item.m_variant = s.variant;
+                item.m_durability = s.durability;
+                item.m_equipped = s.equipped;
+                item.m_customData = s.customData ?? new Dictionary<string, string>();
+                if (!inv.AddItem(item, new Vector2i(s.x, s.y)) && !inv.AddItem(item)) Print("[Host] no room for the saved " + s.prefab);
+            }
+        }
+
+        private void Save(Player p)
+        {
+            Inventory inv = p.GetInventory();
+            var c = new SavedCharacter
+            {
+                name = p.GetPlayerName(), id = p.GetPlayerID(), width = inv.GetWidth(), height = inv.GetHeight(),
+                customData = p.m_customData, uniqueKeys = p.m_uniqueKeyValues,
+                items = inv.GetAllItems().Where(i => i.m_dropPrefab != null).Select(i => new SavedItem
+                {
+                    prefab = i.m_dropPrefab.name, stack = i.m_stack, quality = i.m_quality, variant = i.m_variant, x = i.m_gridPos.x,
+                    y = i.m_gridPos.y, durability = i.m_durability, equipped = p.IsItemEquiped(i), customData = i.m_customData,
+                }).ToList(),
+            };
+            File.WriteAllText(CharacterFile, JsonConvert.SerializeObject(c, Formatting.Indented));
+            Print("[Host] saved " + c.name + " to " + CharacterFile);
+        }
+
+        // Writes through to the real stream and, while a Run is capturing, into its buffer.
+        private sealed class Tee : TextWriter
+        {
+            private readonly TextWriter _inner;
+            public StringBuilder Capture;
+            public Tee(TextWriter inner) { _inner = inner; }
+            public override Encoding Encoding => _inner.Encoding;
+            public override void Write(char value) { _inner.Write(value); Append(value.ToString()); }
+            public override void Write(string value) { _inner.Write(value); Append(value); }
+            public override void Write(char[] buffer, int index, int count) { Write(new string(buffer, index, count)); }
+            public override void WriteLine(string value) { _inner.WriteLine(value); Append(value + Environment.NewLine); }
+            public override void Flush() => _inner.Flush();
+            private void Append(string s) { StringBuilder sb = Capture; if (sb != null) lock (sb) sb.Append(s); }
+        }
+    }
+}

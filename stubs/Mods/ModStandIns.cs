@@ -1,0 +1,121 @@
+// Loads the stand-ins for the other mods VikingOS binds to (see the files beside this one), as BepInEx would.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+public static partial class ModStandIns
+{
+    private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("ModStandIns");
+
+    /// <summary>The mods by the names `--mods` takes (with a few aliases).</summary>
+    private static readonly Dictionary<string, Type> Mods = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+    {
+        ["ixtalix"] = typeof(IxtaLixOnline.IxtaLixOnlinePlugin),
+        ["ixtalixonline"] = typeof(IxtaLixOnline.IxtaLixOnlinePlugin),
+        ["azuepi"] = typeof(AzuExtendedPlayerInventory.AzuEpiPlugin),
+        ["azuextendedplayerinventory"] = typeof(AzuExtendedPlayerInventory.AzuEpiPlugin),
+        ["kgchat"] = typeof(Marketplace.MarketplacePlugin),
+        ["kg"] = typeof(Marketplace.MarketplacePlugin),
+        ["marketplace"] = typeof(Marketplace.MarketplacePlugin),
+        ["jewelcrafting"] = typeof(Jewelcrafting.JewelcraftingPlugin),
+        ["jc"] = typeof(Jewelcrafting.JewelcraftingPlugin),
+        ["backpacks"] = typeof(Backpacks.BackpacksPlugin),
+        ["bowsbeforehoes"] = typeof(BowsBeforeHoes.BowsBeforeHoesPlugin),
+        ["bbh"] = typeof(BowsBeforeHoes.BowsBeforeHoesPlugin),
+        ["bettercontinents"] = typeof(BetterContinents.BetterContinentsPlugin),
+        ["bc"] = typeof(BetterContinents.BetterContinentsPlugin),
+    };
+
+    private static readonly List<ModItem> Items = new List<ModItem>();
+    private static Harmony _harmony;
+    private static GameObject _prefabs;
+
+    /// <summary>Starts one mod: its plug-in component on a GameObject of its own, listed in Chainloader.PluginInfos.
+    /// False for a name no stand-in answers to. Loading a mod twice is a no-op.</summary>
+    public static bool Load(string name)
+    {
+        if (name == null || !Mods.TryGetValue(name.Trim(), out Type type))
+        {
+            Log.LogWarning("no stand-in mod called \"" + name + "\"; known: ixtalix, azuepi, kgchat, jewelcrafting, backpacks, bowsbeforehoes, bettercontinents");
+            return false;
+        }
+        BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+        if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo known) && known.Instance != null && known.Instance.GetType() == type) return true;
+        var go = new GameObject(meta.Name);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        var plugin = (BaseUnityPlugin)go.AddComponent(type);
+        Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin, Location = Path.Combine(Paths.PluginPath, meta.Name + ".dll") };
+        Log.LogInfo("loaded " + meta.Name + " " + meta.Version + " (" + meta.GUID + ")");
+        return true;
+    }
+
+    /// <summary>The host's `talk &lt;npc&gt;`: speaks with an IxtaLixOnline NPC, which opens its quest dialog.</summary>
+    public static bool Talk(string npc)
+    {
+        if (!Chainloader.PluginInfos.ContainsKey(IxtaLixOnline.IxtaLixOnlinePlugin.Guid))
+        {
+            Log.LogWarning("nobody to talk to: IxtaLixOnline is not loaded (--mods ixtalix)");
+            return false;
+        }
+        return IxtaLixOnline.IxtalixQuests.Talk(npc);
+    }
+
+    /// <summary>A mod's own items: put into ObjectDB now if it exists, and into every ObjectDB that wakes later
+    /// (as the mods patch ObjectDB.Awake).</summary>
+    internal static void AddItems(params ModItem[] items)
+    {
+        Items.AddRange(items);
+        if (_harmony == null)
+        {
+            _harmony = new Harmony("stubs.ModStandIns");
+            _harmony.Patch(AccessTools.Method(typeof(ObjectDB), nameof(ObjectDB.Awake)),
+                postfix: new HarmonyMethod(typeof(ModStandIns), nameof(ObjectDBAwakePostfix)));
+        }
+        if (ObjectDB.instance != null) Stock(ObjectDB.instance);
+    }
+
+    private static void ObjectDBAwakePostfix(ObjectDB __instance) => Stock(__instance);
+
+    private static void Stock(ObjectDB db)
+    {
+        if (_prefabs == null)
+        {
+            _prefabs = new GameObject("ModPrefabs");
+            _prefabs.SetActive(false);
+        }
+        foreach (ModItem def in Items)
+        {
+            if (db.GetItemPrefab(def.Prefab) != null) continue;
+            var go = new GameObject(def.Prefab);
+            go.transform.SetParent(_prefabs.transform, false);
+            ItemDrop.ItemData data = go.AddComponent<ItemDrop>().m_itemData;
+            data.m_dropPrefab = go;
+            data.m_shared = new ItemDrop.ItemData.SharedData
+            {
+                m_name = def.Token, m_description = def.Display, m_itemType = def.Type, m_weight = def.Weight, m_maxStackSize = def.Stack,
+            };
+            Localization.instance.AddWord(def.Token, def.Display);
+            db.m_items.Add(go);
+        }
+    }
+}
+
+/// <summary>One item a stand-in mod adds to ObjectDB.</summary>
+public sealed partial class ModItem
+{
+    public string Prefab, Token, Display;
+    public ItemDrop.ItemData.ItemType Type;
+    public float Weight;
+    public int Stack;
+
+    public ModItem(string prefab, string token, string display, ItemDrop.ItemData.ItemType type, float weight = 1f, int stack = 1)
+    {
+        Prefab = prefab; Token = token; Display = display; Type = type; Weight = weight; Stack = stack;
+    }
+}
