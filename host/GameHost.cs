@@ -185,6 +185,7 @@ namespace VikingOS.Host
             switch (verb)
             {
                 case "quit": QuitCore(); break;
+                case "play": if (FejdStartup.instance != null) { UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject); EnterWorld(Options); } break;
                 case "frames": StubHost.Frames(int.TryParse(rest, out int n) ? n : 1); break;
                 case "say": if (Chat.instance != null) Chat.instance.Submit(rest); else Print("[Host] there is no chat here"); break;
                 case "inv": PrintInventory(); break;
