@@ -133,7 +133,7 @@ namespace VikingOS.Host
             Add<Chat>("Chat");
             Add<Hud>("Hud");
             Add<InventoryGui>("InventoryGui");
-            Add<Minimap>("Minimap");
+            new GameObject("MiniMap", typeof(RectTransform)).AddComponent<Minimap>();
             Add<Menu>("Menu");
             Add<StoreGui>("StoreGui");
             Add<GameCamera>("GameCamera");

@@ -98,7 +98,7 @@ namespace VelriRen.Compat
       {
         _announced = true;
         Log.LogInfo(
-          "KG Chat tried to replace the vanilla chat window; VikingOS blocked it. The rest of KG Marketplace is unaffected. Set '4 - Compatibility/Disable KG Chat' to false if you would rather keep KG Chat.");
+          "KG Chat tried to replace the vanilla chat window; VikingOS blocked it. The rest of KG Marketplace is unaffected. Set '9 - Compatibility/Disable KG Chat' to false if you would rather keep KG Chat.");
       }
 
       // Returning false also skips any later prefixes and the original body, so KG's chat object

@@ -26,6 +26,7 @@ public static partial class ModStandIns
         ["jewelcrafting"] = typeof(Jewelcrafting.JewelcraftingPlugin),
         ["jc"] = typeof(Jewelcrafting.JewelcraftingPlugin),
         ["backpacks"] = typeof(Backpacks.BackpacksPlugin),
+        ["bp"] = typeof(Backpacks.BackpacksPlugin),
         ["bowsbeforehoes"] = typeof(BowsBeforeHoes.BowsBeforeHoesPlugin),
         ["bbh"] = typeof(BowsBeforeHoes.BowsBeforeHoesPlugin),
         ["bettercontinents"] = typeof(BetterContinents.BetterContinentsPlugin),

@@ -83,7 +83,16 @@ namespace UnityEngine
                 if (p.Type == EventType.KeyDown) { e.keyCode = p.Key; e.character = CharFor(p.Key, p.Mods); }
             }
             Event.current = e;
+            // As in Unity, a click over a window goes to that window first: the rest of the GUI sees it as ignored.
+            WindowEvent = null;
+            if (p != null && IsMouse(p.Type) && LastFrame.Exists(r => r.Kind == "Window" && r.Rect.Contains(p.Pos)))
+            {
+                WindowEvent = e;
+                Event.current = new Event(e) { type = EventType.Ignore, rawType = EventType.Ignore };
+            }
         }
+
+        internal static Event WindowEvent;
 
         public static void EndFrame()
         {

@@ -123,8 +123,10 @@ namespace UnityEngine
             GUIHost.PushOffset(clientRect.position);
             int layoutDepth = GUILayout.PushRoot(new Rect(0f, 0f, clientRect.width, clientRect.height));
             bool wasEnabled = enabled;
+            Event outside = Event.current, mine = GUIHost.WindowEvent;
+            if (mine != null && clientRect.Contains(mine.screenMouse)) { GUIHost.WindowEvent = null; Event.current = mine; }
             try { func?.Invoke(id); }
-            finally { GUILayout.PopTo(layoutDepth); GUIHost.PopOffset(); enabled = wasEnabled; }
+            finally { GUILayout.PopTo(layoutDepth); GUIHost.PopOffset(); enabled = wasEnabled; Event.current = outside; }
             return clientRect;
         }
 

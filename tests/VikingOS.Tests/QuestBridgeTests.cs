@@ -94,6 +94,8 @@ namespace VikingOS.Tests
                 IxtaLixOnline.IxtalixMode.Set(false);
                 Chainloader.PluginInfos.Remove(info.Metadata.GUID);
                 UnityEngine.Object.Destroy(info.Instance.gameObject);
+                Terminal.commands.Remove("talk");
+                Terminal.commands.Remove("ixtalix_mode");
                 me.m_customData.Remove(IxtaLixOnline.IxtalixQuests.SaveKey);
                 bag.RemoveItem("DeerHide", bag.CountItems("DeerHide") - hides);
                 bag.RemoveItem("HelmetLeather", bag.CountItems("HelmetLeather") - helmets);
