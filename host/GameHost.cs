@@ -21,7 +21,7 @@ namespace VikingOS.Host
         public List<string> Mods = new List<string>();
         public int FramesPerLine = 3;
 
-        public const string Usage = "usage: Host [--root DIR] [--name NAME] [--title | --server] [--mods a,b]";
+        public const string Usage = "usage: Host [--root DIR] [--name NAME] [--title | --server] [--mods a,b]" + Network.Usage;
 
         public static HostOptions Parse(string[] args)
         {
@@ -36,7 +36,7 @@ namespace VikingOS.Host
                     case "--title": o.Title = true; break;
                     case "--server": o.Server = true; break;
                     case "--mods": o.Mods.AddRange(Next().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)); break;
-                    default: throw new ArgumentException("unknown option " + args[i]);
+                    default: if (!Network.Option(args[i], Next)) throw new ArgumentException("unknown option " + args[i]); break;
                 }
             }
             return o;
@@ -116,13 +116,14 @@ namespace VikingOS.Host
         {
             SavedCharacter saved = File.Exists(CharacterFile) ? JsonConvert.DeserializeObject<SavedCharacter>(File.ReadAllText(CharacterFile)) : null;
             string name = o.Name ?? saved?.name ?? "Viking";
-            ZNet.s_isServer = true;   // a local world is its own server
+            ZNet.s_isServer = Network.ConnectTo == null;   // a local world is its own server; a client joins one
             ZNet.s_isDedicated = o.Server;
             ZNet.s_localPlayerName = name;
             ZNet.s_dataFolder = Root;
             World.s_saveRoot = Path.Combine(Root, "worlds");
             ZNet.World = new World("Midgard", "HostSeed");
             Add<ZNet>("ZNet");
+            Network.Start(o.Server);
             Add<Game>("Game");
             Add<ZoneSystem>("ZoneSystem");
             Add<EnvMan>("EnvMan");

@@ -148,6 +148,9 @@ namespace VelriRen.ChatOverhaul
 
         private static IEnumerator BuildRoutine()
         {
+            // Yields before any work, so RequestBuild has stored _build before the end of the
+            // routine clears it; a build that never yielded would leave _build set for good.
+            yield return null;
             // Decoding is spread over frames, about BuildBudgetMs of work per frame;
             // the atlas is then committed in one go.
             Stopwatch watch = new Stopwatch();
