@@ -119,6 +119,7 @@ public partial class Terminal : MonoBehaviour
 
         GameObject output = new GameObject("Output", typeof(RectTransform));
         m_output = output.AddComponent<TextMeshProUGUI>();
+        m_output.alignment = TextAlignmentOptions.BottomLeft;   // the newest line sits on the input line, older ones rise
         Stretch(output, new Vector2(10f, 45f), new Vector2(-10f, -10f));
 
         GameObject input = new GameObject("Input", typeof(RectTransform));
