@@ -132,8 +132,10 @@ namespace VikingOS.Host
 
             Add<MessageHud>("MessageHud");
             Add<Chat>("Chat");
-            Add<Hud>("Hud");
-            Add<InventoryGui>("InventoryGui");
+            // The HUD and the inventory sit on the game's screen-space canvas: their world space is screen pixels.
+            Transform ingameGui = new GameObject("IngameGui", typeof(RectTransform)).AddComponent<Canvas>().transform;
+            Add<Hud>("Hud").transform.SetParent(ingameGui, false);
+            Add<InventoryGui>("InventoryGui").transform.SetParent(ingameGui, false);
             new GameObject("MiniMap", typeof(RectTransform)).AddComponent<Minimap>();
             Add<Menu>("Menu");
             Add<StoreGui>("StoreGui");

@@ -201,6 +201,7 @@ namespace VelriRen
                                 if (target == null)
                                 { args.Context.AddString($"vikingos_layout: no element matching '{wanted}'. Run 'vikingos_layout' for the list."); return; }
                                 LayoutEngine.Reset(target);
+                                LayoutEngine.Commit();
                                 args.Context.AddString($"vikingos_layout: {target.Label} reset to where the game left it.");
                             }
                             else { LayoutEngine.ResetAll(); args.Context.AddString("vikingos_layout: every element reset."); }

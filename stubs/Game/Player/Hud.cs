@@ -146,7 +146,8 @@ public partial class Hud : MonoBehaviour
         {
             RectTransform entry = UiBuild.Rect("StatusEffect", m_statusEffectListRoot, 0f, -m_statusEffects.Count * 70f, 200f, 64f);
             UiBuild.Image("Icon", entry, 48f, 48f);
-            UiBuild.Text("Name", entry, "", 150f, 24f);
+            // The game writes the name vertically beside the icon, reading bottom to top.
+            UiBuild.Text("Name", entry, "", 150f, 24f).rectTransform.localRotation = Quaternion.Euler(0f, 0f, 90f);
             UiBuild.Text("TimeText", entry, "", 60f, 24f);
             m_statusEffects.Add(entry);
         }

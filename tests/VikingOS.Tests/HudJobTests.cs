@@ -1,0 +1,87 @@
+// The HUD jobs: clocks, weight, compass with map pins, panel theme and frames, status-effect names; the embedded emoji set.
+using System.Linq;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using VelriRen.Configuration;
+using VelriRen.UI;
+using Xunit;
+
+namespace VikingOS.Tests
+{
+    [Collection("host")]
+    public class HudJobTests
+    {
+        private readonly HostFixture _game;
+        public HudJobTests(HostFixture game) { _game = game; }
+
+        private int[] Weight() => Regex.Match(_game.Run("screen"), "Label \"(\\d+)/(\\d+)\"").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+
+        [Fact]
+        public void TheClocksTheWeightAndTheCompassWithAMapPinShow()
+        {
+            string screen = _game.Run("screen");
+            Assert.Matches("Label \"Local\".*\n.*\nLabel \"Server\".*\nLabel \"\\d\\d:\\d\\d EST\"", screen);
+            Assert.Matches("Label \"Game\".*\nLabel \"Day \\d+ · \\d\\d:\\d\\d\"", screen);
+            Assert.Contains("Label \"000° N\"", screen);
+
+            int[] before = Weight();
+            _game.Run("spawn DeerHide 7");
+            Assert.Equal(new[] { before[0] + 7, before[1] }, Weight());
+            Player.m_localPlayer.GetInventory().RemoveItem("$item_deerhide", 7);
+
+            // A pin 100 m due north sits under the heading and is named there.
+            Minimap.PinData pin = Minimap.instance.AddPin(Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 100f), Minimap.PinType.Icon0, "J1 Cairn", true, false);
+            _game.Run("frames 3");
+            Assert.Contains("Label \"J1 Cairn  100m\"", _game.Run("screen"));
+            Minimap.instance.RemovePin(pin);
+        }
+
+        [Fact]
+        public void TheInventoryPanelsAreThemedAndFramedAndTheThemeSwitchesLive()
+        {
+            _game.Run("key Tab");
+            Assert.True(InventoryGui.IsVisible());
+            RectTransform panel = InventoryGui.instance.m_player;
+            Image bkg = panel.Find("Bkg").GetComponent<Image>();
+            Assert.NotEqual("woodpanel_settings", bkg.sprite.name);
+
+            // A gilt frame stands 18 px around the player's panel.
+            var c = new Vector3[4];
+            panel.GetWorldCorners(c);
+            Rect onScreen = Rect.MinMaxRect(c[0].x - 18f, Screen.height - c[2].y - 18f, c[2].x + 18f, Screen.height - c[0].y + 18f);
+            Assert.Contains(PanelFrame.Frames, f => f.xMin <= onScreen.xMin + 0.5f && f.yMin <= onScreen.yMin + 0.5f && f.xMax >= onScreen.xMax - 0.5f && f.yMax >= onScreen.yMax - 0.5f);
+
+            ConfigManager.themePanels.Value = false;
+            Assert.Equal("woodpanel_settings", bkg.sprite.name);
+            ConfigManager.themePanels.Value = true;
+            Assert.NotEqual("woodpanel_settings", bkg.sprite.name);
+            _game.Run("key Tab");
+        }
+
+        [Fact]
+        public void StatusEffectNamesReadDownwardWhileTheSettingIsOn()
+        {
+            SEMan seman = Player.m_localPlayer.GetSEMan();
+            seman.AddStatusEffect(new StatusEffect { name = "J1Rested", m_name = "J1 Rested", m_ttl = 600f });
+            _game.Run("frames 1");
+            Transform name = Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>().Single(t => t.text == "J1 Rested").transform;
+            Assert.Equal(270f, name.localEulerAngles.z, 2);
+            ConfigManager.hudSeNamesDown.Value = false;
+            _game.Run("frames 1");
+            Assert.Equal(90f, name.localEulerAngles.z, 2);
+            ConfigManager.hudSeNamesDown.Value = true;
+            seman.RemoveStatusEffect("J1Rested".GetStableHashCode());
+        }
+
+        [Fact]
+        public void TheEmbeddedEmojiSetIsLoaded()
+        {
+            // Six Twemoji and one animated GIF ship inside the dll (the sprite tags they give in chat: EmoteJobTests).
+            int ready = int.Parse(Regex.Match(_game.Run("vikingos_emotes"), "vikingos_emotes: (\\d+) emoji\\(s\\) ready in all").Groups[1].Value);
+            Assert.True(ready >= 7, ready + " emoji");
+            Assert.DoesNotContain("Embedded emoji", _game.Run("vikingos_debug"));
+        }
+    }
+}

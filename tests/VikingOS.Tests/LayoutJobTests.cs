@@ -1,0 +1,203 @@
+// The layout jobs: vikingos_layout, the F10 editor and its menu, presets, the first-run arrangement and the title screen's offer.
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using VelriRen.Configuration;
+using Xunit;
+
+namespace VikingOS.Tests
+{
+    [Collection("host")]
+    public class LayoutJobTests
+    {
+        private readonly HostFixture _game;
+        public LayoutJobTests(HostFixture game) { _game = game; }
+
+        private string Dir => Path.Combine(_game.Host.Root, "BepInEx", "config", "VikingOS");
+        private JToken Saved(string id) => JObject.Parse(File.ReadAllText(Path.Combine(Dir, "layout.json")))["elements"][id];
+        private static RectTransform Hud(string path) => (RectTransform)global::Hud.instance.transform.Find("hudroot/" + path);
+
+        // The element's box on screen in GUI coordinates (top-left origin), as the editor measures it.
+        private static Rect OnScreen(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            return Rect.MinMaxRect(c[0].x, Screen.height - c[2].y, c[2].x, Screen.height - c[0].y);
+        }
+
+        private void Drag(Vector2 from, Vector2 by, bool freehand)
+        {
+            if (freehand) GUIHost.HeldKeys.Add(KeyCode.LeftControl);
+            GUIHost.QueueMouse(EventType.MouseDown, from);
+            GUIHost.QueueMouse(EventType.MouseDrag, from + by);
+            GUIHost.QueueMouse(EventType.MouseUp, from + by);
+            _game.Run("frames 2");
+            GUIHost.HeldKeys.Remove(KeyCode.LeftControl);
+        }
+
+        [Fact]
+        public void TheLayoutCommandListsTogglesTheEditorAndResets()
+        {
+            Vector2 home = Hud("HotKeyBar").anchoredPosition;
+            Assert.Contains("vikingos_layout: edit mode on.", _game.Run("vikingos_layout edit"));
+            _game.Run("click · Hotbar");
+            _game.Run("key RightArrow");
+            Assert.Contains("vikingos_layout: edit mode off.", _game.Run("vikingos_layout edit"));
+            Assert.Equal(1f, (float)Saved("hudroot/HotKeyBar")["x"]);
+            Assert.Equal(home + Vector2.right, Hud("HotKeyBar").anchoredPosition);
+            string list = _game.Run("vikingos_layout");
+            Assert.Contains("Hotbar                   offset       1,      0", list);
+            Assert.Contains("Saved to " + Path.Combine(Dir, "layout.json"), list);
+
+            Assert.Contains("vikingos_layout: no element matching 'Nothing Here'.", _game.Run("vikingos_layout reset Nothing Here"));
+            Assert.Contains("Hotbar", _game.Run("vikingos_layout"));
+            Assert.Contains("vikingos_layout: every element reset.", _game.Run("vikingos_layout reset"));
+            Assert.Equal(home, Hud("HotKeyBar").anchoredPosition);
+            Assert.DoesNotContain("Hotbar", _game.Run("vikingos_layout"));
+            Assert.Null(Saved("hudroot/HotKeyBar"));
+            Assert.Equal(1f, (float)JObject.Parse(File.ReadAllText(Path.Combine(Dir, "layout.backup.json")))["elements"]["hudroot/HotKeyBar"]["x"]);
+        }
+
+        [Fact]
+        public void TheMenuSearchesSetsFieldsAndFramesAndKeepsPresets()
+        {
+            RectTransform hotbar = Hud("HotKeyBar");
+            Vector2 home = hotbar.anchoredPosition;
+            var frame = ConfigManager.frameStyle.Value;
+            _game.Run("key F10");
+            GUIHost.QueueType("VikingOS.LayoutSearch", "hotbar");
+            _game.Run("frames 1");
+            string screen = _game.Run("screen");
+            Assert.Contains("Button \"· Hotbar\"", screen);
+            Assert.DoesNotContain("Health panel", screen);
+
+            _game.Run("click · Hotbar");
+            GUIHost.QueueType("VikingOS.Field.x", "25");
+            _game.Run("frames 1");
+            GUIHost.QueueType("VikingOS.Field.s", "1.5");
+            _game.Run("frames 1");
+            Assert.Equal(home + new Vector2(25f, 0f), hotbar.anchoredPosition);
+            Assert.Equal(1.5f, hotbar.localScale.x);
+            _game.Run("click Gilt  -  polished rails, acanthus corners");
+            Assert.Contains("Runic  -  chiselled band, cut bind-runes", _game.Run("screen"));
+            Assert.Contains("Frame Style = Runic", File.ReadAllText(Path.Combine(_game.Host.Root, "BepInEx", "config", "weldevex.VikingOS.cfg")));
+
+            // A preset keeps the elements and the frame style; loading it after a reset brings both back.
+            GUIHost.QueueType("VikingOS.PresetName", "a/b");
+            _game.Run("click Save");
+            Assert.Contains("A preset name cannot contain", _game.Run("screen"));
+            GUIHost.QueueType("VikingOS.PresetName", "J1 look");
+            _game.Run("click Save");
+            Assert.Contains("Saved \"J1 look\"", _game.Run("screen"));
+            string file = Path.Combine(Dir, "presets", "J1 look.json");
+            Assert.Equal(1.5f, (float)JObject.Parse(File.ReadAllText(file))["elements"]["hudroot/HotKeyBar"]["scale"]);
+            _game.Run("click Reset this");
+            ConfigManager.frameStyle.Value = SharedUI.FrameStyle.Gilt;
+            _game.Run("frames 1");
+            Assert.Equal(home, hotbar.anchoredPosition);
+            _game.Run("click Load");
+            Assert.Contains("Loaded \"J1 look\"", _game.Run("screen"));
+            Assert.Equal(home + new Vector2(25f, 0f), hotbar.anchoredPosition);
+            Assert.Equal(SharedUI.FrameStyle.Runic, ConfigManager.frameStyle.Value);
+            _game.Run("click Delete");
+            Assert.Contains("Deleted \"J1 look\".", _game.Run("screen"));
+            Assert.False(File.Exists(file));
+
+            _game.Run("click Reset this");
+            GUIHost.QueueType("VikingOS.LayoutSearch", "");
+            _game.Run("frames 1");
+            // A click on empty space outside the menu lets go of the search box.
+            GUIHost.QueueMouse(EventType.MouseDown, new Vector2(1500f, 300f));
+            GUIHost.QueueMouse(EventType.MouseUp, new Vector2(1500f, 300f));
+            ConfigManager.frameStyle.Value = frame;
+            _game.Run("key F10");
+            Assert.Equal(home, hotbar.anchoredPosition);
+        }
+
+        [Fact]
+        public void TheFirstRunArrangesTheWidgetsAndDefaultArrangesThemAgain()
+        {
+            Assert.Contains("OK        Default layout  -  first run - VikingOS's own widgets arranged", _game.Run("vikingos_debug"));
+            Assert.Equal(0.5f, ConfigManager.hudClockX.Value);
+            Assert.Equal((1920f - 22f) / 1920f, ConfigManager.hudWeightX.Value, 4);
+
+            ConfigManager.hudClockX.Value = 0.2f;
+            _game.Run("key F10");
+            _game.Run("click Default");
+            Assert.Contains("Applying the shipped arrangement.", _game.Run("screen"));
+            _game.Run("key F10");
+            Assert.Equal(0.5f, ConfigManager.hudClockX.Value);
+        }
+
+        [Fact]
+        public void TheTitleScreenOffersTheShippedLayoutsAndTheWorldWearsThem()
+        {
+            string root = Directory.CreateTempSubdirectory("vikingos-title-").FullName;
+            try
+            {
+                string output = HostProcess.Run(root, new[] { "--title", "--mods", "ixtalix" }, "screen", "vikingos_dumpui",
+                    "click Try Wonderland", "click Done", "click Try IxtaLix Online", "click Done", "play", "frames 3", "vikingos_dumpui");
+                Assert.Contains("Button \"Try Wonderland\"", output);
+                Assert.Contains("vikingos_dumpui: not in a world yet", output);
+                Assert.Contains("Wonderland: The Wonderland layout is in place", output);
+                Assert.Contains("IxtaLix Online: The IxtaLix Online layout is in place", output);
+
+                // Both were extracted into presets/; Wonderland's screen was saved before IxtaLix Online's went on.
+                string dir = Path.Combine(root, "BepInEx", "config", "VikingOS");
+                Assert.True(File.Exists(Path.Combine(dir, "presets", "Wonderland.json")));
+                var before = JObject.Parse(File.ReadAllText(Path.Combine(dir, "presets", "Before IxtaLix Online.json")));
+                Assert.Equal(1.1f, (float)before["elements"]["hudroot/healthpanel"]["scale"]);
+                string dump = Directory.GetFiles(dir, "ui-dump-*.txt").Single();
+                Assert.Contains("vikingos_dumpui: wrote " + dump, output);
+                Assert.Matches(@"hudroot/GuardianPower +active=True .* pos\(-880,-260\) size\(64,64\) scale\(0.8,0.8,0.8\)", File.ReadAllText(dump));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void TheEditorDragsSnapsResizesAndRotatesAPanelAndSavesIt()
+        {
+            RectTransform health = Hud("healthpanel");
+            Vector2 home = health.anchoredPosition;
+            float width = health.sizeDelta.x;
+            _game.Run("key F10");
+            Assert.Contains("Viking OS v0.11.0", _game.Run("screen"));
+
+            // Ctrl drags freehand: 100 right, 50 up.
+            Drag(OnScreen(health).center, new Vector2(100f, -50f), true);
+            Assert.Equal(home + new Vector2(100f, 50f), health.anchoredPosition);
+            Assert.Equal(100f, (float)Saved("hudroot/healthpanel")["x"]);
+            Assert.Equal(50f, (float)Saved("hudroot/healthpanel")["y"]);
+
+            // A plain drag that leaves the left edge 3 px from the screen's edge snaps onto it.
+            Rect box = OnScreen(health);
+            Drag(box.center, new Vector2(3f - box.xMin, 0f), false);
+            Assert.Equal(0f, OnScreen(health).xMin, 2);
+
+            // The gold corner at the top right widens the panel by 40; the bars follow the width.
+            box = OnScreen(health);
+            Drag(new Vector2(box.xMax - 3f, box.yMin + 3f), new Vector2(40f, 0f), true);
+            _game.Run("frames 1");
+            Assert.Equal(width + 40f, health.sizeDelta.x);
+            Assert.Equal(width + 40f, global::Hud.instance.m_healthBarFast.m_width);
+            Assert.Equal(40f, (float)Saved("hudroot/healthpanel")["w"]);
+
+            // "]" turns it a quarter; its number stays upright.
+            _game.Run("key RightBracket");
+            _game.Run("key F10");
+            Assert.Equal(90f, health.localEulerAngles.z, 2);
+            Assert.Equal(270f, health.Find("HealthText").localEulerAngles.z, 2);
+            Assert.Equal(90f, (float)Saved("hudroot/healthpanel")["rot"]);
+            Assert.DoesNotContain("Viking OS v0.11.0", _game.Run("screen"));
+
+            Assert.Contains("Health panel reset", _game.Run("vikingos_layout reset Health panel"));
+            _game.Run("frames 1");
+            Assert.Equal(home, health.anchoredPosition);
+            Assert.Equal(0f, health.localEulerAngles.z, 2);
+            Assert.Equal(0f, health.Find("HealthText").localEulerAngles.z, 2);
+            Assert.Equal(width, health.sizeDelta.x);
+            Assert.Null(Saved("hudroot/healthpanel"));
+        }
+    }
+}
