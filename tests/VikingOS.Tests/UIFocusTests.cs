@@ -45,4 +45,27 @@ namespace VikingOS.Tests
             Assert.False(UIFocus.HasTextFocus);
         }
     }
+
+    [Collection("host")]
+    public class UIFocusHostTests
+    {
+        private readonly HostFixture _game;
+        public UIFocusHostTests(HostFixture game) { _game = game; }
+
+        [Fact]
+        public void TheLayoutEditorShowsTheCursorAndBlocksTheGameUntilItCloses()
+        {
+            UnityEngine.Cursor.visible = false;
+            _game.Run("key F10");
+            var controller = _game.Host.Player.GetComponent<PlayerController>();
+            Assert.True(UnityEngine.Cursor.visible);
+            Assert.Equal(UnityEngine.CursorLockMode.None, UnityEngine.Cursor.lockState);
+            Assert.False(controller.TakeInput());
+
+            _game.Run("key F10");
+            Assert.False(UnityEngine.Cursor.visible);
+            Assert.Equal(UnityEngine.CursorLockMode.Locked, UnityEngine.Cursor.lockState);
+            Assert.True(controller.TakeInput());
+        }
+    }
 }
