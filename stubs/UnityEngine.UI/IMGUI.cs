@@ -104,14 +104,14 @@ namespace UnityEngine
             return value;
         }
 
-        // ---- textures (drawn as nothing, not recorded) ----
+        // ---- textures (drawn as nothing; the alpha-blended overloads are recorded as Image) ----
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { if (image != null) GUIHost.Record("Image", image.width + "x" + image.height, position); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { if (image != null) GUIHost.Record("Image", image.width + "x" + image.height, position); }
 
         // ---- windows, groups, scroll views ----
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, C(text), skin.window); }

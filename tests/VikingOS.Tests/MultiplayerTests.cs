@@ -134,7 +134,7 @@ namespace VikingOS.Tests
         }
 
         /// One host process: lines go to its standard input, its output is collected line by line.
-        private sealed class HostProcess : IDisposable
+        internal sealed class HostProcess : IDisposable
         {
             private readonly Process _process;
             public readonly List<string> Output = new List<string>();

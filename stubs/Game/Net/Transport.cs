@@ -145,8 +145,11 @@ public static partial class ZTransport
         var welcome = new ZPackage();
         welcome.Write(ZNet.GetUID());
         welcome.Write(conn.m_admin);
+        // The server's synced settings come with the welcome, so they are in force before the player spawns.
+        ConfigSync[] syncs = Syncs();
+        welcome.Write(syncs.Length);
+        foreach (ConfigSync sync in syncs) welcome.Write(SyncPackage(sync));
         conn.Send(Kind.Welcome, welcome);
-        foreach (ConfigSync sync in Syncs()) conn.Send(Kind.Sync, SyncPackage(sync));
         SendPlayerList();
         ZLog.Log("[Net] " + conn.m_name + " joined (uid " + conn.m_uid + ", " + conn.m_hostName + (conn.m_admin ? ", admin)" : ")"));
     }
@@ -211,6 +214,11 @@ public static partial class ZTransport
         var welcome = new ZPackage(body);
         conn.m_uid = welcome.ReadLong();
         ConfigSync.LockExempt = welcome.ReadBool();
+        for (int n = welcome.ReadInt(); n > 0; n--)
+        {
+            ZPackage sync = welcome.ReadPackage();
+            Syncs().FirstOrDefault(s => s.Name == sync.ReadString())?.ApplyServerValues(sync.ReadByteArray());
+        }
         s_server = conn;
         ZNet.instance.m_peers.RemoveAll(p => p.m_server);
         ZNet.instance.m_peers.Add(new ZNetPeer(conn, true, conn.m_uid) { m_playerName = "server" });

@@ -54,13 +54,19 @@ public partial class Minimap : MonoBehaviour
         RectTransform small = UiBuild.Rect("small", transform, 820f, 400f, 200f, 200f);
         m_smallRoot = small.gameObject;
         small.gameObject.AddComponent<Image>();
-        m_mapImageSmall = UiBuild.Rect("map", small, 0f, 0f, 190f, 190f).gameObject.AddComponent<RawImage>();
+        // The map fills its root, 5 px in, and draws the map texture through a material of its own, as in the game.
+        RectTransform smallMap = UiBuild.Rect("map", small, 0f, 0f, -10f, -10f);
+        smallMap.anchorMin = Vector2.zero;
+        smallMap.anchorMax = Vector2.one;
+        m_mapImageSmall = smallMap.gameObject.AddComponent<RawImage>();
         m_mapImageSmall.texture = m_mapTexture;
+        m_mapImageSmall.material = new Material((Shader)null) { name = "mapsmall", mainTexture = m_mapTexture };
 
         RectTransform large = UiBuild.Rect("large", transform, 0f, 0f, 1400f, 900f);
         m_largeRoot = large.gameObject;
         m_mapImageLarge = UiBuild.Rect("map", large, 0f, 0f, 1380f, 880f).gameObject.AddComponent<RawImage>();
         m_mapImageLarge.texture = m_mapTexture;
+        m_mapImageLarge.material = new Material((Shader)null) { name = "maplarge", mainTexture = m_mapTexture };
 
         // Under the HUD, as in the game, when the HUD is already there.
         if (transform.parent == null && Hud.instance != null) transform.SetParent(Hud.instance.m_rootObject.transform, false);
