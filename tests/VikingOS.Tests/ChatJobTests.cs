@@ -209,18 +209,7 @@ namespace VikingOS.Tests
         }
 
         /// A game of its own (Host.dll): two options, then the typed lines; returns all it printed once it has quit.
-        private static string RunGame(string root, string option, string value, params string[] lines)
-        {
-            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--root", root, "--name", "Tester", option, value })
-                info.ArgumentList.Add(a);
-            using Process game = Process.Start(info);
-            foreach (string line in lines) game.StandardInput.WriteLine(line);
-            game.StandardInput.Close();
-            string output = game.StandardOutput.ReadToEnd();
-            Assert.True(game.WaitForExit(60000));
-            return output;
-        }
+        private static string RunGame(string root, string option, string value, params string[] lines) =>
+            HostProcess.Run(root, new[] { "--name", "Tester", option, value }, lines);
     }
 }

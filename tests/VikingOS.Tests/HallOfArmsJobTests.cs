@@ -356,20 +356,8 @@ namespace VikingOS.Tests
             finally { Directory.Delete(root, true); }
         }
 
-        // A game in a process of its own: the lines typed in, then the end of input quits it; returns all it printed.
-        private static string HostGame(string root, string mods, params string[] lines)
-        {
-            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--root", root, "--name", "Tester" }
-                         .Concat(mods != null ? new[] { "--mods", mods } : new string[0])) info.ArgumentList.Add(a);
-            using Process p = Process.Start(info);
-            var errors = p.StandardError.ReadToEndAsync();
-            p.StandardInput.Write(string.Join("\n", lines) + "\n");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(60000));
-            return output + errors.Result;
-        }
+        // A game in a process of its own: the lines typed in, then it quits; returns all it printed.
+        private static string HostGame(string root, string mods, params string[] lines) =>
+            HostProcess.Run(root, mods != null ? new[] { "--name", "Tester", "--mods", mods } : new[] { "--name", "Tester" }, lines);
     }
 }
