@@ -902,7 +902,7 @@ namespace VelriRen.HallOfArms
             tip.m_text = text;
         }
 
-        static RectTransform NewRect(string name, Transform parent)
+        internal static RectTransform NewRect(string name, Transform parent)
         {
             GameObject go = new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer };
             RectTransform rt = (RectTransform)go.transform;
@@ -942,7 +942,7 @@ namespace VelriRen.HallOfArms
         }
 
         // Top-left anchored, y measured downwards.
-        static void Place(RectTransform rt, float x, float y, float w, float h)
+        internal static void Place(RectTransform rt, float x, float y, float w, float h)
         {
             rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
             rt.pivot = new Vector2(0f, 1f);

@@ -76,7 +76,7 @@ namespace VelriRen.HallOfArms
             Transform old = parent.Find(BarName);
             if (old != null) UnityEngine.Object.Destroy(old.gameObject);
 
-            _bar = NewRect(BarName, parent);
+            _bar = HallOfArmsPanel.NewRect(BarName, parent);
             _bar.anchorMin = _bar.anchorMax = new Vector2(0.5f, 0f);
             _bar.pivot = new Vector2(0.5f, 0f);
             _bar.anchoredPosition = new Vector2(0f, 110f);
@@ -84,15 +84,15 @@ namespace VelriRen.HallOfArms
 
             for (int i = 0; i < _cells.Length; i++)
             {
-                RectTransform root = NewRect("Cell" + i, _bar);
-                Place(root, i * (CellSize + Gap), 0f, CellSize, CellSize);
+                RectTransform root = HallOfArmsPanel.NewRect("Cell" + i, _bar);
+                HallOfArmsPanel.Place(root, i * (CellSize + Gap), 0f, CellSize, CellSize);
                 Image well = root.gameObject.AddComponent<Image>();
                 well.sprite = NorseArt.Socket();
                 well.type = Image.Type.Sliced;
                 well.raycastTarget = false;
 
-                Image icon = NewRect("Icon", root).gameObject.AddComponent<Image>();
-                Place(icon.rectTransform, 7f, 7f, CellSize - 14f, CellSize - 14f);
+                Image icon = HallOfArmsPanel.NewRect("Icon", root).gameObject.AddComponent<Image>();
+                HallOfArmsPanel.Place(icon.rectTransform, 7f, 7f, CellSize - 14f, CellSize - 14f);
                 icon.preserveAspect = true;
                 icon.raycastTarget = false;
                 icon.enabled = false;
@@ -129,34 +129,17 @@ namespace VelriRen.HallOfArms
             return k.ToString();
         }
 
-        static RectTransform NewRect(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer };
-            RectTransform rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
         // A one-line label across the cell, its top `y` down from the cell's top.
         static TextMeshProUGUI NewText(string name, Transform parent, float size, TextAlignmentOptions align, Color color, float y)
         {
-            TextMeshProUGUI t = NewRect(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
-            Place(t.rectTransform, 3f, y, CellSize - 6f, 16f);
+            TextMeshProUGUI t = HallOfArmsPanel.NewRect(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
+            HallOfArmsPanel.Place(t.rectTransform, 3f, y, CellSize - 6f, 16f);
             t.fontSize = size;
             t.alignment = align;
             t.color = color;
             t.raycastTarget = false;
             t.textWrappingMode = TextWrappingModes.NoWrap;
             return t;
-        }
-
-        // Top-left anchored, y measured downwards.
-        static void Place(RectTransform rt, float x, float y, float w, float h)
-        {
-            rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
-            rt.pivot = new Vector2(0f, 1f);
-            rt.anchoredPosition = new Vector2(x, -y);
-            rt.sizeDelta = new Vector2(w, h);
         }
     }
 }
