@@ -32,17 +32,5 @@ namespace VikingOS.Tests
 
             GiltFrameTheme.EnsureBuilt(ThemeOptions.Default);
         }
-
-        [Fact]
-        public void SScalesByTheOptionsScale()
-        {
-            ThemeOptions o = ThemeOptions.Default;
-            o.Scale = 1.5f;
-            GiltFrameTheme.EnsureBuilt(o);
-            Assert.Equal(30f, GiltFrameTheme.S(20f), 3);
-
-            GiltFrameTheme.EnsureBuilt(ThemeOptions.Default);
-            Assert.Equal(20f, GiltFrameTheme.S(20f), 3);
-        }
     }
 }

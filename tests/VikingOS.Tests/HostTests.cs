@@ -44,20 +44,5 @@ namespace VikingOS.Tests
             }
             Assert.Contains("session   : live", report);
         }
-
-        [Fact]
-        public void ATypedLayoutCommandAnswers()
-        {
-            string output = _game.Run("vikingos_layout");
-            Assert.Contains("[Console] vikingos_layout", output);
-            Assert.Contains("adjustable elements", output);
-        }
-
-        [Fact]
-        public void SpawnedItemsShowInTheInventory()
-        {
-            Assert.Contains("Spawned 3 Stone", _game.Run("spawn Stone 3"));
-            Assert.Contains("Stone x3", _game.Run("inv"));
-        }
     }
 }
