@@ -81,6 +81,8 @@ namespace VelriRen.Layout
 
             try
             {
+                // Edits the layout editor still holds for its next commit are what is on screen too.
+                LayoutEngine.Commit();
                 var file = new PresetFile
                 {
                     Name = name.Trim(),
@@ -261,6 +263,8 @@ namespace VelriRen.Layout
                 message = "That name is too long - 48 characters at most.";
                 return null;
             }
+            // A listed preset whose name differs only in case is that file, spelled as it is listed.
+            clean = Names.FirstOrDefault(n => string.Equals(n, clean, StringComparison.OrdinalIgnoreCase)) ?? clean;
             return Path.Combine(Folder, clean + Extension);
         }
 

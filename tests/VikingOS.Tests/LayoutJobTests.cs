@@ -131,6 +131,36 @@ namespace VikingOS.Tests
         }
 
         [Fact]
+        public void APresetTakesTheEditorsKeyNudgesAndDefaultFindsItWhateverItsCase()
+        {
+            RectTransform hotbar = Hud("HotKeyBar");
+            Vector2 home = hotbar.anchoredPosition;
+            _game.Run("key F10");
+            _game.Run("click · Hotbar");
+            _game.Run("key RightArrow");
+            GUIHost.QueueType("VikingOS.PresetName", "default");
+            _game.Run("click Save");
+            Assert.Contains("Saved \"default\"", _game.Run("screen"));
+            string file = Path.Combine(Dir, "presets", "default.json");
+            Assert.Equal(1f, (float)JObject.Parse(File.ReadAllText(file))["elements"]["hudroot/HotKeyBar"]["x"]);
+
+            // "Default" loads the saved default.json, whose name differs only in case.
+            _game.Run("click Reset this");
+            _game.Run("click Default");
+            Assert.Contains("Applying your saved \"Default\" preset.", _game.Run("screen"));
+            Assert.Contains("OK        Default layout  -  applied the \"Default\" preset on first run", _game.Run("vikingos_debug"));
+            Assert.Equal(home + Vector2.right, hotbar.anchoredPosition);
+
+            _game.Run("click Delete");
+            _game.Run("click Reset this");
+            _game.Run("click Default");
+            _game.Run("key F10");
+            Assert.False(File.Exists(file));
+            Assert.Equal(home, hotbar.anchoredPosition);
+            Assert.Contains("OK        Default layout  -  first run", _game.Run("vikingos_debug"));
+        }
+
+        [Fact]
         public void TheTitleScreenOffersTheShippedLayoutsAndTheWorldWearsThem()
         {
             string root = Directory.CreateTempSubdirectory("vikingos-title-").FullName;
