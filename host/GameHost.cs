@@ -8,6 +8,8 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Newtonsoft.Json;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using VelriRen;
 
 namespace VikingOS.Host
@@ -196,7 +198,7 @@ namespace VikingOS.Host
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
                 case "screen": Print(GUIHost.Describe().TrimEnd()); break;
-                case "click": if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
+                case "click": if (FindControl(rest) == null && PressButton(rest)) break; if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
                 default:
                     if (global::Console.instance != null) global::Console.instance.Submit(line);
                     else Print("[Host] there is no console here");
@@ -305,6 +307,23 @@ namespace VikingOS.Host
             return GUIHost.LastFrame.FirstOrDefault(r => r.Text == text)
                    ?? GUIHost.LastFrame.FirstOrDefault(r => Flat(r.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
                    ?? GUIHost.LastFrame.FirstOrDefault(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // No IMGUI control: an active, interactable uGUI Button named or labelled so, clicked as the EventSystem clicks it.
+        private static bool PressButton(string text)
+        {
+            static string Label(Button b) => b.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? b.GetComponentInChildren<Text>()?.text ?? "";
+            var live = UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.IsActive() && b.IsInteractable()).ToList();
+            Button button = live.FirstOrDefault(b => b.name == text || Label(b) == text)
+                ?? live.FirstOrDefault(b => b.name.Equals(text, StringComparison.OrdinalIgnoreCase) || Label(b).Equals(text, StringComparison.OrdinalIgnoreCase))
+                ?? live.FirstOrDefault(b => text.Length > 0 && (b.name.Contains(text, StringComparison.OrdinalIgnoreCase) || Label(b).Contains(text, StringComparison.OrdinalIgnoreCase)));
+            if (button == null) return false;
+            GameObject go = button.gameObject;
+            var click = new PointerEventData(EventSystem.current) { clickCount = 1, pointerPress = go };
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerClickHandler);
+            return true;
         }
 
         private static void Key(string rest)
