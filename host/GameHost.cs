@@ -197,6 +197,8 @@ namespace VikingOS.Host
                 case "equip": Equip(rest); break;
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
+                case "cell": Cell(rest); break;
+                case "bagsize": if (Player != null && int.TryParse(rest, out int rows)) Player.SetInventorySize(rows); else Print("[Host] bagsize <rows>"); break;
                 case "screen": Print(GUIHost.Describe().TrimEnd()); break;
                 case "click": if (FindControl(rest) == null && PressButton(rest)) break; if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
                 default:
@@ -299,6 +301,20 @@ namespace VikingOS.Host
             StubHost.Frame();
             if (gui.m_dragGo != null) gui.OnDropOutside();
             Print("[Host] let " + NameOf(item) + " go over " + target);
+        }
+
+        // A click on a cell of the open inventory's player grid (it opens first), through the grid as the pointer gives it.
+        private void Cell(string rest)
+        {
+            string[] w = rest.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            InventoryGui gui = InventoryGui.instance;
+            if (w.Length < 2 || !int.TryParse(w[0], out int x) || !int.TryParse(w[1], out int y) || gui == null) { Print("[Host] cell <x> <y> [right] [shift|ctrl]"); return; }
+            if (!InventoryGui.IsVisible()) { gui.Show(null); StubHost.Frame(); }
+            InventoryGrid grid = gui.m_playerGrid;
+            InventoryElement cell = grid.GetElement(x, y, grid.m_width);
+            if (cell == null) Print("[Host] no cell " + x + "," + y);
+            else if (w.Contains("right")) grid.OnRightClick(cell);
+            else grid.OnLeftClick(cell, w.Contains("shift") ? InventoryGrid.Modifier.Split : w.Contains("ctrl") ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Select);
         }
 
         private static GUIControlRecord FindControl(string text)
