@@ -168,7 +168,7 @@ namespace VikingOS.Tests
             int before = bag.CountItems("Resin");
             _game.Run("spawn Resin 1");
             string shared = _game.Run("drag Resin Drag an item");
-            Assert.Matches("Tester: shared <link=\"VikingOS_item:[0-9a-f]+-\\d+\">✦ Resin</link>", shared);
+            Assert.Matches("Tester: shared <link=\"VikingOS_item:[0-9a-f]+-\\d+\"><sprite name=\"buiitem_resin_0\"> Resin</link>", shared);
             Assert.Equal(before + 1, bag.CountItems("Resin"));   // shared, not dropped
             Assert.Contains("| normal+item | Tester (", ChatBox.TranscriptText(_game));
 
