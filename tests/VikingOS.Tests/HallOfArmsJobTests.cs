@@ -38,13 +38,8 @@ namespace VikingOS.Tests
             _game.Run("frames 2");
         }
 
-        // A click on a cell of the open inventory, as the pointer gives it: picks up, or puts down what is carried.
-        private void Click(Vector2i p)
-        {
-            InventoryGrid grid = InventoryGui.instance.m_playerGrid;
-            grid.OnLeftClick(grid.GetElement(p.x, p.y, Inv.GetWidth()));
-            _game.Run("frames 2");
-        }
+        // A click on a cell of the inventory (it opens), as the pointer gives it: picks up, or puts down what is carried.
+        private void Click(Vector2i p, string how = "") => _game.Run($"cell {p.x} {p.y} {how}");
 
         private Vector2i FreeBagCell()
         {
@@ -82,6 +77,7 @@ namespace VikingOS.Tests
                 Assert.Contains("Spawned 1 Bow (1 on the ground, the inventory is full)", _game.Run("spawn Bow"));
                 Assert.Matches(@"Hall of Arms is now Off, but \d+ item\(s\) are still in its rows because the bag is full", _game.Run("vikingos_slots_unpack"));
                 Assert.Equal(7, Inv.GetHeight());
+                Assert.False(Hud.instance.transform.Find("hudroot/" + QuickBar.BarName).gameObject.activeSelf);   // no rows, no quick bar
                 RemoveStones();
                 _game.Run("frames 2");
                 Assert.Equal(4, Inv.GetHeight());
@@ -114,7 +110,6 @@ namespace VikingOS.Tests
             Assert.Contains("Wishbone (worn) | Demister (worn)", _game.Run("inv"));
             Assert.True(Me.IsItemEquiped(wishbone) && Me.IsItemEquiped(demister));
 
-            InventoryGui.instance.Show(null);
             try
             {
                 // Equip by cell: the legs put down in the Legs cell are worn.
@@ -129,7 +124,7 @@ namespace VikingOS.Tests
                 Click(Cell("chest"));
                 Assert.Equal("Center: Resin does not go in Chest", MessageHud.s_recent.Last());
                 Assert.Equal(from, wood.m_gridPos);
-                InventoryGui.instance.SetupDragItem(null, null, 1);
+                Click(from);   // put back
 
                 // Taken out of its cell into the bag, the legs come off.
                 Vector2i bag = FreeBagCell();
@@ -137,6 +132,14 @@ namespace VikingOS.Tests
                 Click(bag);
                 Assert.Equal(bag, legs.m_gridPos);
                 Assert.False(Me.IsItemEquiped(legs));
+
+                // A right click wears the legs from the bag, into their cell, and takes them off again.
+                Click(bag, "right");
+                Assert.Same(legs, At("legs"));
+                Assert.True(Me.IsItemEquiped(legs));
+                Click(Cell("legs"), "right");
+                Assert.False(Me.IsItemEquiped(legs));
+                Assert.True(legs.m_gridPos.y < 4);
             }
             finally { InventoryGui.instance.Hide(); }
         }
@@ -146,11 +149,12 @@ namespace VikingOS.Tests
         {
             ItemDrop.ItemData helmet = Spawned("HelmetLeather"), resin = Spawned("Resin");
             Equip(helmet);
-            resin.m_gridPos = new Vector2i(FreeBagCell().x, 3);   // the bag's last row
+            Click(resin.m_gridPos);
+            Click(FreeBagCell());   // the bag's last row, when it has room
             int items = Inv.NrOfItems();
             try
             {
-                Me.SetInventorySize(3);   // as a mod that sizes the bag calls it
+                _game.Run("bagsize 3");
                 Assert.Equal(6, Inv.GetHeight());
                 Assert.Equal(new Vector2i(0, 3), helmet.m_gridPos);
                 Assert.True(Me.IsItemEquiped(helmet));
@@ -159,11 +163,11 @@ namespace VikingOS.Tests
 
                 // An item left outside the grid (a save from a bigger inventory) goes to the bag instead of the ground.
                 resin.m_gridPos = new Vector2i(2, 15);
-                Me.DropInvalidItems();
+                _game.Run("bagsize 3");
                 Assert.True(resin.m_gridPos.y < 3);
                 Assert.Equal(items, Inv.NrOfItems());
             }
-            finally { Me.SetInventorySize(4); }
+            finally { InventoryGui.instance.Hide(); _game.Run("bagsize 4"); }
             Assert.Equal(7, Inv.GetHeight());
             Assert.Same(helmet, At("helm"));
         }
@@ -182,45 +186,46 @@ namespace VikingOS.Tests
             Assert.Equal("Tester", hall.Find("Plaque/VikingOS plaque name").GetComponent<TextMeshProUGUI>().text);
             Assert.NotNull(hall.Find("Figure/VikingOS doorway mask/VikingOS preview").GetComponent<RawImage>().texture);
             Assert.Contains("Armour <b>", hall.Find("Stats").GetComponent<TextMeshProUGUI>().text.Replace("  ", " "));
+            Assert.Equal("HelmetLeather", hall.Find("Socket Helm/VikingOS icon").GetComponent<Image>().sprite.name);
 
-            Rune(hall, "Journal");
+            _game.Run("click Journal");
             Assert.Equal("Center: No quest journal here (IxtaLixOnline's quests are not running)", MessageHud.s_recent.Last());
-            Rune(hall, "Skills");
+            _game.Run("click Skills");
             Assert.True(InventoryGui.instance.m_skillsDialog.gameObject.activeSelf);
             InventoryGui.instance.m_skillsDialog.gameObject.SetActive(false);
-            Rune(hall, "Stats");
+            _game.Run("click Stats");
             Assert.Contains("Carry  <b>", Page(hall));
             Assert.Contains("WHAT YOU WEAR GIVES", Page(hall));
 
             // Wardrobe: the helm hidden draws no helmet while it is still worn; a clear shows it again.
-            Rune(hall, "Wardrobe");
+            _game.Run("click Wardrobe");
             Assert.Contains("WARDROBE", Page(hall));
-            Assert.False(PageButton(hall, "Take the look").interactable);   // nothing carried
-            PageButton(hall, "Hide").onClick.Invoke();
+            Assert.Contains("no control \"Take the look\"", _game.Run("click Take the look"));   // nothing carried
+            _game.Run("click Hide");
             Assert.Equal(0, Me.m_visEquipment.m_currentHelmetItemHash);
             Assert.True(Me.IsItemEquiped(helmet));
             _game.Run("frames 1");
             Assert.Contains("hidden", Page(hall));
-            PageButton(hall, "Clear").onClick.Invoke();
+            _game.Run("click Clear");
             Assert.Equal("HelmetLeather".GetStableHashCode(), Me.m_visEquipment.m_currentHelmetItemHash);
 
             // Loadouts: keep what is worn as Raid, take it off, wear it again, clear it.
-            Rune(hall, "Loadouts");
+            _game.Run("click Loadouts");
             Assert.DoesNotContain("WARDROBE", Page(hall));
-            PageButton(hall, "Keep").onClick.Invoke();
+            _game.Run("click Keep");
             Assert.Matches(@"TopLeft: Raid: kept \d+ item\(s\)", MessageHud.s_recent.Last());
             Me.UnequipItem(helmet);
             Me.UnequipItem(cape);
             _game.Run("frames 2");
             Assert.True(helmet.m_gridPos.y < 4 && cape.m_gridPos.y < 4);
-            PageButton(hall, "Wear").onClick.Invoke();
+            _game.Run("click Wear");
             _game.Run("frames 2");
             Assert.Matches(@"TopLeft: Raid: \d+ item\(s\) put on", MessageHud.s_recent.Last());
             Assert.True(Me.IsItemEquiped(At("helm")) && Me.IsItemEquiped(At("cape")));
-            PageButton(hall, "Clear").onClick.Invoke();
+            _game.Run("click Clear");
             _game.Run("frames 1");
             Assert.Contains("Raid\nempty", Page(hall));
-            PageButton(hall, "Wear").onClick.Invoke();
+            _game.Run("click Wear");
             Assert.Equal("Center: Raid is empty", MessageHud.s_recent.Last());
 
             _game.Run("key Escape");
@@ -228,15 +233,13 @@ namespace VikingOS.Tests
             Assert.False(Menu.IsVisible());   // the Esc that closed the hall does not open the game menu
 
             // Beside the open inventory: a carried cape gives the Cape slot its look.
-            InventoryGui.instance.Show(null);
             try
             {
-                _game.Run("frames 1");
-                hall = InventoryGui.instance.m_inventoryRoot.Find("Hall of Arms/Hall of Arms - UO Body");
                 Click(cape.m_gridPos);
-                Rune(hall, "Wardrobe");
-                hall.Find("VikingOS page host").GetComponentsInChildren<Button>().Single(b => b.interactable && b.name == "VikingOS button Take the look").onClick.Invoke();
-                _game.Run("frames 1");
+                hall = InventoryGui.instance.m_inventoryRoot.Find("Hall of Arms/Hall of Arms - UO Body");
+                Assert.Equal("CapeDeerHide", hall.Find("Socket Cape/VikingOS cell").GetComponentInChildren<InventoryElement>().m_icon.sprite.name);
+                _game.Run("click Wardrobe");
+                _game.Run("click Take the look");
                 Assert.Equal("CapeDeerHide", Wardrobe.Get("cape"));
                 Assert.Contains("Deer hide cape", Page(hall));
                 Wardrobe.Set("cape", null);
@@ -244,23 +247,13 @@ namespace VikingOS.Tests
             finally { InventoryGui.instance.Hide(); }
         }
 
-        private void Rune(Transform hall, string name)
-        {
-            hall.Find("Rune Stones/VikingOS rune stone " + name).GetComponent<Button>().onClick.Invoke();
-            _game.Run("frames 1");
-        }
-
         private static string Page(Transform hall) => string.Join("\n", hall.Find("VikingOS page host").GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
-
-        private static Button PageButton(Transform hall, string label) =>
-            hall.Find("VikingOS page host").GetComponentsInChildren<Button>().First(b => b.name == "VikingOS button " + label);
 
         [Fact]
         public void AltXUsesTheQuickSlotItemAndTheQuickBarShowsIt()
         {
             ItemDrop.ItemData mead = Spawned("MeadHealthMinor");
             _game.Run("spawn MeadHealthMinor 2");
-            InventoryGui.instance.Show(null);
             Click(mead.m_gridPos);
             Click(Cell("quick2"));
             InventoryGui.instance.Hide();
@@ -268,6 +261,9 @@ namespace VikingOS.Tests
             Transform bar = Hud.instance.transform.Find("hudroot/" + QuickBar.BarName);
             Assert.Equal("3", bar.Find("Cell1/Amount").GetComponent<TextMeshProUGUI>().text);
             Assert.Equal("Alt+X", bar.Find("Cell1/Key").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal("MeadHealthMinor", bar.Find("Cell1/Icon").GetComponent<Image>().sprite.name);
+            Assert.Equal("Alt+Z", bar.Find("Cell0/Key").GetComponent<TextMeshProUGUI>().text);
+            Assert.False(bar.Find("Cell0/Icon").GetComponent<Image>().enabled);
 
             _game.Run("key X alt");
             Assert.Equal(2, mead.m_stack);
