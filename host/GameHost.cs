@@ -8,6 +8,8 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Newtonsoft.Json;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using VelriRen;
 
 namespace VikingOS.Host
@@ -160,6 +162,7 @@ namespace VikingOS.Host
             string file = Path.Combine(Path.GetDirectoryName(typeof(GameHost).Assembly.Location), "items.json");
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
+            var blank = new Texture2D(64, 64);   // every item's icon: a blank placeholder sprite named as the item
             foreach (ItemDef def in JsonConvert.DeserializeObject<List<ItemDef>>(File.ReadAllText(file)))
             {
                 var go = new GameObject(def.prefab);
@@ -173,7 +176,9 @@ namespace VikingOS.Host
                     m_name = token, m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(def.type), m_maxStackSize = Math.Max(1, def.stack),
                     m_weight = def.weight, m_maxQuality = Math.Max(1, def.quality), m_armor = def.armor, m_food = def.food,
                     m_useDurability = def.quality > 1,
+                    m_icons = new[] { Sprite.Create(blank, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) },
                 };
+                data.m_shared.m_icons[0].name = def.prefab;
                 db.m_items.Add(go);
             }
         }
@@ -195,8 +200,10 @@ namespace VikingOS.Host
                 case "equip": Equip(rest); break;
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
+                case "cell": Cell(rest); break;
+                case "bagsize": if (Player != null && int.TryParse(rest, out int rows)) Player.SetInventorySize(rows); else Print("[Host] bagsize <rows>"); break;
                 case "screen": Print(GUIHost.Describe().TrimEnd()); break;
-                case "click": if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
+                case "click": if (FindControl(rest) == null && PressButton(rest)) break; if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
                 default:
                     if (global::Console.instance != null) global::Console.instance.Submit(line);
                     else Print("[Host] there is no console here");
@@ -299,12 +306,43 @@ namespace VikingOS.Host
             Print("[Host] let " + NameOf(item) + " go over " + target);
         }
 
+        // A click on a cell of the open inventory's player grid (it opens first), through the grid as the pointer gives it.
+        private void Cell(string rest)
+        {
+            string[] w = rest.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            InventoryGui gui = InventoryGui.instance;
+            if (w.Length < 2 || !int.TryParse(w[0], out int x) || !int.TryParse(w[1], out int y) || gui == null) { Print("[Host] cell <x> <y> [right] [shift|ctrl]"); return; }
+            if (!InventoryGui.IsVisible()) { gui.Show(null); StubHost.Frame(); }
+            InventoryGrid grid = gui.m_playerGrid;
+            InventoryElement cell = grid.GetElement(x, y, grid.m_width);
+            if (cell == null) Print("[Host] no cell " + x + "," + y);
+            else if (w.Contains("right")) grid.OnRightClick(cell);
+            else grid.OnLeftClick(cell, w.Contains("shift") ? InventoryGrid.Modifier.Split : w.Contains("ctrl") ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Select);
+        }
+
         private static GUIControlRecord FindControl(string text)
         {
             static string Flat(string s) => (s ?? "").Replace('\n', ' ').Trim();
             return GUIHost.LastFrame.FirstOrDefault(r => r.Text == text)
                    ?? GUIHost.LastFrame.FirstOrDefault(r => Flat(r.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
                    ?? GUIHost.LastFrame.FirstOrDefault(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // No IMGUI control: an active, interactable uGUI Button named or labelled so, clicked as the EventSystem clicks it.
+        private static bool PressButton(string text)
+        {
+            static string Label(Button b) => b.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? b.GetComponentInChildren<Text>()?.text ?? "";
+            var live = UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.IsActive() && b.IsInteractable()).ToList();
+            Button button = live.FirstOrDefault(b => b.name == text || Label(b) == text)
+                ?? live.FirstOrDefault(b => b.name.Equals(text, StringComparison.OrdinalIgnoreCase) || Label(b).Equals(text, StringComparison.OrdinalIgnoreCase))
+                ?? live.FirstOrDefault(b => text.Length > 0 && (b.name.Contains(text, StringComparison.OrdinalIgnoreCase) || Label(b).Contains(text, StringComparison.OrdinalIgnoreCase)));
+            if (button == null) return false;
+            GameObject go = button.gameObject;
+            var click = new PointerEventData(EventSystem.current) { clickCount = 1, pointerPress = go };
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(go, click, ExecuteEvents.pointerClickHandler);
+            return true;
         }
 
         private static void Key(string rest)
