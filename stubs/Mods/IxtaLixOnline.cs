@@ -40,7 +40,9 @@ namespace IxtaLixOnline
             });
             new Terminal.ConsoleCommand("ixtalix_mode", "[on|off] - says or switches whether this is an IxtaLix world", args =>
             {
-                if (args.Length > 1) IxtalixMode.Set(string.Equals(args[1], "on", StringComparison.OrdinalIgnoreCase));
+                bool on = args.Length > 1 && string.Equals(args[1], "on", StringComparison.OrdinalIgnoreCase);
+                if (args.Length > 1 && !on && !string.Equals(args[1], "off", StringComparison.OrdinalIgnoreCase)) { args.Context.AddString("ixtalix_mode [on|off]"); return; }
+                if (args.Length > 1) IxtalixMode.Set(on);
                 args.Context.AddString("IxtaLix mode " + (IxtalixMode.Active ? "on" : "off"));
             });
         }

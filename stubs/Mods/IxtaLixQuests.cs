@@ -105,7 +105,7 @@ namespace IxtaLixOnline
                     entry["text"] = report ? q["reportText"] : q["progressText"];
                     entry["objectives"] = objectives;
                 }
-                else if (gives && !book.active.Contains(id) && !book.done.ContainsKey(id) && !Declined.Contains(id))
+                else if (gives && !book.active.Contains(id) && !book.done.ContainsKey(id))
                 {
                     string requires = (string)q["requires"];
                     if (requires != null && !book.done.ContainsKey(requires))
@@ -115,7 +115,7 @@ namespace IxtaLixOnline
                         entries.Add(entry);
                         continue;
                     }
-                    entry["state"] = "offer";
+                    entry["state"] = Declined.Contains(id) ? "declined" : "offer";   // a declined offer stays until the dialog closes
                     entry["text"] = q["text"];
                     entry["refuse"] = q["refuse"];
                     entry["objectives"] = Objectives(q, book, false);

@@ -17,11 +17,11 @@ namespace VikingOS.Tests
                 game.Poll("vikingos_questcheck", "questcheck: all offline checks passed.");
                 game.WaitFor("facade       : bound, API version 1, journal ready, UI owner VikingOS");
 
-                // Declined, the offer leaves the dialog; spoken to again, the tailor offers it with a choice of rewards.
+                // Declined, the tailor's refusal shows under the offer; spoken to again, she offers it with a choice of rewards.
                 game.Send("talk edda");
                 game.Poll("screen", "Label \"Hides for the Looms\"");
                 game.Send("click Decline");
-                game.Poll("screen", "Label \"I have no work for thee today.\"");
+                game.Poll("screen", "Label \"\"The looms will wait, then. They are patient; I am not.\"\"");
                 game.Send("click Close");
                 game.Send("talk edda");
                 game.Poll("screen", "Label \"1 Leather helmet\"");

@@ -40,7 +40,9 @@ namespace VikingOS.Tests
                 game.WaitFor("plaque title: reading IxtaLixOnline's title.");
                 game.WaitFor("paperdoll skin: the AzuEPI preview is fitted to the frame");
 
-                // Mode off: Valheim's own minimap comes back; on again, the skins return.
+                // A word other than on or off gets the usage; mode off: Valheim's own minimap comes back; on again, the skins return.
+                game.Send("ixtalix_mode maybe");
+                game.WaitFor("ixtalix_mode [on|off]");
                 game.Send("ixtalix_mode off");
                 string off = Dump(game);
                 Assert.DoesNotContain("uo-art", off);
