@@ -1,5 +1,5 @@
-// Stand-in for the BowsBeforeHoes mod (Azumatt.BowsBeforeHoes; not available here): BowsBeforeHoes.Util.Functions.IsQuiverSlot
-// and one quiver, as VikingOS's ModAdapters reads them.
+// Stand-in for the BowsBeforeHoes mod (Azumatt.BowsBeforeHoes; not available here): BowsBeforeHoes.Util.Functions.IsQuiverSlot,
+// its quiver slot and one quiver, as VikingOS's ModAdapters reads them.
 using BepInEx;
 
 namespace BowsBeforeHoes
@@ -9,8 +9,11 @@ namespace BowsBeforeHoes
     {
         public const string Guid = "Azumatt.BowsBeforeHoes";
 
-        private void Awake() =>
+        private void Awake()
+        {
             ModStandIns.AddItems(new ModItem("BBH_Quiver_Leather", "$bbh_quiver_leather", "Leather quiver", ItemDrop.ItemData.ItemType.Utility, 1f));
+            ModStandIns.AddSlot(Util.Functions.IsQuiverSlot);   // a quiver is worn in the mod's own slot
+        }
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Jewelcrafting mod (org.bepinex.plugins.jewelcrafting; not available here): its ring and necklace
-// slot settings and a necklace and a ring ("$jc_necklace_*", "$jc_ring_*"), as VikingOS's ModAdapters reads them.
+// slots and their settings, and a necklace and a ring ("$jc_necklace_*", "$jc_ring_*"), as VikingOS's ModAdapters reads them.
 using BepInEx;
 using BepInEx.Configuration;
 
@@ -20,6 +20,9 @@ namespace Jewelcrafting
             ModStandIns.AddItems(
                 new ModItem("JC_Necklace_Red", "$jc_necklace_red", "Necklace of the red gem", ItemDrop.ItemData.ItemType.Utility, 0.3f),
                 new ModItem("JC_Ring_Purple", "$jc_ring_purple", "Ring of the purple gem", ItemDrop.ItemData.ItemType.Utility, 0.1f));
+            // With its slot on, a necklace or ring is worn in that slot; off, in the game's utility slot.
+            ModStandIns.AddSlot(item => NecklaceSlot.Value == Toggle.On && item.m_shared.m_name.StartsWith("$jc_necklace_", System.StringComparison.Ordinal));
+            ModStandIns.AddSlot(item => RingSlot.Value == Toggle.On && item.m_shared.m_name.StartsWith("$jc_ring_", System.StringComparison.Ordinal));
         }
     }
 }

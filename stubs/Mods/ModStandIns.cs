@@ -83,6 +83,48 @@ public static partial class ModStandIns
 
     private static void ObjectDBAwakePostfix(ObjectDB __instance) => Stock(__instance);
 
+    /// <summary>A mod's own equipment slot beside the game's (Jewelcrafting's neck and finger, BowsBeforeHoes' quiver),
+    /// as those mods patch Humanoid: an item the slot takes is worn there, one at a time, and counts as equipped.</summary>
+    internal static void AddSlot(Func<ItemDrop.ItemData, bool> takes)
+    {
+        if (OwnSlots.Count == 0)
+        {
+            var harmony = new Harmony("stubs.ModStandIns.slots");
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.EquipItem)), prefix: new HarmonyMethod(typeof(ModStandIns), nameof(EquipPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UnequipItem)), prefix: new HarmonyMethod(typeof(ModStandIns), nameof(UnequipPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.IsItemEquiped)), postfix: new HarmonyMethod(typeof(ModStandIns), nameof(IsEquipedPostfix)));
+        }
+        OwnSlots.Add(new OwnSlot { Takes = takes });
+    }
+
+    private sealed class OwnSlot { public Func<ItemDrop.ItemData, bool> Takes; public ItemDrop.ItemData Worn; }
+    private static readonly List<OwnSlot> OwnSlots = new List<OwnSlot>();
+
+    private static bool EquipPrefix(Humanoid __instance, ItemDrop.ItemData item, bool triggerEquipEffects, ref bool __result)
+    {
+        OwnSlot slot = item == null ? null : OwnSlots.Find(s => s.Takes(item));
+        if (slot == null || __instance.IsItemEquiped(item) || !__instance.GetInventory().ContainsItem(item)) return true;
+        if (slot.Worn != null) __instance.UnequipItem(slot.Worn, false);
+        slot.Worn = item;
+        item.m_equipped = true;
+        __instance.SetupEquipment();
+        if (triggerEquipEffects) __instance.TriggerEquipEffect(item);
+        __result = true;
+        return false;
+    }
+
+    private static bool UnequipPrefix(Humanoid __instance, ItemDrop.ItemData item)
+    {
+        OwnSlot slot = item == null ? null : OwnSlots.Find(s => s.Worn == item);
+        if (slot == null) return true;
+        slot.Worn = null;
+        item.m_equipped = false;
+        __instance.SetupEquipment();
+        return false;
+    }
+
+    private static void IsEquipedPostfix(ItemDrop.ItemData item, ref bool __result) => __result |= item != null && OwnSlots.Exists(s => s.Worn == item);
+
     private static void Stock(ObjectDB db)
     {
         if (_prefabs == null)

@@ -314,16 +314,21 @@ namespace VikingOS.Tests
             string root = Directory.CreateTempSubdirectory("vikingos-hoa-mods-").FullName;
             try
             {
-                Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(root, "BepInEx", "config", "org.bepinex.plugins.jewelcrafting.cfg"), "[7 - Other]\nRing Slot = Off\n");
-                string output = HostGame(root, "jewelcrafting,backpacks,bowsbeforehoes", "vikingos_slotstest", "spawn JC_Necklace_Red", "spawn JC_Ring_Purple",
-                    "spawn CapeIronBackpack", "equip JC_Necklace_Red", "equip CapeIronBackpack", "frames 5", "inv", "equip JC_Ring_Purple", "frames 5", "inv");
+                // Each mod wears its item in its own slot: all four slots and the game's utility slot are filled at once.
+                string mods = "jewelcrafting,backpacks,bowsbeforehoes";
+                string[] items = { "JC_Necklace_Red", "JC_Ring_Purple", "CapeIronBackpack", "BBH_Quiver_Leather", "BeltStrength" };
+                string output = HostGame(root, mods, new[] { "vikingos_slotstest" }.Concat(items.Select(i => "spawn " + i))
+                    .Concat(items.Select(i => "equip " + i)).Concat(new[] { "frames 5", "inv", "vikingos_slotstest" }).ToArray());
                 Assert.Contains("jc.neck    cell  8 (0,5) Jewelcrafting: empty", output);
-                Assert.Contains("jc.finger  cell  9 (1,5) [unavailable] Jewelcrafting: empty", output);
-                Assert.Contains("bp.backpack cell 10 (2,5) Backpacks: empty", output);
                 Assert.Contains("bbh.quiver cell 11 (3,5) BowsBeforeHoes: empty", output);
-                Assert.Contains("row 5: JC_Necklace_Red (worn) | . | CapeIronBackpack (worn) | .", output);
-                // The ring's own slot is switched off in Jewelcrafting's settings, so it is worn as a utility item.
+                Assert.Contains("row 5: JC_Necklace_Red (worn) | JC_Ring_Purple (worn) | CapeIronBackpack (worn) | BBH_Quiver_Leather (worn) | .", output);
+                Assert.Contains("worn: shoulder CapeIronBackpack, utility BeltStrength", output);
+                Assert.Contains("jc.finger  cell  9 (1,5) Jewelcrafting: Ring of the purple gem (worn)", output);
+
+                // The ring's own slot switched off in Jewelcrafting's settings: the ring is worn as a utility item.
+                File.WriteAllText(Path.Combine(root, "BepInEx", "config", "org.bepinex.plugins.jewelcrafting.cfg"), "[7 - Other]\nRing Slot = Off\n");
+                output = HostGame(root, mods, "vikingos_slotstest", "equip JC_Ring_Purple", "frames 5", "inv");
+                Assert.Contains("jc.finger  cell  9 (1,5) [unavailable] Jewelcrafting: empty", output);
                 Assert.Contains("row 4: . | . | . | . | JC_Ring_Purple (worn) |", output);
             }
             finally { Directory.Delete(root, true); }
