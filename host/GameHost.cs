@@ -168,11 +168,15 @@ namespace VikingOS.Host
                 string token = "$item_" + def.prefab.ToLowerInvariant();
                 Localization.instance.AddWord(token, def.display ?? def.prefab);
                 data.m_dropPrefab = go;
+                // The item's status effect: granted while worn, or for its time when eaten or drunk.
+                StatusEffect se = def.effect == null ? null
+                    : new StatusEffect { name = def.effect.name, m_name = def.effect.name, m_ttl = def.effect.ttl, m_addMaxCarryWeight = def.effect.carry };
                 data.m_shared = new ItemDrop.ItemData.SharedData
                 {
                     m_name = token, m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(def.type), m_maxStackSize = Math.Max(1, def.stack),
                     m_weight = def.weight, m_maxQuality = Math.Max(1, def.quality), m_armor = def.armor, m_food = def.food,
                     m_useDurability = def.quality > 1,
+                    m_consumeStatusEffect = def.type == "Consumable" ? se : null, m_equipStatusEffect = def.type == "Consumable" ? null : se,
                 };
                 db.m_items.Add(go);
             }
@@ -351,6 +355,13 @@ namespace VikingOS.Host
             public string prefab, display, type;
             public int stack = 1, quality = 1;
             public float weight = 1f, armor, food;
+            public EffectDef effect;
+        }
+
+        private sealed class EffectDef
+        {
+            public string name;
+            public float ttl, carry;
         }
 
         private static void Load(Player p, SavedCharacter c)

@@ -272,6 +272,8 @@ namespace VikingOS.Tests
             _game.Run("key X alt");
             Assert.Equal(2, mead.m_stack);
             Assert.Equal("2", bar.Find("Cell1/Amount").GetComponent<TextMeshProUGUI>().text);
+            Assert.Contains(Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>(), t => t.text == "Minor healing");   // the mead's effect
+            Me.GetSEMan().RemoveStatusEffect("Minor healing".GetStableHashCode());
             _game.Run("key X");   // without Alt: nothing
             Assert.Equal(2, mead.m_stack);
             Inv.RemoveItem(mead);

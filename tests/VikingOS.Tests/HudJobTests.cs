@@ -61,18 +61,29 @@ namespace VikingOS.Tests
         }
 
         [Fact]
-        public void StatusEffectNamesReadDownwardWhileTheSettingIsOn()
+        public void WornMegingjordRaisesTheCarryLimitAndItsEffectNameReadsDownwardWhileTheSettingIsOn()
         {
-            SEMan seman = Player.m_localPlayer.GetSEMan();
-            seman.AddStatusEffect(new StatusEffect { name = "J1Rested", m_name = "J1 Rested", m_ttl = 600f });
-            _game.Run("frames 1");
-            Transform name = Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>().Single(t => t.text == "J1 Rested").transform;
-            Assert.Equal(270f, name.localEulerAngles.z, 2);
-            ConfigManager.hudSeNamesDown.Value = false;
-            _game.Run("frames 1");
-            Assert.Equal(90f, name.localEulerAngles.z, 2);
-            ConfigManager.hudSeNamesDown.Value = true;
-            seman.RemoveStatusEffect("J1Rested".GetStableHashCode());
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            int max = Weight()[1];
+            _game.Run("spawn BeltStrength");
+            ItemDrop.ItemData belt = bag.GetAllItems().Last(i => i.m_dropPrefab?.name == "BeltStrength");
+            try
+            {
+                _game.Run("equip BeltStrength");
+                Assert.Equal(max + 150, Weight()[1]);
+                Transform name = Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>().Single(t => t.text == "Megingjord").transform;
+                Assert.Equal(270f, name.localEulerAngles.z, 2);
+                ConfigManager.hudSeNamesDown.Value = false;
+                _game.Run("frames 1");
+                Assert.Equal(90f, name.localEulerAngles.z, 2);
+            }
+            finally
+            {
+                ConfigManager.hudSeNamesDown.Value = true;
+                Player.m_localPlayer.UnequipItem(belt);
+                bag.RemoveItem(belt);
+                _game.Run("frames 1");
+            }
         }
 
         [Fact]
