@@ -145,6 +145,7 @@ namespace VikingOS.Host
             var go = new GameObject("Player");
             Player = go.AddComponent<Player>();
             go.AddComponent<PlayerController>();
+            go.AddComponent<Talker>();
             Player.m_playerName = name;
             Player.m_playerID = saved != null && saved.id != 0 ? saved.id : ZNet.GetUID();
             Player.SetLocalPlayer();
@@ -197,6 +198,7 @@ namespace VikingOS.Host
                 case "say": if (Chat.instance != null) Chat.instance.Submit(rest); else Print("[Host] there is no chat here"); break;
                 case "inv": PrintInventory(); break;
                 case "equip": Equip(rest); break;
+                case "goto": Goto(rest); break;
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
                 case "screen": Print(GUIHost.Describe().TrimEnd()); break;
@@ -281,6 +283,17 @@ namespace VikingOS.Host
             ItemDrop.ItemData item = FindItem(name);
             if (item == null) return;
             Print(Player.EquipItem(item) ? "[Host] equipped " + NameOf(item) : "[Host] could not equip " + NameOf(item));
+        }
+
+        // Moves the player to the place (x, z) on the ground, as walking or teleporting there would.
+        private void Goto(string rest)
+        {
+            string[] xz = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            if (xz.Length != 2 || !float.TryParse(xz[0], c, out float x) || !float.TryParse(xz[1], c, out float z)) { Print("[Host] goto <x> <z>"); return; }
+            if (Player == null) { Print("[Host] there is no player here"); return; }
+            Player.transform.position = new Vector3(x, Player.transform.position.y, z);
+            Print($"[Host] {Player.GetPlayerName()} is at ({x:0.#}, {z:0.#})");
         }
 
         // Picks the item up in the inventory and lets it go over the control showing that text (InventoryGui.OnDropOutside).

@@ -54,8 +54,13 @@ namespace VikingOS.Tests
             alice.Send("drag Wood Drag an item");
             bob.WaitFor("Alice: shared <link=\"VikingOS_item:");
 
+            // 100 m off, beyond speaking range, Bob gets Alice's chat line but no longer her item link.
+            bob.Send("goto 100 0");
+            bob.WaitFor("[Host] Bob is at (100, 0)");
+            alice.Send("drag Wood Drag an item");
             alice.Send("say hello everyone");
             bob.WaitFor("Alice: hello everyone");
+            lock (bob.Output) Assert.Single(bob.Output, l => l.Contains("Alice: shared"));
             string chats = Path.Combine(server.Root, "BepInEx", "config", "VikingOS", "Chats");
             Until(() => Directory.GetFiles(chats, "chat-*.log").Select(File.ReadAllText).Any(t => t.Contains("| Alice (") && t.Contains("hello everyone") && t.Contains("normal+item")));
         }
