@@ -147,6 +147,7 @@ namespace VikingOS.Host
             var go = new GameObject("Player");
             Player = go.AddComponent<Player>();
             go.AddComponent<PlayerController>();
+            go.AddComponent<Talker>();
             Player.m_playerName = name;
             Player.m_playerID = saved != null && saved.id != 0 ? saved.id : ZNet.GetUID();
             Player.SetLocalPlayer();
@@ -171,12 +172,16 @@ namespace VikingOS.Host
                 string token = "$item_" + def.prefab.ToLowerInvariant();
                 Localization.instance.AddWord(token, def.display ?? def.prefab);
                 data.m_dropPrefab = go;
+                // The item's status effect: granted while worn, or for its time when eaten or drunk.
+                StatusEffect se = def.effect == null ? null
+                    : new StatusEffect { name = def.effect.name, m_name = def.effect.name, m_ttl = def.effect.ttl, m_addMaxCarryWeight = def.effect.carry };
                 data.m_shared = new ItemDrop.ItemData.SharedData
                 {
                     m_name = token, m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(def.type), m_maxStackSize = Math.Max(1, def.stack),
                     m_weight = def.weight, m_maxQuality = Math.Max(1, def.quality), m_armor = def.armor, m_food = def.food,
                     m_useDurability = def.quality > 1,
                     m_icons = new[] { Sprite.Create(blank, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) },
+                    m_consumeStatusEffect = def.type == "Consumable" ? se : null, m_equipStatusEffect = def.type == "Consumable" ? null : se,
                 };
                 data.m_shared.m_icons[0].name = def.prefab;
                 db.m_items.Add(go);
@@ -198,6 +203,7 @@ namespace VikingOS.Host
                 case "say": if (Chat.instance != null) Chat.instance.Submit(rest); else Print("[Host] there is no chat here"); break;
                 case "inv": PrintInventory(); break;
                 case "equip": Equip(rest); break;
+                case "goto": Goto(rest); break;
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
                 case "cell": Cell(rest); break;
@@ -284,6 +290,17 @@ namespace VikingOS.Host
             ItemDrop.ItemData item = FindItem(name);
             if (item == null) return;
             Print(Player.EquipItem(item) ? "[Host] equipped " + NameOf(item) : "[Host] could not equip " + NameOf(item));
+        }
+
+        // Moves the player to the place (x, z) on the ground, as walking or teleporting there would.
+        private void Goto(string rest)
+        {
+            string[] xz = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            if (xz.Length != 2 || !float.TryParse(xz[0], c, out float x) || !float.TryParse(xz[1], c, out float z)) { Print("[Host] goto <x> <z>"); return; }
+            if (Player == null) { Print("[Host] there is no player here"); return; }
+            Player.transform.position = new Vector3(x, Player.transform.position.y, z);
+            Print($"[Host] {Player.GetPlayerName()} is at ({x:0.#}, {z:0.#})");
         }
 
         // Picks the item up in the inventory and lets it go over the control showing that text (InventoryGui.OnDropOutside).
@@ -389,6 +406,13 @@ namespace VikingOS.Host
             public string prefab, display, type;
             public int stack = 1, quality = 1;
             public float weight = 1f, armor, food;
+            public EffectDef effect;
+        }
+
+        private sealed class EffectDef
+        {
+            public string name;
+            public float ttl, carry;
         }
 
         private static void Load(Player p, SavedCharacter c)
