@@ -345,7 +345,7 @@ namespace VikingOS.Host
                    ?? GUIHost.LastFrame.FirstOrDefault(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
         }
 
-        // No IMGUI control: an active, interactable uGUI Button named or labelled so, clicked as the EventSystem clicks it.
+        // No IMGUI control: an active, interactable uGUI Button named or labelled so (else a pointer target named so), clicked as the EventSystem clicks it.
         private static bool PressButton(string text)
         {
             static string Label(Button b) => b.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? b.GetComponentInChildren<Text>()?.text ?? "";
@@ -353,8 +353,11 @@ namespace VikingOS.Host
             Button button = live.FirstOrDefault(b => b.name == text || Label(b) == text)
                 ?? live.FirstOrDefault(b => b.name.Equals(text, StringComparison.OrdinalIgnoreCase) || Label(b).Equals(text, StringComparison.OrdinalIgnoreCase))
                 ?? live.FirstOrDefault(b => text.Length > 0 && (b.name.Contains(text, StringComparison.OrdinalIgnoreCase) || Label(b).Contains(text, StringComparison.OrdinalIgnoreCase)));
-            if (button == null) return false;
-            GameObject go = button.gameObject;
+            // Not a Button: an active object so named whose child takes the pointer's press (a Hall of Arms socket).
+            GameObject go = button != null ? button.gameObject : UnityEngine.Object.FindObjectsOfType<Transform>()
+                .Where(t => t.gameObject.activeInHierarchy && t.name.Equals(text, StringComparison.OrdinalIgnoreCase))
+                .Select(t => (t.GetComponentInChildren<IPointerDownHandler>() as Component)?.gameObject).FirstOrDefault(g => g != null);
+            if (go == null) return false;
             var click = new PointerEventData(EventSystem.current) { clickCount = 1, pointerPress = go };
             ExecuteEvents.Execute(go, click, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(go, click, ExecuteEvents.pointerUpHandler);

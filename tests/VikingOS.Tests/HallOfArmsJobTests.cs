@@ -40,6 +40,7 @@ namespace VikingOS.Tests
 
         // A click on a cell of the inventory (it opens), as the pointer gives it: picks up, or puts down what is carried.
         private void Click(Vector2i p, string how = "") => _game.Run($"cell {p.x} {p.y} {how}");
+        private void CloseInventory() { if (InventoryGui.IsVisible()) _game.Run("key Tab"); }
 
         private Vector2i FreeBagCell()
         {
@@ -141,7 +142,7 @@ namespace VikingOS.Tests
                 Assert.False(Me.IsItemEquiped(legs));
                 Assert.True(legs.m_gridPos.y < 4);
             }
-            finally { InventoryGui.instance.Hide(); }
+            finally { CloseInventory(); }
         }
 
         [Fact]
@@ -167,7 +168,7 @@ namespace VikingOS.Tests
                 Assert.True(resin.m_gridPos.y < 3);
                 Assert.Equal(items, Inv.NrOfItems());
             }
-            finally { InventoryGui.instance.Hide(); _game.Run("bagsize 4"); }
+            finally { CloseInventory(); _game.Run("bagsize 4"); }
             Assert.Equal(7, Inv.GetHeight());
             Assert.Same(helmet, At("helm"));
         }
@@ -214,8 +215,9 @@ namespace VikingOS.Tests
             Assert.DoesNotContain("WARDROBE", Page(hall));
             _game.Run("click Keep");
             Assert.Matches(@"TopLeft: Raid: kept \d+ item\(s\)", MessageHud.s_recent.Last());
-            Me.UnequipItem(helmet);
-            Me.UnequipItem(cape);
+            _game.Run("click Socket Helm");
+            _game.Run("click Socket Cape");
+            Assert.False(Me.IsItemEquiped(helmet) || Me.IsItemEquiped(cape));
             _game.Run("frames 2");
             Assert.True(helmet.m_gridPos.y < 4 && cape.m_gridPos.y < 4);
             _game.Run("click Wear");
@@ -244,7 +246,7 @@ namespace VikingOS.Tests
                 Assert.Contains("Deer hide cape", Page(hall));
                 Wardrobe.Set("cape", null);
             }
-            finally { InventoryGui.instance.Hide(); }
+            finally { CloseInventory(); }
         }
 
         private static string Page(Transform hall) => string.Join("\n", hall.Find("VikingOS page host").GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
@@ -256,7 +258,7 @@ namespace VikingOS.Tests
             _game.Run("spawn MeadHealthMinor 2");
             Click(mead.m_gridPos);
             Click(Cell("quick2"));
-            InventoryGui.instance.Hide();
+            CloseInventory();
             Assert.Same(mead, At("quick2"));
             Transform bar = Hud.instance.transform.Find("hudroot/" + QuickBar.BarName);
             Assert.Equal("3", bar.Find("Cell1/Amount").GetComponent<TextMeshProUGUI>().text);
