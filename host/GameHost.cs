@@ -131,9 +131,14 @@ namespace VikingOS.Host
             if (o.Server) return;
 
             Add<MessageHud>("MessageHud");
-            Add<Chat>("Chat");
-            // The HUD and the inventory sit on the game's screen-space canvas: their world space is screen pixels.
+            // The chat, the HUD and the inventory sit on the game's screen-space canvas: their world space is screen pixels.
             Transform ingameGui = new GameObject("IngameGui", typeof(RectTransform)).AddComponent<Canvas>().transform;
+            var chat = (RectTransform)new GameObject("Chat", typeof(RectTransform)).transform;
+            chat.SetParent(ingameGui, false);
+            chat.anchorMin = Vector2.zero;
+            chat.anchorMax = Vector2.one;
+            chat.sizeDelta = Vector2.zero;   // the whole canvas, so the chat box keeps its place at the bottom left
+            chat.gameObject.AddComponent<Chat>();
             Add<Hud>("Hud").transform.SetParent(ingameGui, false);
             Add<InventoryGui>("InventoryGui").transform.SetParent(ingameGui, false);
             new GameObject("MiniMap", typeof(RectTransform)).AddComponent<Minimap>();

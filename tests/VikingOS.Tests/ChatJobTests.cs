@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using VelriRen.ChatOverhaul;
@@ -153,6 +154,14 @@ namespace VikingOS.Tests
                 Assert.Equal(30f, chat.m_input.textComponent.fontSize);
                 Assert.Equal(49.5f, input.offsetMax.y - input.offsetMin.y, 2);   // the input line grows with the font
                 Assert.True(output.offsetMin.y >= input.offsetMax.y + 4f);       // and the log stays above it
+
+                // vikingos_dumpui lists the chat box on the in-game canvas, with its mask and font size.
+                string dump = Regex.Match(_game.Run("vikingos_dumpui"), @"vikingos_dumpui: wrote (.+\.txt)").Groups[1].Value;
+                string text = File.ReadAllText(dump);
+                File.Delete(dump);
+                Assert.Matches(@"m_chatWindow +: IngameGui/Chat/Chat_box ", text);
+                Assert.Contains("Chat_box | RectMask2D |", text);
+                Assert.Contains("fontSize=30 style=Normal align=BottomLeft", text);
                 _game.Run("setting Chat Log Stays In The Box = false");
                 Assert.False(clip.enabled);
             }

@@ -8,7 +8,8 @@ public partial class Chat : Terminal
 {
     public const string ChatMessageRpc = "ChatMessage";
 
-    public static Chat instance;
+    private static Chat m_instance;
+    public static Chat instance => m_instance;
 
     public float m_hideDelay = 10f;
     public float m_hideTimer;
@@ -30,7 +31,7 @@ public partial class Chat : Terminal
 
     public override void Awake()
     {
-        instance = this;
+        m_instance = this;
         m_logPrefix = "[Chat] ";
         base.Awake();
         if (ZRoutedRpc.instance != null)
@@ -39,7 +40,7 @@ public partial class Chat : Terminal
 
     public void OnDestroy()
     {
-        if (instance == this) instance = null;
+        if (m_instance == this) m_instance = null;
     }
 
     public void Update()
