@@ -32,7 +32,7 @@ namespace VikingOS.Host
         /// Right after ZNet wakes (before the player spawns): the dedicated server listens, a client joins.
         public static void Start(bool server)
         {
-            new Terminal.ConsoleCommand("setting", "<key> [= value] - shows or changes a VikingOS setting (as the settings window does)", Setting);
+            new Terminal.ConsoleCommand("setting", "<[Section/]Key> [= value] - shows or changes a VikingOS setting (as the settings window does)", Setting);
             if (server)
             {
                 try { ZTransport.Listen(Port); }
@@ -58,7 +58,8 @@ namespace VikingOS.Host
             int eq = text.IndexOf('=');
             string key = (eq < 0 ? text : text.Substring(0, eq)).Trim();
             ConfigFile config = Plugin.Instance?.Config;
-            ConfigDefinition def = config?.Keys.FirstOrDefault(k => string.Equals(k.Key, key, StringComparison.OrdinalIgnoreCase));
+            ConfigDefinition def = config?.Keys.FirstOrDefault(k => string.Equals(k.Key, key, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(k.Section + "/" + k.Key, key, StringComparison.OrdinalIgnoreCase));
             if (def == null) { args.Context.AddString("no setting \"" + key + "\""); return; }
             ConfigEntryBase entry = config[def];
             if (eq >= 0) entry.SetSerializedValue(text.Substring(eq + 1).Trim());

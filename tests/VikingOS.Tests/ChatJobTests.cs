@@ -149,7 +149,7 @@ namespace VikingOS.Tests
             Assert.True(clip != null && clip.enabled);
             try
             {
-                Assert.Contains("Chat Text Size = 30", _game.Run("setting Chat Text Size = 30"));
+                Assert.Contains("[5 - Chat] Chat Text Size = 30", _game.Run("setting 5 - Chat/Chat Text Size = 30"));
                 Assert.Equal(30f, chat.m_output.fontSize);
                 Assert.Equal(30f, chat.m_input.textComponent.fontSize);
                 Assert.Equal(49.5f, input.offsetMax.y - input.offsetMin.y, 2);   // the input line grows with the font
