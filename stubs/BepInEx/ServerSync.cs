@@ -200,7 +200,8 @@ namespace ServerSync
                 return;
             }
             // A client: while the server's value is in force and the lock binds this player, the change is refused.
-            if (entry.HasLocalValue && entry.ServerValue != null && IsLocked)
+            // The locking entry itself is the server's to change: refused to any client that is not an admin.
+            if (entry.HasLocalValue && entry.ServerValue != null && (entry == _lockingEntry ? !LockExempt : IsLocked))
             {
                 Log.LogWarning("\"" + entry.BaseConfig.Definition + "\" is locked by the server; the change is refused.");
                 RunAsServerUpdate(() => entry.BaseConfig.SetSerializedValue(entry.ServerValue));

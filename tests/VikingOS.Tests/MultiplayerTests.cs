@@ -104,6 +104,14 @@ namespace VikingOS.Tests
             bob.Send("setting Always Shout = true");
             alice.Poll("setting Always Shout", "Always Shout = true");
             server.Poll("setting Always Shout", "Always Shout = true");
+
+            // The lock itself is the server's: Alice cannot switch it off, so her line still goes out as a shout.
+            alice.Send("setting 1 - General/Lock Configuration = false");
+            alice.WaitFor("\"1 - General.Lock Configuration\" is locked by the server; the change is refused");
+            alice.Send("setting Always Shout = false");
+            alice.Send("say steady");
+            string chats = Path.Combine(server.Root, "BepInEx", "config", "VikingOS", "Chats");
+            Until(() => Directory.GetFiles(chats, "chat-*.log").Select(File.ReadAllText).Any(t => t.Contains("| shout    | Alice (") && t.Contains("steady")));
         }
 
         private static (HostProcess, HostProcess, HostProcess) Three(HostProcess[] g) => (g[0], g[1], g[2]);
