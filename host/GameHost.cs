@@ -104,6 +104,7 @@ namespace VikingOS.Host
             // The game's console exists from the title screen on.
             Add<global::Console>("Console");
             new Terminal.ConsoleCommand("spawn", "<item> [amount] [level] - spawn an item (into your inventory, the rest on the ground)", Spawn);
+            Network.AddCommands();
             Running = true;
             if (o.Title) Add<FejdStartup>("FejdStartup");
             else EnterWorld(o);

@@ -29,10 +29,13 @@ namespace VikingOS.Host
             }
         }
 
+        /// The console line `setting`, there from the title screen on (as the settings window is).
+        public static void AddCommands() =>
+            new Terminal.ConsoleCommand("setting", "<[Section/]Key> [= value] - shows or changes a VikingOS setting (as the settings window does)", Setting);
+
         /// Right after ZNet wakes (before the player spawns): the dedicated server listens, a client joins.
         public static void Start(bool server)
         {
-            new Terminal.ConsoleCommand("setting", "<[Section/]Key> [= value] - shows or changes a VikingOS setting (as the settings window does)", Setting);
             if (server)
             {
                 try { ZTransport.Listen(Port); }

@@ -4,6 +4,7 @@ using System;
 using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Marketplace
@@ -15,19 +16,15 @@ namespace Marketplace
         public const string KgChatTypeName = "Marketplace.Modules.KG_Chat.KG_Chat";
 
         private static Type _kgChat;
-        private Chat _seen;
 
         private void Awake()
         {
-            _kgChat ??= DefineKgChat();
+            if (_kgChat != null) return;
+            _kgChat = DefineKgChat();
+            new Harmony(Guid).Patch(AccessTools.Method(typeof(Chat), nameof(Chat.Awake)), postfix: new HarmonyMethod(typeof(MarketplacePlugin), nameof(ChatAwakePostfix)));
         }
 
-        private void Update()
-        {
-            if (Chat.instance == null || Chat.instance == _seen) return;
-            _seen = Chat.instance;
-            _kgChat.GetMethod("ApplyKGChat").Invoke(null, null);
-        }
+        private static void ChatAwakePostfix() => _kgChat.GetMethod("ApplyKGChat").Invoke(null, null);
 
         /// <summary>VikingOS looks KG Chat up by type name in every loaded assembly, so the type lives in an assembly
         /// made when this mod loads (in Stubs it would be found with the mod absent). Its ApplyKGChat calls TakeOverChat.</summary>

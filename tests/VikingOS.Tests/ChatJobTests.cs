@@ -202,7 +202,7 @@ namespace VikingOS.Tests
             string root = Directory.CreateTempSubdirectory("vikingos-kgchat-").FullName;
             try
             {
-                string blocked = RunGame(root, "--mods", "kgchat", "vikingos_debug", "say hi :fire:");
+                string blocked = HostProcess.Run(root, new[] { "--name", "Tester", "--mods", "kgchat" }, "vikingos_debug", "say hi :fire:");
                 Assert.Contains("VikingOS blocked it", blocked);
                 Assert.Contains("OK        KG Chat override  -  KG Chat install suppressed", blocked);
                 Assert.DoesNotContain("KG Chat replaced the game's chat window.", blocked);
@@ -210,15 +210,14 @@ namespace VikingOS.Tests
 
                 string cfg = Path.Combine(root, "BepInEx", "config", "weldevex.VikingOS.cfg");
                 File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Disable KG Chat = true", "Disable KG Chat = false"));
-                string kept = RunGame(root, "--mods", "kgchat", "vikingos_debug");
-                Assert.Contains("KG Chat replaced the game's chat window.", kept);
+                // Off at start (KG left unpatched), on again at the title screen: KG takes the chat over as it wakes, and the check sees it.
+                string kept = HostProcess.Run(root, new[] { "--name", "Tester", "--title", "--mods", "kgchat" },
+                    "vikingos_debug", "setting Disable KG Chat = true", "play", "vikingos_debug");
                 Assert.Contains("KG Chat is installed and VikingOS is configured to leave it alone", kept);
+                Assert.Contains("KG Chat replaced the game's chat window.", kept);
+                Assert.Contains("DEGRADED  KG Chat override  -  KG Chat took over the chat window despite the override", kept);
             }
             finally { Directory.Delete(root, true); }
         }
-
-        /// A game of its own (Host.dll): two options, then the typed lines; returns all it printed once it has quit.
-        private static string RunGame(string root, string option, string value, params string[] lines) =>
-            HostProcess.Run(root, new[] { "--name", "Tester", option, value }, lines);
     }
 }
