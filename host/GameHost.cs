@@ -120,6 +120,7 @@ namespace VikingOS.Host
             ZNet.s_isServer = Network.ConnectTo == null;   // a local world is its own server; a client joins one
             ZNet.s_isDedicated = o.Server;
             ZNet.s_localPlayerName = name;
+            if (saved != null && saved.id != 0) ZNet.s_uid = saved.id;   // the same character comes back under the same uid
             ZNet.s_dataFolder = Root;
             World.s_saveRoot = Path.Combine(Root, "worlds");
             ZNet.World = new World("Midgard", "HostSeed");

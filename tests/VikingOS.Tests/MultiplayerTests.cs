@@ -63,8 +63,12 @@ namespace VikingOS.Tests
         [Fact]
         public void ATradeSwapsItemsThroughTheServerEscrow()
         {
+            // Alice played here before: her partner dropped out after both confirmed, so the server holds her 5 Wood as a refund.
+            File.WriteAllText(Path.Combine(Dir("Alice"), "character.json"), "{ \"name\": \"Alice\", \"id\": 4242424242 }");
+            string escrow = Path.Combine(Directory.CreateDirectory(Path.Combine(Dir("server"), "BepInEx", "config", "VikingOS")).FullName, "trades.json");
+            File.WriteAllText(escrow, "{ \"deposits\": [ { \"id\": \"4242-r\", \"party\": 4242424242, \"partner\": 4242424242, \"partyName\": \"Alice\", \"items\": [ { \"prefab\": \"Wood\", \"stack\": 5 } ] } ] }");
             var (server, alice, bob) = Three(Start(null, "Alice", "Bob"));
-            alice.Send("spawn Wood 5");
+            alice.Poll("inv", "row 0: Wood x5 |");   // returned as she joins
             bob.Send("spawn Stone 3");
             alice.Send("say /trade Bob");
             bob.Poll("screen", "Button \"Accept\"");
@@ -76,10 +80,9 @@ namespace VikingOS.Tests
             alice.Poll("screen", "Stone  ×3");
             alice.Send("click Confirm this trade");
             bob.Send("click Confirm this trade");
-            server.WaitFor("escrow released");
             alice.Poll("inv", "row 0: Stone x3 |");
             bob.Poll("inv", "row 0: Wood x5 |");
-            Assert.True(File.Exists(Path.Combine(server.Root, "BepInEx", "config", "VikingOS", "trades.json")));
+            Until(() => !File.ReadAllText(escrow).Contains("\"id\""));   // both bundles collected, escrow empty
         }
 
         [Fact]
