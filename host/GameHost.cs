@@ -106,6 +106,7 @@ namespace VikingOS.Host
             // The game's console exists from the title screen on.
             Add<global::Console>("Console");
             new Terminal.ConsoleCommand("spawn", "<item> [amount] [level] - spawn an item (into your inventory, the rest on the ground)", Spawn);
+            Network.AddCommands();
             Running = true;
             if (o.Title) Add<FejdStartup>("FejdStartup");
             else EnterWorld(o);
@@ -121,6 +122,7 @@ namespace VikingOS.Host
             ZNet.s_isServer = Network.ConnectTo == null;   // a local world is its own server; a client joins one
             ZNet.s_isDedicated = o.Server;
             ZNet.s_localPlayerName = name;
+            if (saved != null && saved.id != 0) ZNet.s_uid = saved.id;   // the same character comes back under the same uid
             ZNet.s_dataFolder = Root;
             World.s_saveRoot = Path.Combine(Root, "worlds");
             ZNet.World = new World("Midgard", "HostSeed");
@@ -133,9 +135,14 @@ namespace VikingOS.Host
             if (o.Server) return;
 
             Add<MessageHud>("MessageHud");
-            Add<Chat>("Chat");
-            // The HUD and the inventory sit on the game's screen-space canvas: their world space is screen pixels.
+            // The chat, the HUD and the inventory sit on the game's screen-space canvas: their world space is screen pixels.
             Transform ingameGui = new GameObject("IngameGui", typeof(RectTransform)).AddComponent<Canvas>().transform;
+            var chat = (RectTransform)new GameObject("Chat", typeof(RectTransform)).transform;
+            chat.SetParent(ingameGui, false);
+            chat.anchorMin = Vector2.zero;
+            chat.anchorMax = Vector2.one;
+            chat.sizeDelta = Vector2.zero;   // the whole canvas, so the chat box keeps its place at the bottom left
+            chat.gameObject.AddComponent<Chat>();
             Add<Hud>("Hud").transform.SetParent(ingameGui, false);
             Add<InventoryGui>("InventoryGui").transform.SetParent(ingameGui, false);
             new GameObject("MiniMap", typeof(RectTransform)).AddComponent<Minimap>();

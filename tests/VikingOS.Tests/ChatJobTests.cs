@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using VelriRen.ChatOverhaul;
@@ -148,11 +149,19 @@ namespace VikingOS.Tests
             Assert.True(clip != null && clip.enabled);
             try
             {
-                Assert.Contains("Chat Text Size = 30", _game.Run("setting Chat Text Size = 30"));
+                Assert.Contains("[5 - Chat] Chat Text Size = 30", _game.Run("setting 5 - Chat/Chat Text Size = 30"));
                 Assert.Equal(30f, chat.m_output.fontSize);
                 Assert.Equal(30f, chat.m_input.textComponent.fontSize);
                 Assert.Equal(49.5f, input.offsetMax.y - input.offsetMin.y, 2);   // the input line grows with the font
                 Assert.True(output.offsetMin.y >= input.offsetMax.y + 4f);       // and the log stays above it
+
+                // vikingos_dumpui lists the chat box on the in-game canvas, with its mask and font size.
+                string dump = Regex.Match(_game.Run("vikingos_dumpui"), @"vikingos_dumpui: wrote (.+\.txt)").Groups[1].Value;
+                string text = File.ReadAllText(dump);
+                File.Delete(dump);
+                Assert.Matches(@"m_chatWindow +: IngameGui/Chat/Chat_box ", text);
+                Assert.Contains("Chat_box | RectMask2D |", text);
+                Assert.Contains("fontSize=30 style=Normal align=BottomLeft", text);
                 _game.Run("setting Chat Log Stays In The Box = false");
                 Assert.False(clip.enabled);
             }
@@ -193,7 +202,7 @@ namespace VikingOS.Tests
             string root = Directory.CreateTempSubdirectory("vikingos-kgchat-").FullName;
             try
             {
-                string blocked = RunGame(root, "--mods", "kgchat", "vikingos_debug", "say hi :fire:");
+                string blocked = HostProcess.Run(root, new[] { "--name", "Tester", "--mods", "kgchat" }, "vikingos_debug", "say hi :fire:");
                 Assert.Contains("VikingOS blocked it", blocked);
                 Assert.Contains("OK        KG Chat override  -  KG Chat install suppressed", blocked);
                 Assert.DoesNotContain("KG Chat replaced the game's chat window.", blocked);
@@ -201,15 +210,14 @@ namespace VikingOS.Tests
 
                 string cfg = Path.Combine(root, "BepInEx", "config", "weldevex.VikingOS.cfg");
                 File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Disable KG Chat = true", "Disable KG Chat = false"));
-                string kept = RunGame(root, "--mods", "kgchat", "vikingos_debug");
-                Assert.Contains("KG Chat replaced the game's chat window.", kept);
+                // Off at start (KG left unpatched), on again at the title screen: KG takes the chat over as it wakes, and the check sees it.
+                string kept = HostProcess.Run(root, new[] { "--name", "Tester", "--title", "--mods", "kgchat" },
+                    "vikingos_debug", "setting Disable KG Chat = true", "play", "vikingos_debug");
                 Assert.Contains("KG Chat is installed and VikingOS is configured to leave it alone", kept);
+                Assert.Contains("KG Chat replaced the game's chat window.", kept);
+                Assert.Contains("DEGRADED  KG Chat override  -  KG Chat took over the chat window despite the override", kept);
             }
             finally { Directory.Delete(root, true); }
         }
-
-        /// A game of its own (Host.dll): two options, then the typed lines; returns all it printed once it has quit.
-        private static string RunGame(string root, string option, string value, params string[] lines) =>
-            HostProcess.Run(root, new[] { "--name", "Tester", option, value }, lines);
     }
 }
