@@ -1,6 +1,7 @@
 // The host example: plays BepInEx's and the game's part around the VikingOS plug-in (neither runs here).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -195,7 +196,8 @@ namespace VikingOS.Host
                 case "equip": Equip(rest); break;
                 case "drag": Drag(rest); break;
                 case "key": Key(rest); break;
-                case "screen": Print(GUIHost.Describe().TrimEnd()); break;
+                case "screen": Print((GUIHost.Describe() + GUIHost.DescribeLinks(Chat.instance?.m_output)).TrimEnd()); break;
+                case "mouse": Mouse(rest); break;
                 case "click": if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
                 default:
                     if (global::Console.instance != null) global::Console.instance.Submit(line);
@@ -315,16 +317,40 @@ namespace VikingOS.Host
             if (!Enum.TryParse(name, true, out KeyCode key) || int.TryParse(name, out _)) { Print("[Host] key <KeyCode> [shift|ctrl|alt|cmd]"); return; }
             EventModifiers mods = EventModifiers.None;
             foreach (string w in words.Skip(1))
-                switch (w.ToLowerInvariant())
-                {
-                    case "shift": mods |= EventModifiers.Shift; break;
-                    case "ctrl": case "control": mods |= EventModifiers.Control; break;
-                    case "alt": mods |= EventModifiers.Alt; break;
-                    case "cmd": case "command": mods |= EventModifiers.Command; break;
-                    default: Print("[Host] unknown modifier " + w); return;
-                }
+                if (!Modifier(w, ref mods)) { Print("[Host] unknown modifier " + w); return; }
             GUIHost.PressKey(key, mods);
         }
+
+        private static bool Modifier(string word, ref EventModifiers mods)
+        {
+            switch (word.ToLowerInvariant())
+            {
+                case "shift": mods |= EventModifiers.Shift; return true;
+                case "ctrl": case "control": mods |= EventModifiers.Control; return true;
+                case "alt": mods |= EventModifiers.Alt; return true;
+                case "cmd": case "command": mods |= EventModifiers.Command; return true;
+                default: return false;
+            }
+        }
+
+        // One pointer event at a GUI point (screen pixels, top-left origin, as `screen` lists them), these modifiers held for it.
+        private static void Mouse(string rest)
+        {
+            string[] w = rest.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var types = new Dictionary<string, EventType> { ["move"] = EventType.MouseMove, ["down"] = EventType.MouseDown,
+                ["drag"] = EventType.MouseDrag, ["up"] = EventType.MouseUp, ["scroll"] = EventType.ScrollWheel };
+            bool ok = types.TryGetValue(w.FirstOrDefault() ?? "", out EventType type) & Num(w.ElementAtOrDefault(1), out float x) & Num(w.ElementAtOrDefault(2), out float y);
+            int button = 0;
+            float notches = 1f;
+            EventModifiers mods = EventModifiers.None;
+            foreach (string word in w.Skip(3))
+                if (word == "left" || word == "right") button = word == "right" ? 1 : 0;
+                else ok &= Modifier(word, ref mods) || type == EventType.ScrollWheel && Num(word, out notches);
+            if (!ok) { Print("[Host] mouse move|down|drag|up X Y [left|right] [shift|ctrl|alt], mouse scroll X Y [notches, + down]"); return; }
+            GUIHost.QueueMouse(type, new Vector2(x, y), button, type == EventType.ScrollWheel ? new Vector2(0f, 3f * notches) : Vector2.zero, mods);
+        }
+
+        private static bool Num(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 
         // ---- the character's save (the game's profile, in short) ----
 

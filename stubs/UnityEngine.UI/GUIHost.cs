@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using TMPro;
 
 namespace UnityEngine
 {
@@ -85,7 +86,7 @@ namespace UnityEngine
             Event.current = e;
             // As in Unity, a click over a window goes to that window first: the rest of the GUI sees it as ignored.
             WindowEvent = null;
-            if (p != null && IsMouse(p.Type) && LastFrame.Exists(r => r.Kind == "Window" && r.Rect.Contains(p.Pos)))
+            if (p != null && IsMouse(p.Type) && (GUI.DraggedWindow != null || LastFrame.Exists(r => r.Kind == "Window" && r.Rect.Contains(p.Pos))))
             {
                 WindowEvent = e;
                 Event.current = new Event(e) { type = EventType.Ignore, rawType = EventType.Ignore };
@@ -106,7 +107,7 @@ namespace UnityEngine
             _queue.RemoveAt(0);
             if (IsMouse(p.Type)) MousePosition = p.Pos;
             if (p.Type == EventType.MouseDown) _buttonsHeld.Add(p.Button);
-            if (p.Type == EventType.MouseUp) _buttonsHeld.Remove(p.Button);
+            if (p.Type == EventType.MouseUp) { _buttonsHeld.Remove(p.Button); GUI.DraggedWindow = null; }
             if (p.Type == EventType.KeyDown) _keyUp = p.Key;
         }
 
@@ -131,11 +132,12 @@ namespace UnityEngine
             _queue.Add(new Pending { Type = EventType.KeyDown, Key = key, Mods = mods });
         }
 
-        /// Queues a raw mouse event (MouseDown/MouseDrag/MouseUp/MouseMove/ScrollWheel) at a GUI position for one frame.
-        /// A MouseDown hits the first clickable control under it. For ScrollWheel, delta.y > 0 scrolls down.
-        public static void QueueMouse(EventType type, Vector2 guiPosition, int button = 0, Vector2 delta = default)
+        /// Queues a raw mouse event (MouseDown/MouseDrag/MouseUp/MouseMove/ScrollWheel) at a GUI position for one frame,
+        /// with these modifiers held. A MouseDown hits the first clickable control under it. For ScrollWheel, delta.y > 0
+        /// scrolls down (3 a notch, as in Unity).
+        public static void QueueMouse(EventType type, Vector2 guiPosition, int button = 0, Vector2 delta = default, EventModifiers mods = EventModifiers.None)
         {
-            _queue.Add(new Pending { Type = type, Pos = guiPosition, Button = button, Delta = delta, ByPoint = true });
+            _queue.Add(new Pending { Type = type, Pos = guiPosition, Button = button, Delta = delta, Mods = mods, ByPoint = true });
         }
 
         /// Next frame, the TextField/TextArea named so (GUI.SetNextControlName) or now showing this text returns newText.
@@ -153,6 +155,36 @@ namespace UnityEngine
         {
             var sb = new StringBuilder();
             foreach (GUIControlRecord r in LastFrame) sb.AppendLine(r.ToString());
+            return sb.ToString();
+        }
+
+        /// The links of a shown TextMeshPro text, one a line per text line they cover: Link "text" (x,y,w,h) name=link id,
+        /// in GUI coordinates, where TMP_TextUtilities.FindIntersectingLink finds them; parts outside the text's rect are hidden.
+        public static string DescribeLinks(TMP_Text text)
+        {
+            var sb = new StringBuilder();
+            if (text == null || !text.gameObject.activeInHierarchy) return "";
+            TMP_TextInfo info = text.textInfo;
+            RectTransform rt = text.rectTransform;
+            for (int l = 0; l < info.linkCount; l++)
+            {
+                TMP_LinkInfo link = info.linkInfo[l];
+                var lines = new SortedDictionary<int, Rect>();
+                for (int i = link.linkTextfirstCharacterIndex; i < link.linkTextfirstCharacterIndex + link.linkTextLength && i < info.characterCount; i++)
+                {
+                    TMP_CharacterInfo c = info.characterInfo[i];
+                    Rect box = Rect.MinMaxRect(c.bottomLeft.x, c.bottomLeft.y, c.topRight.x, c.topRight.y);
+                    if (lines.TryGetValue(c.lineNumber, out Rect r)) box = Rect.MinMaxRect(r.xMin, r.yMin, box.xMax, r.yMax);
+                    lines[c.lineNumber] = box;
+                }
+                foreach (Rect local in lines.Values)
+                {
+                    if (!rt.rect.Contains(local.center)) continue;
+                    Vector3 a = rt.TransformPoint(new Vector3(local.xMin, local.yMax, 0f)), b = rt.TransformPoint(new Vector3(local.xMax, local.yMin, 0f));
+                    var rec = new GUIControlRecord { Kind = "Link", Text = link.GetLinkText(), Name = link.GetLinkID(), Rect = Rect.MinMaxRect(a.x, Screen.height - a.y, b.x, Screen.height - b.y) };
+                    sb.AppendLine(rec.ToString());
+                }
+            }
             return sb.ToString();
         }
 

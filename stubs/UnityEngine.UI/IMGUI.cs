@@ -104,13 +104,13 @@ namespace UnityEngine
             return value;
         }
 
-        // ---- textures (drawn as nothing; the alpha-blended overloads are recorded as Image) ----
-        public static void DrawTexture(Rect position, Texture image) { }
+        // ---- textures (drawn as nothing; the plain and alpha-blended overloads are recorded as Image) ----
+        public static void DrawTexture(Rect position, Texture image) { DrawTexture(position, image, ScaleMode.StretchToFill, true); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { if (image != null) GUIHost.Record("Image", image.width + "x" + image.height, position); }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { DrawTextureWithTexCoords(position, image, texCoords, true); }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { if (image != null) GUIHost.Record("Image", image.width + "x" + image.height, position); }
 
         // ---- windows, groups, scroll views ----
@@ -120,18 +120,35 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style)
         {
             GUIHost.Record("Window", title?.Caption, clientRect);
+            _window = id;
+            _windowRect = clientRect;
             GUIHost.PushOffset(clientRect.position);
             int layoutDepth = GUILayout.PushRoot(new Rect(0f, 0f, clientRect.width, clientRect.height));
             bool wasEnabled = enabled;
             Event outside = Event.current, mine = GUIHost.WindowEvent;
-            if (mine != null && clientRect.Contains(mine.screenMouse)) { GUIHost.WindowEvent = null; Event.current = mine; }
+            if (mine != null && (clientRect.Contains(mine.screenMouse) || DraggedWindow == id)) { GUIHost.WindowEvent = null; Event.current = mine; }
             try { func?.Invoke(id); }
-            finally { GUILayout.PopTo(layoutDepth); GUIHost.PopOffset(); enabled = wasEnabled; Event.current = outside; }
+            finally { GUILayout.PopTo(layoutDepth); GUIHost.PopOffset(); enabled = wasEnabled; Event.current = outside; clientRect = _windowRect; }
             return clientRect;
         }
 
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
+        static int _window;
+        static Rect _windowRect;
+        static Vector2 _dragGrab;
+        /// The window being dragged by its DragWindow area; it gets the mouse events until the button is let go.
+        internal static int? DraggedWindow;
+
+        public static void DragWindow() { DragWindow(new Rect(0f, 0f, 10000f, 10000f)); }
+        /// A left press in this area (window space) grabs the window; drag events then move the rect GUI.Window returns.
+        public static void DragWindow(Rect position)
+        {
+            Event e = Event.current;
+            if (e == null) return;
+            if (e.type == EventType.MouseDown && e.button == 0 && position.Contains(e.mousePosition)) { DraggedWindow = _window; _dragGrab = e.mousePosition; e.Use(); }
+            else if (DraggedWindow != _window) return;
+            else if (e.type == EventType.MouseDrag) { _windowRect.position += e.mousePosition - _dragGrab; e.Use(); }
+            else if (e.type == EventType.MouseUp) e.Use();   // GUIHost lets go of the window after every MouseUp
+        }
         public static void BringWindowToFront(int windowID) { }
         public static void BringWindowToBack(int windowID) { }
         public static void FocusWindow(int windowID) { }
