@@ -2,9 +2,10 @@
 // outbox, Always Shout, the chat box settings, item links; KG Chat's override in a game of its own.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
-using TMPro;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using VelriRen.ChatOverhaul;
 using VelriRen.Configuration;
@@ -37,9 +38,16 @@ namespace VikingOS.Tests
         /// Rests the mouse at a GUI point (top-left origin) and returns the screen drawn there.
         public static string Hover(HostFixture game, Vector2 at)
         {
-            GUIHost.QueueMouse(EventType.MouseMove, at);
-            game.Run("frames 2");
+            game.Mouse("move", at);
             return game.Run("screen");
+        }
+
+        /// The middle of the last chat-log link whose id starts so, where `screen` lists it.
+        public static Vector2 Link(HostFixture game, string idStart)
+        {
+            Match m = Regex.Matches(game.Run("screen"), @"Link "".*"" \(([-.\d]+),([-.\d]+),([-.\d]+),([-.\d]+)\) name=" + idStart).Last();
+            float F(int g) => float.Parse(m.Groups[g].Value, CultureInfo.InvariantCulture);
+            return new Vector2(F(1) + F(3) / 2f, F(2) + F(4) / 2f);
         }
 
         public static GUIControlRecord Control(string text) => GUIHost.LastFrame.FirstOrDefault(r => r.Text == text);
@@ -176,15 +184,11 @@ namespace VikingOS.Tests
             ChatBox.Open(_game);
             try
             {
-                TMP_Text log = Chat.instance.m_output;
-                TMP_TextInfo info = log.textInfo;
-                TMP_LinkInfo link = info.linkInfo[info.linkCount - 1];
-                TMP_CharacterInfo c = info.characterInfo[link.linkTextfirstCharacterIndex + 2];
-                Vector3 at = log.rectTransform.TransformPoint((c.bottomLeft + c.topRight) * 0.5f);
-                Assert.Contains("Label \"RESIN\"", ChatBox.Hover(_game, new Vector2(at.x, Screen.height - at.y)));
-                Assert.DoesNotContain("Label \"RESIN\"", ChatBox.Hover(_game, new Vector2(at.x, Screen.height - at.y - 200f)));
+                Vector2 at = ChatBox.Link(_game, "VikingOS_item:");
+                Assert.Contains("Label \"RESIN\"", ChatBox.Hover(_game, at));
+                Assert.DoesNotContain("Label \"RESIN\"", ChatBox.Hover(_game, at - new Vector2(0f, 200f)));
             }
-            finally { GUIHost.QueueMouse(EventType.MouseMove, new Vector2(-1f, -1f)); ChatBox.Close(_game); }
+            finally { _game.Run("mouse move -1 -1"); ChatBox.Close(_game); }
         }
 
         [Fact]

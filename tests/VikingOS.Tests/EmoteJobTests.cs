@@ -82,13 +82,11 @@ namespace VikingOS.Tests
                 ChatBox.Type(_game, ":fi");
                 _game.Run("frames 1");
                 Assert.Contains("Label \":fi...\"", _game.Run("screen"));
-                // The strip's first match sits above its status line; the mouse on it names it, a click puts it in.
-                Rect status = ChatBox.Control(":fi...").Rect;
-                Vector2 first = new Vector2(status.x + 12f, status.y - 12f);
+                // The strip's match is the image above its status line; the mouse on it names it, a click puts it in.
+                Vector2 first = GUIHost.LastFrame.TakeWhile(r => r.Text != ":fi...").Last(r => r.Kind == "Image").Rect.center;
                 Assert.Contains("Label \":fire:\"", ChatBox.Hover(_game, first));
-                GUIHost.QueueMouse(EventType.MouseDown, first);
-                GUIHost.QueueMouse(EventType.MouseUp, first);
-                _game.Run("frames 2");
+                _game.Mouse("down", first);
+                _game.Mouse("up", first);
                 Assert.Equal(":fire: ", Chat.instance.m_input.text);
 
                 // A full name followed by a space gains its closing colon, a half name does not; Enter closes the last one.
@@ -97,7 +95,7 @@ namespace VikingOS.Tests
                 string sent = _game.Run("key Return");
                 Assert.Contains("Tester: <sprite name=\"fire\"> <sprite name=\"wink\"> :smi <sprite name=\"heart\">", sent);
             }
-            finally { GUIHost.QueueMouse(EventType.MouseMove, new Vector2(-1f, -1f)); ChatBox.Close(_game); }
+            finally { _game.Run("mouse move -1 -1"); ChatBox.Close(_game); }
         }
 
         [Fact]
@@ -112,18 +110,16 @@ namespace VikingOS.Tests
                 string screen = _game.Run("screen");
                 Assert.Contains($"Label \"{EmoteRenderer.Previews.Count} EMOJI - CLICK TO CHAT ONE\"", screen);
                 Assert.Contains("Button \"☺ Emoji: shown\"", screen);
-                // The grid starts below the header row, sorted by name: the first cell is :fire:.
-                Rect header = GUIHost.LastFrame.First(r => r.Text.EndsWith("EMOJI - CLICK TO CHAT ONE")).Rect;
-                Vector2 cell = new Vector2(header.x + 20f, header.yMax + 24f);
+                // The grid's cells are the images below the header, sorted by name: the first is :fire:.
+                Vector2 cell = GUIHost.LastFrame.SkipWhile(r => !r.Text.EndsWith("EMOJI - CLICK TO CHAT ONE")).First(r => r.Kind == "Image" && r.Text != "1x1").Rect.center;
                 Assert.Contains("Label \":fire:\"", ChatBox.Hover(_game, cell));
-                GUIHost.QueueMouse(EventType.MouseDown, cell);
-                GUIHost.QueueMouse(EventType.MouseUp, cell);
-                _game.Run("frames 2");
+                _game.Mouse("down", cell);
+                _game.Mouse("up", cell);
                 Assert.Equal("look :fire: ", Chat.instance.m_input.text);
                 _game.Run("key Escape");
                 Assert.DoesNotContain("EMOJI - CLICK TO CHAT ONE", _game.Run("screen"));
             }
-            finally { GUIHost.QueueMouse(EventType.MouseMove, new Vector2(-1f, -1f)); ChatBox.Close(_game); }
+            finally { _game.Run("mouse move -1 -1"); ChatBox.Close(_game); }
         }
     }
 }

@@ -41,6 +41,9 @@ namespace VikingOS.Tests
         /// and returns what it printed, the frames after it included.
         public string Run(string line) => Host.Run(line);
 
+        /// A `mouse` line at a point as `screen` lists it, e.g. Mouse("drag", at, "ctrl").
+        public string Mouse(string verb, UnityEngine.Vector2 at, string more = "") => Run(FormattableString.Invariant($"mouse {verb} {at.x} {at.y} {more}"));
+
         public void Dispose()
         {
             Host.Quit();
