@@ -8,6 +8,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MediaService;
+using UnityEngine;
+using VelriRen.ChatOverhaul;
 using VelriRen.Configuration;
 using Xunit;
 
@@ -43,7 +45,16 @@ namespace VikingOS.Tests
             // The share receipt names the GIF that was sent, and the picker has closed.
             Until("frames 1", _ => server.Shares.Any(r => r.Slug == "cat-" + line.Groups[1].Value));
             Assert.DoesNotContain("GIFS FOR", _game.Run("screen"));
-        });
+
+            // 25 foxes: the 25th tile is "More", below the fold; the wheel over the grid brings it up, a click fetches page 2.
+            for (int i = 1; i <= 25; i++) File.Copy(Path.Combine(server.Folder, "cat-wave.gif"), Path.Combine(server.Folder, $"fox-{i:00}.gif"));
+            Until("say /gif fox", s => s.Contains("Image \"48x48\""), "screen");
+            Assert.DoesNotContain("Label \"More\"", _game.Run("screen"));
+            _game.Mouse("scroll", GUIHost.LastFrame.First(r => r.Text == "48x48").Rect.center, "10");
+            Assert.Contains("Label \"More\"", _game.Run("screen"));
+            _game.Run("click More");
+            Until("frames 1", _ => GifSearch.Results.Count == 25 && !GifSearch.HasNext);
+        }, copy: true);
 
         [Fact]
         public void ASharedGifShowsAsALinkLineAndAPopup() => WithMedia(_ =>
@@ -101,17 +112,27 @@ namespace VikingOS.Tests
                 // Time enough for the first GIF to load and show, had the popup wanted it.
                 for (int i = 0; i < 10; i++) { Thread.Sleep(50); _game.Run("frames 1"); }
                 Assert.DoesNotContain("via KLIPY", _game.Run("screen"));
+
+                // The pointer resting on the GIF's link in the chat log shows it there.
+                ChatBox.Open(_game);
+                _game.Mouse("move", ChatBox.Link(_game, "VikingOS_gif:"));
+                Until("frames 1", s => s.Contains("Label \"via KLIPY\""), "screen");
             }
             finally
             {
+                _game.Run("mouse move -1 -1");
+                ChatBox.Close(_game);
                 _game.Run("setting Auto-Show Shared GIFs = true");
             }
         });
 
-        /// Starts the media service stand-in, points the game at it and types the key as a setting; afterwards puts all back.
-        private void WithMedia(Action<MediaServer> body)
+        /// Starts the media service stand-in (on a copy of the sample folder if asked), points the game at it and types
+        /// the key as a setting; afterwards puts all back.
+        private void WithMedia(Action<MediaServer> body, bool copy = false)
         {
-            MediaServer server = MediaServer.Start(Sample(), Key);
+            string folder = copy ? Directory.CreateTempSubdirectory("vikingos-gifs-").FullName : Sample();
+            if (copy) foreach (string f in Directory.GetFiles(Sample())) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)));
+            MediaServer server = MediaServer.Start(folder, Key);
             server.Log = null;
             string baseBefore = Environment.GetEnvironmentVariable("VIKINGOS_MEDIA_BASE");
             string keyBefore = ConfigManager.gifApiKey.Value;
@@ -129,6 +150,7 @@ namespace VikingOS.Tests
                 ConfigManager.gifApiKey.Value = keyBefore;
                 Environment.SetEnvironmentVariable("VIKINGOS_MEDIA_BASE", baseBefore);
                 server.Stop();
+                if (copy) Directory.Delete(folder, true);
             }
         }
 
