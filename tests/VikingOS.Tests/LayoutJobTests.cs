@@ -26,14 +26,12 @@ namespace VikingOS.Tests
             return Rect.MinMaxRect(c[0].x, Screen.height - c[2].y, c[2].x, Screen.height - c[0].y);
         }
 
-        private void Drag(Vector2 from, Vector2 by, bool freehand)
+        // The modifiers (ctrl: freehand) are held for each of the three pointer events.
+        private void Drag(Vector2 from, Vector2 by, string mods = "")
         {
-            if (freehand) GUIHost.HeldKeys.Add(KeyCode.LeftControl);
-            GUIHost.QueueMouse(EventType.MouseDown, from);
-            GUIHost.QueueMouse(EventType.MouseDrag, from + by);
-            GUIHost.QueueMouse(EventType.MouseUp, from + by);
-            _game.Run("frames 2");
-            GUIHost.HeldKeys.Remove(KeyCode.LeftControl);
+            _game.Mouse("down", from, mods);
+            _game.Mouse("drag", from + by, mods);
+            _game.Mouse("up", from + by, mods);
         }
 
         [Fact]
@@ -108,8 +106,15 @@ namespace VikingOS.Tests
             GUIHost.QueueType("VikingOS.LayoutSearch", "");
             _game.Run("frames 1");
             // A click on empty space outside the menu lets go of the search box.
-            GUIHost.QueueMouse(EventType.MouseDown, new Vector2(1500f, 300f));
-            GUIHost.QueueMouse(EventType.MouseUp, new Vector2(1500f, 300f));
+            _game.Run("mouse down 1500 300");
+            _game.Run("mouse up 1500 300");
+            // The menu's title drags the menu (its place is saved), and back.
+            float menuX = ConfigManager.layoutMenuX.Value;
+            Vector2 title = GUIHost.LastFrame.First(r => r.Text == "Viking OS v0.11.0").Rect.center;
+            Drag(title, new Vector2(-300f, 40f));
+            Assert.Equal(menuX - 300f, ConfigManager.layoutMenuX.Value);
+            Drag(title + new Vector2(-300f, 40f), new Vector2(300f, -40f));
+            Assert.Equal(menuX, ConfigManager.layoutMenuX.Value);
             ConfigManager.frameStyle.Value = frame;
             _game.Run("key F10");
             Assert.Equal(home, hotbar.anchoredPosition);
@@ -165,30 +170,48 @@ namespace VikingOS.Tests
             Assert.Contains("Viking OS v0.11.0", _game.Run("screen"));
 
             // Ctrl drags freehand: 100 right, 50 up.
-            Drag(OnScreen(health).center, new Vector2(100f, -50f), true);
+            Drag(OnScreen(health).center, new Vector2(100f, -50f), "ctrl");
             Assert.Equal(home + new Vector2(100f, 50f), health.anchoredPosition);
             Assert.Equal(100f, (float)Saved("hudroot/healthpanel")["x"]);
             Assert.Equal(50f, (float)Saved("hudroot/healthpanel")["y"]);
 
             // A plain drag that leaves the left edge 3 px from the screen's edge snaps onto it.
             Rect box = OnScreen(health);
-            Drag(box.center, new Vector2(3f - box.xMin, 0f), false);
+            Drag(box.center, new Vector2(3f - box.xMin, 0f));
             Assert.Equal(0f, OnScreen(health).xMin, 2);
 
             // The gold corner at the top right widens the panel by 40; the bars follow the width.
             box = OnScreen(health);
-            Drag(new Vector2(box.xMax - 3f, box.yMin + 3f), new Vector2(40f, 0f), true);
+            Drag(new Vector2(box.xMax - 3f, box.yMin + 3f), new Vector2(40f, 0f), "ctrl");
             _game.Run("frames 1");
             Assert.Equal(width + 40f, health.sizeDelta.x);
             Assert.Equal(width + 40f, global::Hud.instance.m_healthBarFast.m_width);
             Assert.Equal(40f, (float)Saved("hudroot/healthpanel")["w"]);
 
+            // The wheel up over it scales it up a step.
+            _game.Mouse("move", OnScreen(health).center);
+            _game.Mouse("scroll", OnScreen(health).center, "-1");
+            Assert.Equal(1.05f, health.localScale.x, 3);
+
             // "]" turns it a quarter; its number stays upright.
             _game.Run("key RightBracket");
+
+            // The small minimap drags with its group, Minimap (both), whose offset is saved; a right click puts it back.
+            RectTransform map = (RectTransform)Minimap.instance.m_smallRoot.transform;
+            Rect mapHome = OnScreen(map);
+            Drag(mapHome.center, new Vector2(-30f, 20f), "ctrl");
+            Assert.Equal(mapHome.position + new Vector2(-30f, 20f), OnScreen(map).position);
+            Assert.Equal(-30f, (float)Saved("hudroot/MiniMap")["x"]);
+            _game.Mouse("down", OnScreen(map).center, "right");
+            _game.Mouse("up", OnScreen(map).center, "right");
+            Assert.Equal(mapHome, OnScreen(map));
+            Assert.Null(Saved("hudroot/MiniMap"));
+
             _game.Run("key F10");
             Assert.Equal(90f, health.localEulerAngles.z, 2);
             Assert.Equal(270f, health.Find("HealthText").localEulerAngles.z, 2);
             Assert.Equal(90f, (float)Saved("hudroot/healthpanel")["rot"]);
+            Assert.Equal(1.05f, (float)Saved("hudroot/healthpanel")["scale"], 3);
             Assert.DoesNotContain("Viking OS v0.11.0", _game.Run("screen"));
 
             Assert.Contains("Health panel reset", _game.Run("vikingos_layout reset Health panel"));
