@@ -44,6 +44,14 @@ namespace VikingOS.Tests
         /// A `mouse` line at a point as `screen` lists it, e.g. Mouse("drag", at, "ctrl").
         public string Mouse(string verb, UnityEngine.Vector2 at, string more = "") => Run(FormattableString.Invariant($"mouse {verb} {at.x} {at.y} {more}"));
 
+        /// Presses the left button there, drags by so much and lets go, the modifiers (e.g. "ctrl") held for each event.
+        public void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 by, string mods = "")
+        {
+            Mouse("down", from, mods);
+            Mouse("drag", from + by, mods);
+            Mouse("up", from + by, mods);
+        }
+
         public void Dispose()
         {
             Host.Quit();

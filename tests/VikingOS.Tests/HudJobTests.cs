@@ -1,11 +1,11 @@
 // The HUD jobs: clocks, weight, compass with map pins, panel theme and frames, status-effect names; the embedded emoji set.
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using VelriRen.Configuration;
-using VelriRen.UI;
 using Xunit;
 
 namespace VikingOS.Tests
@@ -36,6 +36,29 @@ namespace VikingOS.Tests
             _game.Run("frames 3");
             Assert.Contains("Label \"J1 Cairn  100m\"", _game.Run("screen"));
             Minimap.instance.RemovePin(pin);
+
+            // In the editor the clock drags (its place is saved as screen fractions) and the compass's corner grip scales it.
+            float clockX = ConfigManager.hudClockX.Value, clockY = ConfigManager.hudClockY.Value, compass = ConfigManager.hudCompassScale.Value;
+            _game.Run("key F10");
+            try
+            {
+                Vector2 at = GUIHost.LastFrame.First(r => r.Text == "Local").Rect.center;
+                _game.Drag(at, new Vector2(100f, 200f), "ctrl");
+                Assert.Equal(clockX + 100f / 1920f, ConfigManager.hudClockX.Value, 4);
+                Assert.Equal(clockY + 200f / 1080f, ConfigManager.hudClockY.Value, 4);
+                // The grip is the square drawn last before the heading; the outline's top edge four records before it spans the compass.
+                var shown = GUIHost.LastFrame.TakeWhile(r => !r.Text.Contains("° N")).ToList();
+                int grip = shown.FindLastIndex(r => r.Kind == "Image" && r.Rect.width >= 10f && r.Rect.width == r.Rect.height);
+                _game.Drag(shown[grip].Rect.center, new Vector2(49f, 0f));
+                Assert.Equal(compass + 49f * compass / shown[grip - 4].Rect.width, ConfigManager.hudCompassScale.Value, 3);
+            }
+            finally
+            {
+                ConfigManager.hudClockX.Value = clockX;
+                ConfigManager.hudClockY.Value = clockY;
+                ConfigManager.hudCompassScale.Value = compass;
+                _game.Run("key F10");
+            }
         }
 
         [Fact]
@@ -47,11 +70,12 @@ namespace VikingOS.Tests
             Image bkg = panel.Find("Bkg").GetComponent<Image>();
             Assert.NotEqual("woodpanel_settings", bkg.sprite.name);
 
-            // A gilt frame stands 18 px around the player's panel.
+            // A gilt frame stands 18 px around the player's panel: the screen shows its top corner pieces there.
             var c = new Vector3[4];
             panel.GetWorldCorners(c);
-            Rect onScreen = Rect.MinMaxRect(c[0].x - 18f, Screen.height - c[2].y - 18f, c[2].x + 18f, Screen.height - c[0].y + 18f);
-            Assert.Contains(PanelFrame.Frames, f => f.xMin <= onScreen.xMin + 0.5f && f.yMin <= onScreen.yMin + 0.5f && f.xMax >= onScreen.xMax - 0.5f && f.yMax >= onScreen.yMax - 0.5f);
+            string screen = _game.Run("screen");
+            Assert.Contains(FormattableString.Invariant($"Image \"16x16\" ({c[0].x - 18f:0.#},{Screen.height - c[2].y - 18f:0.#},16,16)"), screen);
+            Assert.Contains(FormattableString.Invariant($"Image \"16x16\" ({c[2].x + 2f:0.#},{Screen.height - c[2].y - 18f:0.#},16,16)"), screen);
 
             ConfigManager.themePanels.Value = false;
             Assert.Equal("woodpanel_settings", bkg.sprite.name);

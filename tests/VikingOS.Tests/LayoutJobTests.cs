@@ -26,14 +26,6 @@ namespace VikingOS.Tests
             return Rect.MinMaxRect(c[0].x, Screen.height - c[2].y, c[2].x, Screen.height - c[0].y);
         }
 
-        // The modifiers (ctrl: freehand) are held for each of the three pointer events.
-        private void Drag(Vector2 from, Vector2 by, string mods = "")
-        {
-            _game.Mouse("down", from, mods);
-            _game.Mouse("drag", from + by, mods);
-            _game.Mouse("up", from + by, mods);
-        }
-
         [Fact]
         public void TheLayoutCommandListsTogglesTheEditorAndResets()
         {
@@ -111,9 +103,9 @@ namespace VikingOS.Tests
             // The menu's title drags the menu (its place is saved), and back.
             float menuX = ConfigManager.layoutMenuX.Value;
             Vector2 title = GUIHost.LastFrame.First(r => r.Text == "Viking OS v0.11.0").Rect.center;
-            Drag(title, new Vector2(-300f, 40f));
+            _game.Drag(title, new Vector2(-300f, 40f));
             Assert.Equal(menuX - 300f, ConfigManager.layoutMenuX.Value);
-            Drag(title + new Vector2(-300f, 40f), new Vector2(300f, -40f));
+            _game.Drag(title + new Vector2(-300f, 40f), new Vector2(300f, -40f));
             Assert.Equal(menuX, ConfigManager.layoutMenuX.Value);
             ConfigManager.frameStyle.Value = frame;
             _game.Run("key F10");
@@ -170,19 +162,19 @@ namespace VikingOS.Tests
             Assert.Contains("Viking OS v0.11.0", _game.Run("screen"));
 
             // Ctrl drags freehand: 100 right, 50 up.
-            Drag(OnScreen(health).center, new Vector2(100f, -50f), "ctrl");
+            _game.Drag(OnScreen(health).center, new Vector2(100f, -50f), "ctrl");
             Assert.Equal(home + new Vector2(100f, 50f), health.anchoredPosition);
             Assert.Equal(100f, (float)Saved("hudroot/healthpanel")["x"]);
             Assert.Equal(50f, (float)Saved("hudroot/healthpanel")["y"]);
 
             // A plain drag that leaves the left edge 3 px from the screen's edge snaps onto it.
             Rect box = OnScreen(health);
-            Drag(box.center, new Vector2(3f - box.xMin, 0f));
+            _game.Drag(box.center, new Vector2(3f - box.xMin, 0f));
             Assert.Equal(0f, OnScreen(health).xMin, 2);
 
             // The gold corner at the top right widens the panel by 40; the bars follow the width.
             box = OnScreen(health);
-            Drag(new Vector2(box.xMax - 3f, box.yMin + 3f), new Vector2(40f, 0f), "ctrl");
+            _game.Drag(new Vector2(box.xMax - 3f, box.yMin + 3f), new Vector2(40f, 0f), "ctrl");
             _game.Run("frames 1");
             Assert.Equal(width + 40f, health.sizeDelta.x);
             Assert.Equal(width + 40f, global::Hud.instance.m_healthBarFast.m_width);
@@ -199,7 +191,7 @@ namespace VikingOS.Tests
             // The small minimap drags with its group, Minimap (both), whose offset is saved; a right click puts it back.
             RectTransform map = (RectTransform)Minimap.instance.m_smallRoot.transform;
             Rect mapHome = OnScreen(map);
-            Drag(mapHome.center, new Vector2(-30f, 20f), "ctrl");
+            _game.Drag(mapHome.center, new Vector2(-30f, 20f), "ctrl");
             Assert.Equal(mapHome.position + new Vector2(-30f, 20f), OnScreen(map).position);
             Assert.Equal(-30f, (float)Saved("hudroot/MiniMap")["x"]);
             _game.Mouse("down", OnScreen(map).center, "right");
