@@ -2,10 +2,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -53,6 +55,15 @@ namespace VikingOS.Tests
             alice.Send("spawn Wood 2");
             alice.Send("drag Wood Drag an item");
             bob.WaitFor("Alice: shared <link=\"VikingOS_item:");
+            // Bob opens his chat, rests the pointer on the link where his screen lists it and sees the item's tooltip.
+            bob.Send("key Return");
+            bob.Poll("screen", "name=VikingOS_item:");
+            string link;
+            lock (bob.Output) link = bob.Output.Last(l => l.Contains("name=VikingOS_item:"));
+            float[] r = Regex.Match(link, @"\(([-.\d]+),([-.\d]+),([-.\d]+),([-.\d]+)\)").Groups.Values.Skip(1).Select(g => float.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray();
+            bob.Send(FormattableString.Invariant($"mouse move {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
+            bob.Poll("screen", "Label \"WOOD\"");
+            bob.Send("key Return");
 
             alice.Send("say hello everyone");
             bob.WaitFor("Alice: hello everyone");
