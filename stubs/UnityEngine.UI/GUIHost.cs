@@ -162,8 +162,8 @@ namespace UnityEngine
         /// in GUI coordinates, where TMP_TextUtilities.FindIntersectingLink finds them; parts outside the text's rect are hidden.
         public static string DescribeLinks(TMP_Text text)
         {
-            var sb = new StringBuilder();
             if (text == null || !text.gameObject.activeInHierarchy) return "";
+            var sb = new StringBuilder();
             TMP_TextInfo info = text.textInfo;
             RectTransform rt = text.rectTransform;
             for (int l = 0; l < info.linkCount; l++)
