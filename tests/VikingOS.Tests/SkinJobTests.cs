@@ -87,10 +87,7 @@ namespace VikingOS.Tests
                 _game.Run("key Tab");
                 Rect plus = Plus();
                 var grab = new Vector2(plus.x - 40f, plus.y + 24f);
-                GUIHost.QueueMouse(EventType.MouseDown, grab);
-                GUIHost.QueueMouse(EventType.MouseDrag, grab + new Vector2(30f, 20f));
-                GUIHost.QueueMouse(EventType.MouseUp, grab + new Vector2(30f, 20f));
-                _game.Run("frames 1");
+                _game.Drag(grab, new Vector2(30f, 20f));
                 string layout = _game.Run("vikingos_layout");
                 Assert.Contains("Minimap (small)", layout);
                 Assert.Contains("hudroot/MiniMap/small", File.ReadAllText(Path.Combine(_game.Host.Root, "BepInEx", "config", "VikingOS", "layout.json")));
