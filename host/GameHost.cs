@@ -218,7 +218,7 @@ namespace VikingOS.Host
                 case "bagsize": if (Player != null && int.TryParse(rest, out int rows)) Player.SetInventorySize(rows); else Print("[Host] bagsize <rows>"); break;
                 case "screen": Print((GUIHost.Describe() + GUIHost.DescribeLinks(Chat.instance?.m_output)).TrimEnd()); break;
                 case "mouse": Mouse(rest); break;
-                case "click": if (FindControl(rest) == null && PressButton(rest)) break; if (!GUIHost.QueueClick(FindControl(rest)?.Text ?? rest)) Print("[Host] no control \"" + rest + "\" on screen"); break;
+                case "click": Click(rest); break;
                 default:
                     if (global::Console.instance != null) global::Console.instance.Submit(line);
                     else Print("[Host] there is no console here");
@@ -305,8 +305,7 @@ namespace VikingOS.Host
         private void Goto(string rest)
         {
             string[] xz = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            var c = System.Globalization.CultureInfo.InvariantCulture;
-            if (xz.Length != 2 || !float.TryParse(xz[0], c, out float x) || !float.TryParse(xz[1], c, out float z)) { Print("[Host] goto <x> <z>"); return; }
+            if (xz.Length != 2 || !Num(xz[0], out float x) || !Num(xz[1], out float z)) { Print("[Host] goto <x> <z>"); return; }
             if (Player == null) { Print("[Host] there is no player here"); return; }
             Player.transform.position = new Vector3(x, Player.transform.position.y, z);
             Print($"[Host] {Player.GetPlayerName()} is at ({x:0.#}, {z:0.#})");
@@ -344,6 +343,13 @@ namespace VikingOS.Host
             if (cell == null) Print("[Host] no cell " + x + "," + y);
             else if (w.Contains("right")) grid.OnRightClick(cell);
             else grid.OnLeftClick(cell, w.Contains("shift") ? InventoryGrid.Modifier.Split : w.Contains("ctrl") ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Select);
+        }
+
+        private static void Click(string text)
+        {
+            GUIControlRecord control = FindControl(text);
+            if (control == null && PressButton(text)) return;
+            if (!GUIHost.QueueClick(control?.Text ?? text)) Print("[Host] no control \"" + text + "\" on screen");
         }
 
         private static GUIControlRecord FindControl(string text)

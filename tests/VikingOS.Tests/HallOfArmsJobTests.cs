@@ -40,7 +40,6 @@ namespace VikingOS.Tests
 
         // A click on a cell of the inventory (it opens), as the pointer gives it: picks up, or puts down what is carried.
         private void Click(Vector2i p, string how = "") => _game.Run($"cell {p.x} {p.y} {how}");
-        private void CloseInventory() { if (InventoryGui.IsVisible()) _game.Run("key Tab"); }
 
         private Vector2i FreeBagCell()
         {
@@ -142,7 +141,7 @@ namespace VikingOS.Tests
                 Assert.False(Me.IsItemEquiped(legs));
                 Assert.True(legs.m_gridPos.y < 4);
             }
-            finally { CloseInventory(); }
+            finally { _game.CloseInventory(); }
         }
 
         [Fact]
@@ -168,7 +167,7 @@ namespace VikingOS.Tests
                 Assert.True(resin.m_gridPos.y < 3);
                 Assert.Equal(items, Inv.NrOfItems());
             }
-            finally { CloseInventory(); _game.Run("bagsize 4"); }
+            finally { _game.CloseInventory(); _game.Run("bagsize 4"); }
             Assert.Equal(7, Inv.GetHeight());
             Assert.Same(helmet, At("helm"));
         }
@@ -246,7 +245,7 @@ namespace VikingOS.Tests
                 Assert.Contains("Deer hide cape", Page(hall));
                 Wardrobe.Set("cape", null);
             }
-            finally { CloseInventory(); }
+            finally { _game.CloseInventory(); }
         }
 
         private static string Page(Transform hall) => string.Join("\n", hall.Find("VikingOS page host").GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text));
@@ -258,7 +257,7 @@ namespace VikingOS.Tests
             _game.Run("spawn MeadHealthMinor 2");
             Click(mead.m_gridPos);
             Click(Cell("quick2"));
-            CloseInventory();
+            _game.CloseInventory();
             Assert.Same(mead, At("quick2"));
             Transform bar = Hud.instance.transform.Find("hudroot/" + QuickBar.BarName);
             Assert.Equal("3", bar.Find("Cell1/Amount").GetComponent<TextMeshProUGUI>().text);

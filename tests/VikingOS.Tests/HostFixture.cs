@@ -44,6 +44,9 @@ namespace VikingOS.Tests
         /// A `mouse` line at a point as `screen` lists it, e.g. Mouse("drag", at, "ctrl").
         public string Mouse(string verb, UnityEngine.Vector2 at, string more = "") => Run(FormattableString.Invariant($"mouse {verb} {at.x} {at.y} {more}"));
 
+        /// Closes the inventory with its key (Tab) if it is open.
+        public void CloseInventory() { if (global::InventoryGui.IsVisible()) Run("key Tab"); }
+
         /// Presses the left button there, drags by so much and lets go, the modifiers (e.g. "ctrl") held for each event.
         public void Drag(UnityEngine.Vector2 from, UnityEngine.Vector2 by, string mods = "")
         {

@@ -97,7 +97,7 @@ namespace VikingOS.Tests
             }
             finally
             {
-                if (InventoryGui.IsVisible()) _game.Run("key Tab");
+                _game.CloseInventory();
                 map.SmallZoom = zoom;
                 map.m_minZoom = min;
             }

@@ -109,7 +109,7 @@ namespace VikingOS.Tests
             {
                 ZNet.instance.m_players.RemoveAll(p => p.m_characterID.UserID == ghost);
                 if (TradeRpc.Busy) TradeRpc.ResetSession();
-                if (InventoryGui.IsVisible()) _game.Run("key Tab");
+                _game.CloseInventory();
             }
         }
 
