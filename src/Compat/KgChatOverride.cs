@@ -41,10 +41,7 @@ namespace VelriRen.Compat
         // KG Chat is there, but the config says to leave it alone.
         if (!ConfigManager.killKgChat.Value)
         {
-          Diagnostics.Health(
-            "KG Chat override",
-            true,
-            "KG Chat is installed and VikingOS is configured to leave it alone - VikingOS's chat features will not work while it owns the chat window");
+          ReportLeftAlone();
           return;
         }
 
@@ -84,6 +81,14 @@ namespace VelriRen.Compat
       }
     }
 
+    private static void ReportLeftAlone()
+    {
+      Diagnostics.Health(
+        "KG Chat override",
+        true,
+        "KG Chat is installed and VikingOS is configured to leave it alone - VikingOS's chat features will not work while it owns the chat window");
+    }
+
     // Prefix on ApplyKGChat: returning false skips it, so the vanilla chat
     // window stays in place.
     private static bool SuppressInstall()
@@ -91,6 +96,7 @@ namespace VelriRen.Compat
       // Checked again at call time, so a config value changed after Apply lets KG Chat install.
       if (!ConfigManager.killKgChat.Value)
       {
+        ReportLeftAlone();
         return true;
       }
 

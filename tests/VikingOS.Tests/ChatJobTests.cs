@@ -211,8 +211,15 @@ namespace VikingOS.Tests
                 Assert.DoesNotContain("KG Chat replaced the game's chat window.", blocked);
                 Assert.Contains("[Chat] Tester: hi <sprite name=\"fire\">", blocked);
 
+                // On at start (KG patched), off at the title screen: KG installs, and the health line says it was let in.
+                string letIn = HostProcess.Run(root, new[] { "--name", "Tester", "--title", "--mods", "kgchat" },
+                    "setting Disable KG Chat = false", "play", "vikingos_debug");
+                Assert.Contains("KG Chat replaced the game's chat window.", letIn);
+                Assert.Contains("OK        KG Chat override  -  KG Chat is installed and VikingOS is configured to leave it alone", letIn);
+                Assert.DoesNotContain("install suppressed", letIn);
+
                 string cfg = Path.Combine(root, "BepInEx", "config", "weldevex.VikingOS.cfg");
-                File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Disable KG Chat = true", "Disable KG Chat = false"));
+                Assert.Contains("Disable KG Chat = false", File.ReadAllText(cfg));
                 // Off at start (KG left unpatched), on again at the title screen: KG takes the chat over as it wakes, and the check sees it.
                 string kept = HostProcess.Run(root, new[] { "--name", "Tester", "--title", "--mods", "kgchat" },
                     "vikingos_debug", "setting Disable KG Chat = true", "play", "vikingos_debug");
