@@ -345,33 +345,37 @@ namespace VikingOS.Host
             else grid.OnLeftClick(cell, w.Contains("shift") ? InventoryGrid.Modifier.Split : w.Contains("ctrl") ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Select);
         }
 
+        // `click <text> #<n>`: the n-th control of that text (1-based, in the order `screen` lists them; uGUI buttons in the order they were made).
         private static void Click(string text)
         {
-            GUIControlRecord control = FindControl(text);
-            if (control == null && PressButton(text)) return;
-            if (!GUIHost.QueueClick(control?.Text ?? text)) Print("[Host] no control \"" + text + "\" on screen");
+            int hash = text.LastIndexOf(" #", StringComparison.Ordinal), n = 1;
+            if (hash > 0 && int.TryParse(text.Substring(hash + 2), out n) && n > 0) text = text.Substring(0, hash).Trim(); else n = 1;
+            GUIControlRecord control = FindControl(text, n);
+            if (control == null && PressButton(text, n)) return;
+            if (n > 1 && control != null) { GUIHost.QueueMouse(EventType.MouseDown, control.Rect.center); GUIHost.QueueMouse(EventType.MouseUp, control.Rect.center); }
+            else if (n > 1 || !GUIHost.QueueClick(control?.Text ?? text)) Print("[Host] no control \"" + text + "\"" + (n > 1 ? " #" + n : "") + " on screen");
         }
 
-        private static GUIControlRecord FindControl(string text)
+        private static GUIControlRecord FindControl(string text, int n = 1)
         {
             static string Flat(string s) => (s ?? "").Replace('\n', ' ').Trim();
-            return GUIHost.LastFrame.FirstOrDefault(r => r.Text == text)
-                   ?? GUIHost.LastFrame.FirstOrDefault(r => Flat(r.Text).Equals(text, StringComparison.OrdinalIgnoreCase))
-                   ?? GUIHost.LastFrame.FirstOrDefault(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase));
+            return GUIHost.LastFrame.Where(r => r.Text == text).ElementAtOrDefault(n - 1)
+                   ?? GUIHost.LastFrame.Where(r => Flat(r.Text).Equals(text, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(n - 1)
+                   ?? GUIHost.LastFrame.Where(r => text.Length > 0 && Flat(r.Text).Contains(text, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(n - 1);
         }
 
         // No IMGUI control: an active, interactable uGUI Button named or labelled so (else a pointer target named so), clicked as the EventSystem clicks it.
-        private static bool PressButton(string text)
+        private static bool PressButton(string text, int n = 1)
         {
             static string Label(Button b) => b.GetComponentInChildren<TMPro.TMP_Text>()?.text ?? b.GetComponentInChildren<Text>()?.text ?? "";
             var live = UnityEngine.Object.FindObjectsOfType<Button>().Where(b => b.IsActive() && b.IsInteractable()).ToList();
-            Button button = live.FirstOrDefault(b => b.name == text || Label(b) == text)
-                ?? live.FirstOrDefault(b => b.name.Equals(text, StringComparison.OrdinalIgnoreCase) || Label(b).Equals(text, StringComparison.OrdinalIgnoreCase))
-                ?? live.FirstOrDefault(b => text.Length > 0 && (b.name.Contains(text, StringComparison.OrdinalIgnoreCase) || Label(b).Contains(text, StringComparison.OrdinalIgnoreCase)));
+            Button button = live.Where(b => b.name == text || Label(b) == text).ElementAtOrDefault(n - 1)
+                ?? live.Where(b => b.name.Equals(text, StringComparison.OrdinalIgnoreCase) || Label(b).Equals(text, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(n - 1)
+                ?? live.Where(b => text.Length > 0 && (b.name.Contains(text, StringComparison.OrdinalIgnoreCase) || Label(b).Contains(text, StringComparison.OrdinalIgnoreCase))).ElementAtOrDefault(n - 1);
             // Not a Button: an active object so named whose child takes the pointer's press (a Hall of Arms socket).
             GameObject go = button != null ? button.gameObject : UnityEngine.Object.FindObjectsOfType<Transform>()
                 .Where(t => t.gameObject.activeInHierarchy && t.name.Equals(text, StringComparison.OrdinalIgnoreCase))
-                .Select(t => (t.GetComponentInChildren<IPointerDownHandler>() as Component)?.gameObject).FirstOrDefault(g => g != null);
+                .Select(t => (t.GetComponentInChildren<IPointerDownHandler>() as Component)?.gameObject).Where(g => g != null).ElementAtOrDefault(n - 1);
             if (go == null) return false;
             var click = new PointerEventData(EventSystem.current) { clickCount = 1, pointerPress = go };
             ExecuteEvents.Execute(go, click, ExecuteEvents.pointerDownHandler);

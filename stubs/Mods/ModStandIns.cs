@@ -142,7 +142,9 @@ public static partial class ModStandIns
             data.m_shared = new ItemDrop.ItemData.SharedData
             {
                 m_name = def.Token, m_description = def.Display, m_itemType = def.Type, m_weight = def.Weight, m_maxStackSize = def.Stack,
+                m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) },   // the host's blank placeholder
             };
+            data.m_shared.m_icons[0].name = def.Prefab;
             Localization.instance.AddWord(def.Token, def.Display);
             db.m_items.Add(go);
         }

@@ -208,26 +208,35 @@ namespace VikingOS.Tests
             Assert.Contains("hidden", Page(hall));
             _game.Run("click Clear");
             Assert.Equal("HelmetLeather".GetStableHashCode(), Me.m_visEquipment.m_currentHelmetItemHash);
+            _game.Run("click Hide #2");   // the cape's row, the second with a Hide
+            Assert.Equal(0, Me.m_visEquipment.m_currentShoulderItemHash);
+            _game.Run("click Clear #4");
+            Assert.Equal("CapeDeerHide".GetStableHashCode(), Me.m_visEquipment.m_currentShoulderItemHash);
 
-            // Loadouts: keep what is worn as Raid, take it off, wear it again, clear it.
+            // Loadouts: keep what is worn as Raid and as Hunt (the second row); for each, take it off, wear it again, clear it.
             _game.Run("click Loadouts");
             Assert.DoesNotContain("WARDROBE", Page(hall));
             _game.Run("click Keep");
             Assert.Matches(@"TopLeft: Raid: kept \d+ item\(s\)", MessageHud.s_recent.Last());
-            _game.Run("click Socket Helm");
-            _game.Run("click Socket Cape");
-            Assert.False(Me.IsItemEquiped(helmet) || Me.IsItemEquiped(cape));
-            _game.Run("frames 2");
-            Assert.True(helmet.m_gridPos.y < 4 && cape.m_gridPos.y < 4);
-            _game.Run("click Wear");
-            _game.Run("frames 2");
-            Assert.Matches(@"TopLeft: Raid: \d+ item\(s\) put on", MessageHud.s_recent.Last());
-            Assert.True(Me.IsItemEquiped(At("helm")) && Me.IsItemEquiped(At("cape")));
-            _game.Run("click Clear");
-            _game.Run("frames 1");
-            Assert.Contains("Raid\nempty", Page(hall));
-            _game.Run("click Wear");
-            Assert.Equal("Center: Raid is empty", MessageHud.s_recent.Last());
+            _game.Run("click Keep #2");
+            Assert.Matches(@"TopLeft: Hunt: kept \d+ item\(s\)", MessageHud.s_recent.Last());
+            foreach ((string name, string nth) in new[] { ("Raid", ""), ("Hunt", " #2") })
+            {
+                _game.Run("click Socket Helm");
+                _game.Run("click Socket Cape");
+                Assert.False(Me.IsItemEquiped(helmet) || Me.IsItemEquiped(cape));
+                _game.Run("frames 2");
+                Assert.True(helmet.m_gridPos.y < 4 && cape.m_gridPos.y < 4);
+                _game.Run("click Wear" + nth);
+                _game.Run("frames 2");
+                Assert.Matches("TopLeft: " + name + @": \d+ item\(s\) put on", MessageHud.s_recent.Last());
+                Assert.True(Me.IsItemEquiped(At("helm")) && Me.IsItemEquiped(At("cape")));
+                _game.Run("click Clear" + nth);
+                _game.Run("frames 1");
+                Assert.Contains(name + "\nempty", Page(hall));
+                _game.Run("click Wear" + nth);
+                Assert.Equal("Center: " + name + " is empty", MessageHud.s_recent.Last());
+            }
 
             _game.Run("key Escape");
             Assert.False(HallOfArmsWindow.Open);
