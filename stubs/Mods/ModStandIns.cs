@@ -31,6 +31,7 @@ public static partial class ModStandIns
         ["bbh"] = typeof(BowsBeforeHoes.BowsBeforeHoesPlugin),
         ["bettercontinents"] = typeof(BetterContinents.BetterContinentsPlugin),
         ["bc"] = typeof(BetterContinents.BetterContinentsPlugin),
+        ["slotsexample"] = Type.GetType("SlotsExample.SlotsExamplePlugin, SlotsExample"),   // an example caller of VikingSlots, its own assembly
     };
 
     private static readonly List<ModItem> Items = new List<ModItem>();
@@ -43,7 +44,7 @@ public static partial class ModStandIns
     {
         if (name == null || !Mods.TryGetValue(name.Trim(), out Type type))
         {
-            Log.LogWarning("no stand-in mod called \"" + name + "\"; known: ixtalix, azuepi, kgchat, jewelcrafting, backpacks, bowsbeforehoes, bettercontinents");
+            Log.LogWarning("no stand-in mod called \"" + name + "\"; known: ixtalix, azuepi, kgchat, jewelcrafting, backpacks, bowsbeforehoes, bettercontinents, slotsexample");
             return false;
         }
         BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();

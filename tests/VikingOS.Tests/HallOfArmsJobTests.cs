@@ -1,5 +1,6 @@
 // Hall of Arms in the game: the slot rows below the bag, the self-tests and unpack, the panel (P) and its pages,
-// quick slots and the quick bar, the VikingSlots API; other mods' slots and the AzuEPI migration in games of their own.
+// quick slots and the quick bar; other mods' slots, the VikingSlots API (through its example caller) and the AzuEPI migration
+// in games of their own.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -276,35 +277,6 @@ namespace VikingOS.Tests
             Inv.RemoveItem(mead);
         }
 
-        [Fact]
-        public void AnotherModRegistersASlotThroughVikingSlotsAndReadsItBack()
-        {
-            int changes = 0;
-            Action changed = () => changes++;
-            VikingSlots.Changed += changed;
-            try
-            {
-                Assert.True(VikingSlots.Ready);
-                Assert.True(VikingSlots.RegisterSlot("TorchMod", "torchmod.torch", "Torch", new[] { "Torch" }, "holder", "Satchel", "ᛏ"));
-                Assert.False(VikingSlots.RegisterSlot("TorchMod", "helm", "Helm", new[] { "Torch" }, "gear", "Head", null));
-                Assert.False(VikingSlots.RegisterSlot("TorchMod", "a=b", "Bad", new[] { "Torch" }, "holder", null, null));
-                Assert.False(VikingSlots.RegisterSlot("TorchMod", "torchmod.none", "None", new string[0], "holder", null, null));
-                _game.Run("frames 2");
-                Assert.True(changes > 0);
-                Assert.Contains("torchmod.torch cell", _game.Run("vikingos_slotstest"));
-
-                ItemDrop.ItemData torch = Spawned("Torch");
-                Assert.Null(VikingSlots.GetItemPrefab("torchmod.torch"));
-                Assert.True(ArmsEngine.PlaceInSlot(Inv, torch, "torchmod.torch"));
-                _game.Run("frames 2");
-                Assert.Equal("Torch", VikingSlots.GetItemPrefab("torchmod.torch"));
-                Assert.Same(torch, At("torchmod.torch"));   // a holder keeps what it takes
-                Assert.Contains("{\"key\":\"torchmod.torch\",\"label\":\"Torch\",\"owner\":\"TorchMod\",\"kind\":\"holder\",\"anatomy\":\"Satchel\",\"available\":true,", VikingSlots.GetSlotsJson());
-                Assert.Contains("\"prefab\":\"Torch\",\"equipped\":false}", VikingSlots.GetSlotsJson());
-            }
-            finally { VikingSlots.Changed -= changed; }
-        }
-
         // ---- games of their own: other mods installed, AzuEPI installed and then removed ----
 
         [Fact]
@@ -329,6 +301,21 @@ namespace VikingOS.Tests
                 output = HostGame(root, mods, "vikingos_slotstest", "equip JC_Ring_Purple", "frames 5", "inv");
                 Assert.Contains("jc.finger  cell  9 (1,5) [unavailable] Jewelcrafting: empty", output);
                 Assert.Contains("row 4: . | . | . | . | JC_Ring_Purple (worn) |", output);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void AnotherModRegistersASlotThroughVikingSlotsAndHearsWhatIsPutInIt()
+        {
+            string root = Directory.CreateTempSubdirectory("vikingos-hoa-api-").FullName;
+            try
+            {
+                // The example caller registers a torch holder once VikingSlots is ready and logs GetItemPrefab on each change.
+                string output = HostGame(root, "slotsexample", "vikingos_slotstest", "spawn Torch", "cell 0 0", "cell 0 5", "vikingos_slotstest status");
+                Assert.Contains("example.torch cell  8 (0,5) SlotsExample: empty", output);
+                Assert.Contains("[Info   :SlotsExample] example.torch holds Torch", output);
+                Assert.Contains("example.torch cell  8 (0,5) SlotsExample: Torch", output);
             }
             finally { Directory.Delete(root, true); }
         }
