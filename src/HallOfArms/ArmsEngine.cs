@@ -435,22 +435,15 @@ namespace VelriRen.HallOfArms
                 }
             }
 
-            /* Snapshot for the next comparison. A slot that holds or wears something other than
-               at the last sweep (a player put an item in or took it out) is a change too. */
-            var before = new Dictionary<ItemDrop.ItemData, Seen>(_last, ReferenceComparer.Instance);
+            /* Snapshot for the next comparison. */
             _last.Clear();
-            bool differs = false;
             foreach (ItemDrop.ItemData item in inv.GetAllItems())
             {
                 int idx = box.CellAt(item.m_gridPos);
                 // Only items in slot cells are remembered. An item leaving the rows has no entry
                 // and counts as new when it returns.
-                if (idx < 0) continue;
-                _last[item] = new ArmsEngine.Seen { Cell = idx, Equipped = p.IsItemEquiped(item) };
-                Seen was;
-                differs |= !before.TryGetValue(item, out was) || was.Cell != idx || was.Equipped != _last[item].Equipped;
+                if (idx >= 0) _last[item] = new ArmsEngine.Seen { Cell = idx, Equipped = p.IsItemEquiped(item) };
             }
-            if (!changed && (differs || before.Count != _last.Count)) RaiseChanged();
 
             if (changed)
             {

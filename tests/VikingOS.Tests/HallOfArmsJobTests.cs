@@ -277,6 +277,14 @@ namespace VikingOS.Tests
             Inv.RemoveItem(mead);
         }
 
+        [Fact]
+        public void VikingSlotsRefusesABuiltInKeyABadKeyAndAnEmptyItemList()
+        {
+            Assert.False(VikingSlots.RegisterSlot("TorchMod", "helm", "Helm", new[] { "Torch" }, "gear", "Head", null));
+            Assert.False(VikingSlots.RegisterSlot("TorchMod", "a=b", "Bad", new[] { "Torch" }, "holder", null, null));
+            Assert.False(VikingSlots.RegisterSlot("TorchMod", "torchmod.none", "None", new string[0], "holder", null, null));
+        }
+
         // ---- games of their own: other mods installed, AzuEPI installed and then removed ----
 
         [Fact]
@@ -311,8 +319,9 @@ namespace VikingOS.Tests
             string root = Directory.CreateTempSubdirectory("vikingos-hoa-api-").FullName;
             try
             {
-                // The example caller registers a torch holder once VikingSlots is ready and logs GetItemPrefab on each change.
-                string output = HostGame(root, "slotsexample", "vikingos_slotstest", "spawn Torch", "cell 0 0", "cell 0 5", "vikingos_slotstest status");
+                // The example caller registers a torch slot once VikingSlots is ready and logs GetItemPrefab on each change;
+                // the torch, taken in hand from the bag, goes home to that slot.
+                string output = HostGame(root, "slotsexample", "vikingos_slotstest", "spawn Torch", "cell 0 0 right", "vikingos_slotstest status");
                 Assert.Contains("example.torch cell  8 (0,5) SlotsExample: empty", output);
                 Assert.Contains("[Info   :SlotsExample] example.torch holds Torch", output);
                 Assert.Contains("example.torch cell  8 (0,5) SlotsExample: Torch", output);

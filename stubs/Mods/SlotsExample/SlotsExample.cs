@@ -1,5 +1,5 @@
 // An example caller of the VikingSlots API (src/VikingSlots.cs), not a stand-in: another mod's plug-in that, once
-// VikingSlots.Ready, registers a torch holder of its own in the Hall of Arms and logs what is in it on every change.
+// VikingSlots.Ready, registers a torch slot of its own in the Hall of Arms and logs what is in it on every change.
 using BepInEx;
 using VelriRen;
 
@@ -16,7 +16,7 @@ namespace SlotsExample
         {
             if (_registered || !VikingSlots.Ready) return;
             _registered = true;
-            VikingSlots.RegisterSlot("SlotsExample", Key, "Torch", new[] { "Torch" }, "holder", "Satchel", "ᛏ");
+            VikingSlots.RegisterSlot("SlotsExample", Key, "Torch", new[] { "Torch" }, "gear", "Satchel", "ᛏ");
             VikingSlots.Changed += () => Logger.LogInfo(Key + " holds " + (VikingSlots.GetItemPrefab(Key) ?? "nothing"));
         }
     }
