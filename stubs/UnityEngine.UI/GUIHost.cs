@@ -49,7 +49,7 @@ namespace UnityEngine
         static List<GUIControlRecord> _drawing = new List<GUIControlRecord>();
         static readonly Stack<Vector2> _offsets = new Stack<Vector2>();
         static readonly HashSet<int> _buttonsHeld = new HashSet<int>();
-        static bool _controlTook;
+        static bool _controlTook, _pressOutside;
         static KeyCode _keyUp;
         static string _typeKey, _typeText, _typeKeyNext, _typeTextNext;
         internal static string NextControlName;
@@ -85,12 +85,14 @@ namespace UnityEngine
             }
             Event.current = e;
             // As in Unity, a click over a window goes to that window first: the rest of the GUI sees it as ignored.
+            // A press that began outside every window keeps its drag and release for the GUI that took it.
             WindowEvent = null;
-            if (p != null && IsMouse(p.Type) && (GUI.DraggedWindow != null || LastFrame.Exists(r => r.Kind == "Window" && r.Rect.Contains(p.Pos))))
+            if (p != null && IsMouse(p.Type) && !(_pressOutside && (p.Type == EventType.MouseDrag || p.Type == EventType.MouseUp)) && (GUI.DraggedWindow != null || LastFrame.Exists(r => r.Kind == "Window" && r.Rect.Contains(p.Pos))))
             {
                 WindowEvent = e;
                 Event.current = new Event(e) { type = EventType.Ignore, rawType = EventType.Ignore };
             }
+            if (p != null && p.Type == EventType.MouseDown) _pressOutside = WindowEvent == null;
         }
 
         internal static Event WindowEvent;
@@ -107,7 +109,7 @@ namespace UnityEngine
             _queue.RemoveAt(0);
             if (IsMouse(p.Type)) MousePosition = p.Pos;
             if (p.Type == EventType.MouseDown) _buttonsHeld.Add(p.Button);
-            if (p.Type == EventType.MouseUp) { _buttonsHeld.Remove(p.Button); GUI.DraggedWindow = null; }
+            if (p.Type == EventType.MouseUp) { _buttonsHeld.Remove(p.Button); GUI.DraggedWindow = null; _pressOutside = false; }
             if (p.Type == EventType.KeyDown) _keyUp = p.Key;
         }
 

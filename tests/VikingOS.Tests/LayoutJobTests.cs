@@ -197,6 +197,17 @@ namespace VikingOS.Tests
             Assert.Equal(100f, (float)Saved("hudroot/healthpanel")["x"]);
             Assert.Equal(50f, (float)Saved("hudroot/healthpanel")["y"]);
 
+            // Let go with the pointer over the layout menu's right edge: it stays there, a drag on empty space
+            // moves nothing, and a drag from its part outside the menu brings it back.
+            Rect menu = GUIHost.LastFrame.First(r => r.Kind == "Window").Rect;
+            Vector2 at = OnScreen(health).center, drop = new Vector2(menu.xMax - 10f, 500f);
+            _game.Drag(at, drop - at, "ctrl");
+            Assert.Equal(drop, OnScreen(health).center);
+            _game.Drag(new Vector2(1500f, 300f), new Vector2(50f, 50f), "ctrl");
+            Assert.Equal(drop, OnScreen(health).center);
+            _game.Drag(drop + new Vector2(40f, 0f), at - drop, "ctrl");
+            Assert.Equal(home + new Vector2(100f, 50f), health.anchoredPosition);
+
             // A plain drag that leaves the left edge 3 px from the screen's edge snaps onto it.
             Rect box = OnScreen(health);
             _game.Drag(box.center, new Vector2(3f - box.xMin, 0f));
