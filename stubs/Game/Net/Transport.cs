@@ -289,7 +289,7 @@ public static partial class ZTransport
             else OnLeft(conn);
             return;
         }
-        if (net == null || conn.m_closed) return;
+        if (net == null) return;   // frames that came before the connection closed still count
         switch (kind)
         {
             case Kind.Hello when Listening && conn.m_uid == 0:
