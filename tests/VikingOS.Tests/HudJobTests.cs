@@ -95,15 +95,23 @@ namespace VikingOS.Tests
             {
                 _game.Run("equip BeltStrength");
                 Assert.Equal(max + 150, Weight()[1]);
-                Transform name = Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>().Single(t => t.text == "Megingjord").transform;
-                Assert.Equal(270f, name.localEulerAngles.z, 2);
+                // The mead drunk too (right-click in the bag): both effect names read downward, and both go upright again.
+                _game.Run("spawn MeadHealthMinor");
+                ItemDrop.ItemData mead = bag.GetAllItems().Last(i => i.m_dropPrefab?.name == "MeadHealthMinor");
+                _game.Run($"cell {mead.m_gridPos.x} {mead.m_gridPos.y} right");
+                _game.CloseInventory();
+                _game.Run("frames 2");
+                Transform[] names = Hud.instance.m_statusEffectListRoot.GetComponentsInChildren<TMP_Text>().Where(t => t.text is "Megingjord" or "Minor healing").Select(t => t.transform).ToArray();
+                Assert.Equal(2, names.Length);
+                Assert.All(names, name => Assert.Equal(270f, name.localEulerAngles.z, 2));
                 ConfigManager.hudSeNamesDown.Value = false;
                 _game.Run("frames 1");
-                Assert.Equal(90f, name.localEulerAngles.z, 2);
+                Assert.All(names, name => Assert.Equal(90f, name.localEulerAngles.z, 2));
             }
             finally
             {
                 ConfigManager.hudSeNamesDown.Value = true;
+                Player.m_localPlayer.GetSEMan().RemoveStatusEffect("Minor healing".GetStableHashCode());
                 Player.m_localPlayer.UnequipItem(belt);
                 bag.RemoveItem(belt);
                 _game.Run("frames 1");

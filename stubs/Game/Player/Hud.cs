@@ -133,14 +133,14 @@ public partial class Hud : MonoBehaviour
         bar.SetWidth(size);
     }
 
-    /// <summary>Keeps one list entry per status effect, in order, each with its icon, name and time left.</summary>
+    /// <summary>Keeps one list entry per status effect, in order, each with its icon, name and time left;
+    /// when the number of effects changes the entries are all built anew.</summary>
     public void UpdateStatusEffects(List<StatusEffect> effects)
     {
-        while (m_statusEffects.Count > effects.Count)
+        if (m_statusEffects.Count != effects.Count)
         {
-            RectTransform last = m_statusEffects[m_statusEffects.Count - 1];
-            m_statusEffects.RemoveAt(m_statusEffects.Count - 1);
-            Destroy(last.gameObject);
+            foreach (RectTransform old in m_statusEffects) DestroyImmediate(old.gameObject);
+            m_statusEffects.Clear();
         }
         while (m_statusEffects.Count < effects.Count)
         {
