@@ -151,7 +151,7 @@ namespace VikingOS.Tests
         {
             Chat chat = Chat.instance;
             RectTransform input = (RectTransform)chat.m_input.transform, output = chat.m_output.rectTransform;
-            UnityEngine.UI.RectMask2D clip = chat.m_chatWindow.GetComponent<UnityEngine.UI.RectMask2D>();
+            UnityEngine.UI.RectMask2D clip = output.parent.GetComponent<UnityEngine.UI.RectMask2D>();
             string size = ConfigManager.chatTextSize.GetSerializedValue();
             Assert.True(clip != null && clip.enabled);
             try
@@ -167,7 +167,7 @@ namespace VikingOS.Tests
                 string text = File.ReadAllText(dump);
                 File.Delete(dump);
                 Assert.Matches(@"m_chatWindow +: IngameGui/Chat/Chat_box ", text);
-                Assert.Contains("Chat_box | RectMask2D |", text);
+                Assert.Contains("root | RectMask2D |", text);
                 Assert.Contains("fontSize=30 style=Normal align=BottomLeft", text);
                 _game.Run("setting Chat Log Stays In The Box = false");
                 Assert.False(clip.enabled);

@@ -189,7 +189,9 @@ namespace VikingOS.Tests
             Vector2 home = health.anchoredPosition;
             float width = health.sizeDelta.x;
             _game.Run("key F10");
-            Assert.Contains("Viking OS v0.11.0", _game.Run("screen"));
+            string menu = _game.Run("screen");
+            Assert.Contains("Viking OS v0.11.0", menu);
+            Assert.Contains("Chat box", menu);
 
             // Ctrl drags freehand: 100 right, 50 up.
             _game.Drag(OnScreen(health).center, new Vector2(100f, -50f), "ctrl");
@@ -229,7 +231,21 @@ namespace VikingOS.Tests
             Assert.Equal(mapHome, OnScreen(map));
             Assert.Null(Saved("hudroot/MiniMap"));
 
+            // The chat box drags and scales whole (held by its input line, below the menu window): its log and input line go with it, and its place is saved.
+            RectTransform chatLog = Chat.instance.m_output.rectTransform, chatInput = (RectTransform)Chat.instance.m_input.transform;
+            Rect inputHome = OnScreen(chatInput), logHome = OnScreen(chatLog);
+            float chatX = (float?)Saved("Chat_box/root")?["x"] ?? 0f;
+            _game.Drag(inputHome.center, new Vector2(100f, 10f), "ctrl");
+            Assert.Equal(inputHome.position + new Vector2(100f, 10f), OnScreen(chatInput).position);
+            Assert.Equal(logHome.position + new Vector2(100f, 10f), OnScreen(chatLog).position);
+            Assert.Equal(chatX + 100f, (float)Saved("Chat_box/root")["x"]);
+            _game.Mouse("move", OnScreen(chatInput).center);
+            _game.Mouse("scroll", OnScreen(chatInput).center, "-1");
+            Assert.Equal(inputHome.width * 1.05f, OnScreen(chatInput).width, 2);
+
             _game.Run("key F10");
+            Assert.Equal(1.05f, (float)Saved("Chat_box/root")["scale"], 3);
+            _game.Run("vikingos_layout reset Chat box");
             Assert.Equal(90f, health.localEulerAngles.z, 2);
             Assert.Equal(270f, health.Find("HealthText").localEulerAngles.z, 2);
             Assert.Equal(90f, (float)Saved("hudroot/healthpanel")["rot"]);

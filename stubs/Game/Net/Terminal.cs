@@ -103,7 +103,7 @@ public partial class Terminal : MonoBehaviour
         });
     }
 
-    /// The window the game's prefab would provide: a root with a full-stretch bkg, the output text and the input line.
+    /// The window the game's prefab would provide: a box holding one full-size "root", which holds a full-stretch bkg, the output text and the input line.
     void BuildWindow()
     {
         GameObject window = new GameObject(GetType().Name + "_box", typeof(RectTransform));
@@ -115,17 +115,19 @@ public partial class Terminal : MonoBehaviour
         m_chatWindow.anchoredPosition = new Vector2(10f, 100f);
         m_chatWindow.sizeDelta = new Vector2(500f, 300f);
 
-        Stretch(new GameObject("bkg", typeof(RectTransform)), Vector2.zero, Vector2.zero);
+        GameObject root = new GameObject("root", typeof(RectTransform));
+        Stretch(root, Vector2.zero, Vector2.zero, m_chatWindow);
+        Stretch(new GameObject("bkg", typeof(RectTransform)), Vector2.zero, Vector2.zero, root.transform);
 
         GameObject output = new GameObject("Output", typeof(RectTransform));
         m_output = output.AddComponent<TextMeshProUGUI>();
         m_output.alignment = TextAlignmentOptions.BottomLeft;   // the newest line sits on the input line, older ones rise
-        Stretch(output, new Vector2(10f, 45f), new Vector2(-10f, -10f));
+        Stretch(output, new Vector2(10f, 45f), new Vector2(-10f, -10f), root.transform);
 
         GameObject input = new GameObject("Input", typeof(RectTransform));
         m_input = input.AddComponent<TMP_InputField>();
         RectTransform rt = (RectTransform)input.transform;
-        rt.SetParent(m_chatWindow, false);
+        rt.SetParent(root.transform, false);
         rt.anchorMin = Vector2.zero;
         rt.anchorMax = new Vector2(1f, 0f);
         rt.offsetMin = new Vector2(5f, 5f);
@@ -135,10 +137,10 @@ public partial class Terminal : MonoBehaviour
         inputText.transform.SetParent(input.transform, false);
     }
 
-    void Stretch(GameObject go, Vector2 offsetMin, Vector2 offsetMax)
+    void Stretch(GameObject go, Vector2 offsetMin, Vector2 offsetMax, Transform parent)
     {
         RectTransform rt = (RectTransform)go.transform;
-        rt.SetParent(m_chatWindow, false);
+        rt.SetParent(parent, false);
         rt.anchorMin = Vector2.zero;
         rt.anchorMax = Vector2.one;
         rt.offsetMin = offsetMin;
