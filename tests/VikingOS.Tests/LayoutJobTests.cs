@@ -189,9 +189,9 @@ namespace VikingOS.Tests
             Vector2 home = health.anchoredPosition;
             float width = health.sizeDelta.x;
             _game.Run("key F10");
-            string menu = _game.Run("screen");
-            Assert.Contains("Viking OS v0.11.0", menu);
-            Assert.Contains("Chat box", menu);
+            string shown = _game.Run("screen");
+            Assert.Contains("Viking OS v0.11.0", shown);
+            Assert.Contains("Chat box", shown);
 
             // Ctrl drags freehand: 100 right, 50 up.
             _game.Drag(OnScreen(health).center, new Vector2(100f, -50f), "ctrl");
