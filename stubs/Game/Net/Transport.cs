@@ -52,7 +52,7 @@ public static partial class ZTransport
             frame[4] = (byte)kind;
             body.CopyTo(frame, 5);
             try { lock (m_stream) m_stream.Write(frame, 0, frame.Length); }
-            catch (Exception) { Close(); }
+            catch (Exception) { m_closed = true; }   // the reader still takes what came before, then ends the connection
         }
 
         public (Kind, byte[]) Read()
@@ -72,7 +72,7 @@ public static partial class ZTransport
             {
                 try
                 {
-                    while (!m_closed)
+                    while (true)   // until the socket ends or is closed
                     {
                         var (kind, body) = Read();
                         s_inbox.Enqueue((this, kind, body));
