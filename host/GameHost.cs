@@ -171,7 +171,6 @@ namespace VikingOS.Host
             string file = Path.Combine(Path.GetDirectoryName(typeof(GameHost).Assembly.Location), "items.json");
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
-            var blank = new Texture2D(64, 64);   // every item's icon: a blank placeholder sprite named as the item
             foreach (ItemDef def in JsonConvert.DeserializeObject<List<ItemDef>>(File.ReadAllText(file)))
             {
                 var go = new GameObject(def.prefab);
@@ -188,10 +187,9 @@ namespace VikingOS.Host
                     m_name = token, m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(def.type), m_maxStackSize = Math.Max(1, def.stack),
                     m_weight = def.weight, m_maxQuality = Math.Max(1, def.quality), m_armor = def.armor, m_food = def.food,
                     m_useDurability = def.quality > 1,
-                    m_icons = new[] { Sprite.Create(blank, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) },
+                    m_icons = new[] { ModStandIns.BlankIcon(def.prefab) },
                     m_consumeStatusEffect = def.type == "Consumable" ? se : null, m_equipStatusEffect = def.type == "Consumable" ? null : se,
                 };
-                data.m_shared.m_icons[0].name = def.prefab;
                 db.m_items.Add(go);
             }
         }

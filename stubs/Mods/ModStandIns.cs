@@ -143,12 +143,21 @@ public static partial class ModStandIns
             data.m_shared = new ItemDrop.ItemData.SharedData
             {
                 m_name = def.Token, m_description = def.Display, m_itemType = def.Type, m_weight = def.Weight, m_maxStackSize = def.Stack,
-                m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) },   // the host's blank placeholder
+                m_icons = new[] { BlankIcon(def.Prefab) },
             };
-            data.m_shared.m_icons[0].name = def.Prefab;
             Localization.instance.AddWord(def.Token, def.Display);
             db.m_items.Add(go);
         }
+    }
+
+    private static readonly Texture2D Blank = new Texture2D(64, 64);
+
+    /// <summary>Every item's icon (host/items.json's and the mods'): a blank placeholder sprite named as the item.</summary>
+    public static Sprite BlankIcon(string prefab)
+    {
+        Sprite icon = Sprite.Create(Blank, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+        icon.name = prefab;
+        return icon;
     }
 }
 
