@@ -218,6 +218,8 @@ namespace VelriRen.ChatOverhaul
                 // At most MaxGifFrames cells per GIF, because every frame takes its own cell on
                 // the single animation page.
                 int count = Mathf.Min(frames.Count, MaxGifFrames);
+                // A single-frame GIF is placed on a static page, so it takes the static cell height.
+                if (count <= 1) { cellH = StaticCellH; maxW = cellH * MaxAspect; }
                 // Total runs over every decoded frame, not just the kept ones, so count/total
                 // keeps the original loop length. For example, 28 frames of 0.05s last 1.4s;
                 // keeping 14 of them gives 10 fps, still 1.4s per loop. Each delay is floored at
