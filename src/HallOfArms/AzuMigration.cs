@@ -106,8 +106,9 @@ namespace VelriRen.HallOfArms
                 }
                 else
                 {
-                    // No free cell anywhere: put it back where she had it.
-                    item.m_gridPos = from;
+                    // No free cell anywhere: put it back where she had it, or, when an earlier item
+                    // was sent there, into the cell that item left.
+                    item.m_gridPos = FreeFromCell(inv, carried, from);
                     say?.Invoke(who + ": no free cell anywhere, left where AzuEPI had it");
                 }
             }
@@ -165,6 +166,15 @@ namespace VelriRen.HallOfArms
 
             where = null;
             return false;
+        }
+
+        private static Vector2i FreeFromCell(Inventory inv, List<(ItemDrop.ItemData Item, string Key, Vector2i From)> carried, Vector2i from)
+        {
+            var pos = from;
+            ItemDrop.ItemData occupant;
+            while ((occupant = inv.GetItemAt(pos.x, pos.y)) != null)
+                pos = carried.First(c => c.Item == occupant).From;
+            return pos;
         }
 
         private static bool FreeSlotCell(Inventory inv, ArmsEngine.Box box, string slotKey, out Vector2i pos)
