@@ -118,6 +118,7 @@ internal static class LayoutDiscovery
 
     private static readonly List<LayoutTarget> _found = new();
     private static bool _discovered = false;
+    private static Func<Transform> _walkingRoot;
 
     public static void Discover()
     {
@@ -132,6 +133,7 @@ internal static class LayoutDiscovery
             catch { continue; }
             if (root == null) continue;
             // The root itself is never listed, only its descendants, starting at depth 0.
+            _walkingRoot = resolve;
             Walk(root, category, root.name, depth: 0);
         }
 
@@ -161,7 +163,7 @@ internal static class LayoutDiscovery
             // root for Transform.Find.
             string id = pathSoFar + "/" + child.name;
             string localPath = id.Substring(id.IndexOf('/') + 1);
-            var rootResolver = RootResolverFor(category);
+            var rootResolver = _walkingRoot ?? RootResolverFor(category);
             _found.Add(new LayoutTarget
             {
                 Id = id,
