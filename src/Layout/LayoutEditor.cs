@@ -409,8 +409,8 @@ namespace VelriRen.Layout
             Vector2 mouse = e.mousePosition;
 
             // While the cursor is over the editor's menu, hover is cleared and no pick-up happens;
-            // a drag already underway keeps going so it can leave the menu.
-            if (_dragging == null && _menuRect.Contains(mouse)) { _hovered = null; return; }
+            // a drag or resize already underway keeps going so it can leave the menu.
+            if (_dragging == null && _resizing == null && _menuRect.Contains(mouse)) { _hovered = null; return; }
 
             // A click anywhere outside the menu takes the keyboard focus away from its fields.
             if (e.type == EventType.MouseDown && LayoutMenu.HasTextFocus)
