@@ -272,7 +272,7 @@ namespace VelriRen.Layout
             if (PaperdollSkin.Holds(entry.Target.Leaf)) return;
 
             RectTransform rt = Resolve(entry);
-            if (rt == null || entry.Baseline == null) return;
+            if (rt == null || entry.Baseline == null || entry.Baseline.InstanceId != rt.GetInstanceID()) return;
 
             Vector2 position = Vector2.zero;
             bool scaleNonDefault = !Mathf.Approximately(entry.Scale, 1f);
@@ -409,7 +409,7 @@ namespace VelriRen.Layout
             if (!_byId.TryGetValue(target.Id, out Entry entry) || entry.Baseline == null) return;
 
             RectTransform rt = Resolve(entry);
-            if (rt == null || !rt.gameObject.activeInHierarchy) return;
+            if (rt == null || !rt.gameObject.activeInHierarchy || entry.Baseline.InstanceId != rt.GetInstanceID()) return;
 
             Rect aabb = ScreenAabb(rt);
             if (!IsFinite(aabb)) return;
@@ -452,7 +452,7 @@ namespace VelriRen.Layout
             if (!_byId.TryGetValue(target.Id, out Entry entry) || entry.Baseline == null) return;
 
             RectTransform rt = Resolve(entry);
-            if (rt == null || !rt.gameObject.activeInHierarchy) return;
+            if (rt == null || !rt.gameObject.activeInHierarchy || entry.Baseline.InstanceId != rt.GetInstanceID()) return;
 
             Rect aabb = ScreenAabb(rt);
             if (!IsFinite(aabb)) return;
