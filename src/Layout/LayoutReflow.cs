@@ -76,7 +76,10 @@ namespace VelriRen.Layout
                 // The old baseline is kept only for the same object, so the widths are compared in
                 // the same units.
                 if (prior.Container == container && prior.BaselineWidth > 0f)
+                {
                     lattice.BaselineWidth = prior.BaselineWidth;
+                    if (prior.Applied && prior.Valid && lattice.Valid) lattice.OriginalColumns = prior.OriginalColumns;
+                }
             }
             _lattices[id] = lattice;
 
