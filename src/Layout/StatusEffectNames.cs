@@ -87,8 +87,10 @@ namespace VelriRen.Layout
             _rootId = root.GetInstanceID();
             _childCount = root.childCount;
             _torn = false;
-            // Baselines are re-read from the current rotations, so a label collected while flipped
-            // would take the flipped rotation as its baseline.
+            // Baselines are re-read from the current rotations, so labels still flipped by this
+            // class are first put back on their baselines before being collected again.
+            foreach (Held h in _held)
+                if (h.Transform != null && h.Transform.localRotation == h.Baseline * Flip) h.Transform.localRotation = h.Baseline;
             _held.Clear();
 
             foreach (TMP_Text label in root.GetComponentsInChildren<TMP_Text>(true))
