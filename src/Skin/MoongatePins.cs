@@ -106,7 +106,7 @@ namespace VelriRen.Skin
                     if (!string.Equals(kind, "Moongate", StringComparison.OrdinalIgnoreCase))
                         continue;
 
-                    string name = (string)pin["Name"] ?? "";
+                    string name = (string)pin.GetValue("name", StringComparison.OrdinalIgnoreCase) ?? "";
                     if (string.IsNullOrEmpty(name)) name = "Moongate";
 
                     // Coordinates are parsed with the invariant culture, so a comma-decimal system
