@@ -189,6 +189,8 @@ internal static class PaperdollSkin
 
         if (s.Figure != null)
         {
+            s.Figure.anchorMin = s.FigureAnchorMin;
+            s.Figure.anchorMax = s.FigureAnchorMax;
             s.Figure.pivot = s.FigurePivot;
             s.Figure.sizeDelta = s.FigureSizeDelta;
             s.Figure.anchoredPosition = s.FigureAnchoredPosition;
@@ -357,6 +359,8 @@ internal static class PaperdollSkin
             FigureSizeDelta = figure.sizeDelta,
             FigureAnchoredPosition = figure.anchoredPosition,
             FigurePivot = figure.pivot,
+            FigureAnchorMin = figure.anchorMin,
+            FigureAnchorMax = figure.anchorMax,
             FigureAspect = aspect,
             Name = preview.Find(NameName) as RectTransform,
         };
@@ -1354,6 +1358,8 @@ internal static class PaperdollSkin
         public Vector2 FigureSizeDelta;
         public Vector2 FigureAnchoredPosition;
         public Vector2 FigurePivot;
+        public Vector2 FigureAnchorMin;
+        public Vector2 FigureAnchorMax;
         public float FigureAspect;
         public RectTransform? Name;
         public Vector2 NameAnchorMin;
