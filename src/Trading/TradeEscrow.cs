@@ -101,7 +101,8 @@ namespace VelriRen.Trading
                 // and we must not let the receiver leave with it.
                 if (deposit.Partner != party) continue;
                 if (deposit.Collected) continue;
-                if (!_deposits.ContainsKey(deposit.Partner)) continue;
+                Deposit own;
+                if (!_deposits.TryGetValue(deposit.Partner, out own) || own.Partner != deposit.Party) continue;
                 result.Add(deposit);
             }
             return result;
@@ -165,7 +166,8 @@ namespace VelriRen.Trading
             foreach (KeyValuePair<long, Deposit> entry in _deposits)
             {
                 Deposit deposit = entry.Value;
-                if (_deposits.ContainsKey(deposit.Partner)) continue; // matched - the normal path
+                Deposit other;
+                if (_deposits.TryGetValue(deposit.Partner, out other) && other.Partner == deposit.Party) continue; // matched - the normal path
                 if ((now - new DateTime(deposit.DepositedAtUtcTicks)).TotalSeconds < UnmatchedTimeoutSeconds) continue;
 
                 (expired ?? (expired = new List<long>())).Add(entry.Key);
