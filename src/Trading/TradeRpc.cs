@@ -303,12 +303,13 @@ namespace VelriRen.Trading
 
             // Re-checked at the last moment rather than trusting what the rows said when ready
             // was last pressed - something may have moved since.
-            foreach (var item in MyOfferSources)
+            for (int i = 0; i < MyOfferSources.Count; i++)
             {
-                if (!inventory.ContainsItem(item))
+                var item = MyOfferSources[i];
+                if (!inventory.ContainsItem(item) || item.m_stack != MyOffer[i].Stack)
                 {
                     _settled = false;
-                    Cancel("one of your items is no longer in your inventory");
+                    Cancel("one of your items is no longer in your inventory as offered");
                     return;
                 }
             }
