@@ -104,10 +104,48 @@ namespace VikingOS.Tests
                 Assert.DoesNotContain("\"id\"", File.ReadAllText(Path.Combine(Dir, "trades.json")));
                 string id = Regex.Match(escrow, "\"id\": \"([^\"]+)\"").Groups[1].Value;
                 Assert.Contains(id, File.ReadAllText(Path.Combine(Dir, "trade-inbox.json")));
+
+                // Ghost's deposit for us comes while ours is held for Ghost2: it is not ours to take, and after the timeout it goes back to Ghost.
+                const long ghost2 = 777000111333L;
+                ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Ghost2", m_characterID = new ZDOID(ghost2, 1U) });
+                long self = ZNet.GetUID();
+                _game.Run("spawn Stone 2");
+                int stone = Count("Stone");
+                From(ghost2, "VikingOS_TradeInvite", "Ghost2");
+                _game.Run("click Accept");
+                _game.Run("drag Stone Drag items here");
+                From(ghost2, "VikingOS_TradeOffer", TradeItem.Write(new System.Collections.Generic.List<TradeItem>()), 1);
+                _game.Run("click Confirm this trade");
+                From(ghost, "VikingOS_TradeDeposit", self, "Ghost", TradeItem.Write(new System.Collections.Generic.List<TradeItem> { new TradeItem { PrefabName = "Wood", Stack = 4 } }));
+                int wood = Count("Wood");
+                _game.Host.Player.SetLocalPlayer();
+                Assert.Equal(wood, Count("Wood"));
+                TradeEscrow.ForTesting.Backdate(TradeEscrow.ForTesting.Find(ghost), 91);
+                TradeEscrow.ForTesting.Backdate(TradeEscrow.ForTesting.Find(self), 91);
+                string swept = _game.Run("frames 160");
+                Assert.Contains("trade: Ghost (" + ghost.ToString("x") + ") waited 90s", swept);
+                _game.Host.Player.SetLocalPlayer();
+                Assert.Equal(stone, Count("Stone"));
+                From(ghost, "VikingOS_TradeClaim");
+                From(ghost, "VikingOS_TradeAck", ghost);
+                Assert.Contains("escrow is holding 0 deposit(s) now.", _game.Run("vikingos_tradetest claim"));
+
+                // A stack that grows after it was offered is no longer the offer: confirming cancels and takes nothing.
+                _game.Run("spawn Resin 3");
+                From(ghost, "VikingOS_TradeInvite", "Ghost");
+                _game.Run("click Accept");
+                _game.Run("drag Resin Drag items here");
+                _game.Run("spawn Resin 2");
+                int resin = Count("Resin");
+                From(ghost, "VikingOS_TradeOffer", TradeItem.Write(new System.Collections.Generic.List<TradeItem>()), 1);
+                _game.Run("click Confirm this trade");
+                Assert.Equal("Trade cancelled: one of your items is no longer in your inventory as offered", TradeRpc.Status);
+                Assert.Equal(resin, Count("Resin"));
+                Assert.Empty(TradeEscrow.ForTesting.All());
             }
             finally
             {
-                ZNet.instance.m_players.RemoveAll(p => p.m_characterID.UserID == ghost);
+                ZNet.instance.m_players.RemoveAll(p => p.m_characterID.UserID == ghost || p.m_characterID.UserID == 777000111333L);
                 if (TradeRpc.Busy) TradeRpc.ResetSession();
                 _game.CloseInventory();
             }
