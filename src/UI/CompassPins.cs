@@ -111,7 +111,7 @@ namespace VelriRen.UI
                 if (bearing < 0f) bearing += 360f;
 
                 var tint = shareType ? shared : Color.white;
-                if (pin.m_checked) tint.a *= 0.45f;   // Valheim's own "this one is done" treatment
+                if (pin.m_checked) tint.a *= CheckedFade;   // Valheim's own "this one is done" treatment
 
                 _scratch.Add(new Mark
                 {
