@@ -86,7 +86,7 @@ namespace VelriRen.UI
             _backgrounds.Clear();
             _nextRescan = 0f;
             _builtOnFrame = -1;
-            _tracedFrameCount = -1;
+            _tracedSignature = -1;
             _scannedOverlay = null;
             // -1 never equals a real signature (0 to 15), so the next RescanIfDue always rescans.
             _scannedPanels = -1;
@@ -117,7 +117,7 @@ namespace VelriRen.UI
 
                 for (int i = 0; i < _frames.Count; i++) SharedUI.GiltFrameTheme.DrawFrame(_frames[i]);
             }
-            catch (Exception e) { Log.LogError((object)(string.Format("{0} failed (non-fatal, inventory frame hidden this frame). Reason: {1}", (object)"Draw", (object)(object)e))); }
+            catch (Exception e) { Log.LogError(string.Format("{0} failed (non-fatal, inventory frame hidden this frame). Reason: {1}", "Draw", e)); }
         }
 
         private static void Rebuild()
@@ -138,7 +138,7 @@ namespace VelriRen.UI
             {
                 _backgrounds.Clear();
                 _nextRescan = 0f;
-                _tracedFrameCount = -1;
+                _tracedSignature = -1;
                 // Drop the cached overlay with the background list: they only
                 // ever refresh together.
                 _scannedOverlay = null;
@@ -307,7 +307,7 @@ namespace VelriRen.UI
         private static readonly List<Cluster> _clusters = new List<Cluster>();
         private static readonly List<Rect> _frames = new List<Rect>();
         private static int _builtOnFrame = -1;
-        private static int _tracedFrameCount = -1;
+        private static int _tracedSignature = -1;
         private static int _scannedPanels = -1;
 
         private static void MergeClusters()
@@ -380,16 +380,15 @@ namespace VelriRen.UI
         private static void TraceIfChanged()
         {
             // Change detector for the trace: folds frame count, background count and each rounded
-            // frame rect into one int. The field name says frame count but it holds this
-            // signature; -1 forces the next trace.
+            // frame rect into one int, kept in _tracedSignature; -1 forces the next trace.
             int sig = _frames.Count * 397 ^ _backgrounds.Count;
             for (int i = 0; i < _frames.Count; i++)
             {
                 Rect f = _frames[i];
                 sig = sig * 31 ^ Mathf.RoundToInt(f.x) * 7 ^ Mathf.RoundToInt(f.y) * 13 ^ Mathf.RoundToInt(f.width) * 17 ^ Mathf.RoundToInt(f.height) * 23;
             }
-            if (sig == _tracedFrameCount) return;
-            _tracedFrameCount = sig;
+            if (sig == _tracedSignature) return;
+            _tracedSignature = sig;
 
             InventoryGui gui = InventoryGui.instance;
             Diagnostics.Trace(() =>
