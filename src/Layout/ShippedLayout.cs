@@ -235,7 +235,7 @@ internal sealed class ShippedLayout
                 try
                 {
                     using (var probe = typeof(ShippedLayout).Assembly.GetManifestResourceStream(_resourceName))
-                        _available = (bool?)(probe != null);
+                        _available = probe != null;
                 }
                 catch { _available = false; }
             }
