@@ -371,13 +371,13 @@ namespace VelriRen.Layout
             _handles.Clear();
             foreach (LayoutTarget target in LayoutEngine.Targets)
             {
-                if (!LayoutEngine.TryGetScreenRect(target, out Rect frag, out Vector2 unitsPerPixel))
+                if (!LayoutEngine.TryGetScreenRect(target, out Rect screenRect, out Vector2 unitsPerPixel))
                 {
                     continue;
                 }
                 // Screen rectangles come with y measured from the bottom; IMGUI measures from the
                 // top, so y becomes Screen.height - yMax.
-                Rect gui = new Rect(frag.x, Screen.height - frag.yMax, frag.width, frag.height);
+                Rect gui = new Rect(screenRect.x, Screen.height - screenRect.yMax, screenRect.width, screenRect.height);
                 if (gui.width < HandleMinSize)
                 {
                     // A small panel's hit box is widened around its centre to HandleMinSize.
@@ -689,11 +689,11 @@ namespace VelriRen.Layout
         /// matters.</summary>
         private static bool SectionModeWanted(Event e)
         {
-            bool p = ConfigManager.layoutSectionMode == null || ConfigManager.layoutSectionMode.Value;
+            bool sectionSetting = ConfigManager.layoutSectionMode == null || ConfigManager.layoutSectionMode.Value;
             // Holding shift flips section mode either way: with the setting on, shift grabs single
             // panels; with it off, shift grabs whole groups. A null event counts as no shift.
-            bool ctrl = e != null && e.shift;
-            return p != ctrl;
+            bool shiftHeld = e != null && e.shift;
+            return sectionSetting != shiftHeld;
         }
 
         /// <summary>
