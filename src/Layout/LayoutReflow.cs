@@ -42,13 +42,13 @@ namespace VelriRen.Layout
         {
             if (!ConfigManager.layoutReflowGrids.Value) return;
 
-            int node = container.childCount;
+            int childCount = container.childCount;
             int live, first;
             Survey(container, out live, out first);
 
             Lattice prior;
             if (_lattices.TryGetValue(id, out prior)
-                && prior.ChildCount == node
+                && prior.ChildCount == childCount
                 && prior.LiveChildren == live
                 && prior.FirstChildId == first)
             {
@@ -61,7 +61,7 @@ namespace VelriRen.Layout
             // A container that is not a grid still gets a record, with Valid false, so the next
             // call with the same shape returns early instead of deriving again.
             Lattice lattice = Derive(container) ?? new Lattice();
-            lattice.ChildCount = node;
+            lattice.ChildCount = childCount;
             lattice.LiveChildren = live;
             lattice.FirstChildId = first;
             lattice.Container = container;
