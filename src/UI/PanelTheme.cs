@@ -155,10 +155,10 @@ namespace VelriRen.UI
                     bool already = _swapped.ContainsKey(image);
                     // A vanilla wooden panel is picked out by sprite name; the "_mask" variants
                     // are masks, not backgrounds, and are left alone.
-                    bool ours = image.sprite != null && image.sprite.name.StartsWith("woodpanel", System.StringComparison.Ordinal) && !image.sprite.name.EndsWith("_mask", System.StringComparison.Ordinal);
+                    bool woodPanel = image.sprite != null && image.sprite.name.StartsWith("woodpanel", System.StringComparison.Ordinal) && !image.sprite.name.EndsWith("_mask", System.StringComparison.Ordinal);
                     // An image is themed only if it is already recorded or still shows a vanilla
                     // panel sprite. Any other image under the root is left as it is.
-                    if (!already && !ours) continue;
+                    if (!already && !woodPanel) continue;
 
                     // The original is recorded only the first time. A second Apply() must not
                     // record our own sprite as the "original", or Restore() could not bring back
@@ -224,10 +224,9 @@ namespace VelriRen.UI
             bool container = IsUnderContainer(image);
             // Skin art is used only for large panels. The container key is tried before the
             // inventory key, for every panel.
-            Sprite artSprite = !tiny
+            Sprite panelArt = !tiny
                 ? (UoArtSkin.SpriteFor("container.panel") ?? UoArtSkin.SpriteFor("inventory.panel"))
                 : null;
-            Sprite panelArt = artSprite;
             if (panelArt != null && !container) _skinSwapped = true;
 
             // Material is cleared and colour set to white so that the generated colours show as
@@ -277,10 +276,10 @@ namespace VelriRen.UI
             if (image == null) return _vanillaPanel;
             Rect sizing = image.rectTransform.rect;
             bool tiny = Mathf.Min(sizing.width, sizing.height) < 120f;
-            Original badge = tiny ? _vanillaBadge : _vanillaPanel;
+            Original matching = tiny ? _vanillaBadge : _vanillaPanel;
             // Prefers the original of matching size, then either one, so a badge can still be
             // restored from a panel original when no badge was seen.
-            return badge ?? _vanillaPanel ?? _vanillaBadge;
+            return matching ?? _vanillaPanel ?? _vanillaBadge;
         }
 
         static void PutBack(UnityEngine.UI.Image image, Original original)
