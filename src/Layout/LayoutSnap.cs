@@ -99,8 +99,8 @@ namespace VelriRen.Layout
                 if (exclude != null && (t.Id.StartsWith(exclude.Id + "/", System.StringComparison.Ordinal)
                     || exclude.Id.StartsWith(t.Id + "/", System.StringComparison.Ordinal))) continue;
 
-                Rect screen; Vector2 effectiveness;
-                if (!LayoutEngine.TryGetScreenRect(t, out screen, out effectiveness)) continue;
+                Rect screen; Vector2 unitsPerPixel;
+                if (!LayoutEngine.TryGetScreenRect(t, out screen, out unitsPerPixel)) continue;
 
                 // The screen rect is flipped to a top-left origin, which matches the GUI
                 // coordinates the widget rects use.
