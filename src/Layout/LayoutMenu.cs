@@ -516,8 +516,8 @@ namespace VelriRen.Layout
             }
 
             float y = area.y;
-            float go = GiltFrameTheme.S(96f);
-            float ig = GiltFrameTheme.S(112f);
+            float deselectW = GiltFrameTheme.S(96f);
+            float sectionW = GiltFrameTheme.S(112f);
 
             // The name and "Whole panel" share one line. The Whole panel button only means anything when
             // there is a section above what is selected, so it is enabled then and greyed out otherwise.
@@ -526,9 +526,9 @@ namespace VelriRen.Layout
             // disabled.
             bool hasEnclosing = section != null && section != _selected;
 
-            GiltFrameTheme.DrawShadowed(new Rect(area.x, y, area.width - go - ig - gap * 2f, rowH), _selected.Label, GiltFrameTheme.Header);
+            GiltFrameTheme.DrawShadowed(new Rect(area.x, y, area.width - deselectW - sectionW - gap * 2f, rowH), _selected.Label, GiltFrameTheme.Header);
             GUI.enabled = hasEnclosing;
-            if (GUI.Button(new Rect(area.xMax - go - ig - gap, y, ig, rowH), hasEnclosing ? "▣ " + Shorten(section.Label, 12) : "▣ Whole panel", GiltFrameTheme.Button))
+            if (GUI.Button(new Rect(area.xMax - deselectW - sectionW - gap, y, sectionW, rowH), hasEnclosing ? "▣ " + Shorten(section.Label, 12) : "▣ Whole panel", GiltFrameTheme.Button))
             {
                 SelectFromList(section);
                 GUI.enabled = true;
@@ -537,7 +537,7 @@ namespace VelriRen.Layout
                 return;
             }
             GUI.enabled = true;
-            if (GUI.Button(new Rect(area.xMax - go, y, go, rowH), "Deselect", GiltFrameTheme.Button))
+            if (GUI.Button(new Rect(area.xMax - deselectW, y, deselectW, rowH), "Deselect", GiltFrameTheme.Button))
             {
                 Deselect();
                 return;
@@ -562,7 +562,7 @@ namespace VelriRen.Layout
             float x = Field(new Rect(area.x, y, half, rowH), "X", offset.x, "x");
             // Both numbers are read from this frame before any change is applied, so one edit does
             // not feed into the other box.
-            float row2 = Field(new Rect(area.x + half + gap, y, half, rowH), "Y", offset.y, "y");
+            float newY = Field(new Rect(area.x + half + gap, y, half, rowH), "Y", offset.y, "y");
             y += rowH + gap;
 
             float w = Field(new Rect(area.x, y, half, rowH), "W", size.x, "w");
@@ -575,7 +575,7 @@ namespace VelriRen.Layout
 
             // Each edit is applied as a change from the value read this frame, so X=12 typed over
             // 10 nudges by 2 rather than setting 12 directly.
-            if (x != offset.x || row2 != offset.y) { LayoutEngine.Nudge(_selected, new Vector2(x - offset.x, row2 - offset.y)); Commit(); }
+            if (x != offset.x || newY != offset.y) { LayoutEngine.Nudge(_selected, new Vector2(x - offset.x, newY - offset.y)); Commit(); }
             // Size is applied as a delta to Resize with a zero anchor delta, so only width and
             // height change.
             if (w != size.x || h != size.y) { LayoutEngine.Resize(_selected, new Vector2(w - size.x, h - size.y), Vector2.zero); Commit(); }
