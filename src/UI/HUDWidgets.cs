@@ -570,14 +570,14 @@ namespace VelriRen.UI
             float marker = Px(8f, scale);
             float indent = Px(6f, scale);
             // Width floor and cap of the text column.
-            float fh = Px(150f, scale);
+            float minInner = Px(150f, scale);
             float maxInner = Px(320f, scale);
             float blockGap = Px(8f, scale);
             float lineH = TextHeight(_qLine) + Px(2f, scale);
             float headH = TextHeight(_qHead) + Px(3f, scale);
 
             // Size to the widest pinned row, clipped to the cap like every other widget.
-            float innerW = fh;
+            float innerW = minInner;
             float innerH = 0;
             for (int b = 0; b < blocks.Count; b++)
             {
