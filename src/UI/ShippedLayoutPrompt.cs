@@ -79,8 +79,8 @@ namespace VelriRen.UI
             // After Try, the window shows only a Done button.
             if (_result != null)
             {
-                float centered = SharedUI.GiltFrameTheme.S(120f);
-                if (GUI.Button(new Rect(r.center.x - centered * 0.5f, y, centered, buttonH), "Done", SharedUI.GiltFrameTheme.Primary))
+                float doneW = SharedUI.GiltFrameTheme.S(120f);
+                if (GUI.Button(new Rect(r.center.x - doneW * 0.5f, y, doneW, buttonH), "Done", SharedUI.GiltFrameTheme.Primary))
                 {
                     _result = null;
                     _asking = null;
