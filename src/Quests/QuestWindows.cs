@@ -1338,7 +1338,7 @@ internal static class QuestWindows
         else
         {
             string? selectedId = SelectedId(journal);
-            float box16 = GiltFrameTheme.S(14f);
+            float checkboxSize = GiltFrameTheme.S(14f);
             for (int i = 0; i < journal.Active.Count; i++)
             {
                 JournalQuest quest = journal.Active[i];
@@ -1372,7 +1372,7 @@ internal static class QuestWindows
                 }
                 if (pinnable)
                 {
-                    DrawCheckbox(new Rect(row.x + GiltFrameTheme.S(9f), row.y + (row.height - box16) * 0.5f, box16, box16), pinned);
+                    DrawCheckbox(new Rect(row.x + GiltFrameTheme.S(9f), row.y + (row.height - checkboxSize) * 0.5f, checkboxSize, checkboxSize), pinned);
                 }
 
                 string tag = quest.IsReady ? "ready" : quest.IsRetired ? "gone" : "";
