@@ -48,13 +48,13 @@ namespace VelriRen.Skin {
                 Box n = neighbours[i];
                 float nx = n.CentreX, ny = n.CentreY;
                 // Edges that only touch do not count as overlap, since both tests are strict.
-                bool beside = n.Right > box.Left && n.Left < box.Right;
-                bool above = n.Top > box.Bottom && n.Bottom < box.Top;
+                bool overlapsX = n.Right > box.Left && n.Left < box.Right;
+                bool overlapsY = n.Top > box.Bottom && n.Bottom < box.Top;
                 // Only the neighbour's centre decides its side, so one straddling the box's centre
                 // line is ignored for that edge.
-                if (nx > cx && above) right = Math.Min(right, n.Left);
-                if (ny > cy && beside) top = Math.Min(top, n.Bottom);
-                if (ny < cy && beside) bottom = Math.Max(bottom, n.Top);
+                if (nx > cx && overlapsY) right = Math.Min(right, n.Left);
+                if (ny > cy && overlapsX) top = Math.Min(top, n.Bottom);
+                if (ny < cy && overlapsX) bottom = Math.Max(bottom, n.Top);
             }
             area = new Box(
                 panel.Left + inset,
