@@ -309,7 +309,7 @@ namespace VelriRen.Quests
                 case JTokenType.Float:
                     // A Float token is rounded here; it can't be cast directly without the same
                     // wrapping risk as an integer.
-                    var f = (double)(double)t;
+                    var f = (double)t;
                     if (double.IsNaN(f)) return fallback;
                     // Infinities saturate through these comparisons. Math.Round rounds half to
                     // even, so 2.5 becomes 2 and 3.5 becomes 4.

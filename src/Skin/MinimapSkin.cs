@@ -134,7 +134,7 @@ namespace VelriRen.Skin
 
             // The side in metres is texture pixels times metres per pixel, for example 2048 px at
             // 12 m gives 24576 m.
-            float side = minimap.m_textureSize * (float)minimap.m_pixelSize;
+            float side = minimap.m_textureSize * minimap.m_pixelSize;
             // Sizes outside 1000..200000 m are treated as no map at all, so the vanilla texture is
             // kept rather than stretching the picture over a nonsense square.
             if (side <= 1000f || side >= 200000f) return null; // nothing sensible to draw it across

@@ -1186,7 +1186,7 @@ internal static class PaperdollSkin
                 // tall, so the rows are 66.32 apart.
                 float x = right.x + 12f + width * 0.5f;
                 Vector3 topEdge = preview.TransformPoint(new Vector3(area.center.x, area.yMax, 0f));
-                float y = ((Vector2)parent.InverseTransformPoint(topEdge)).y - 36f - extra * (height + 10f);
+                float y = parent.InverseTransformPoint(topEdge).y - 36f - extra * (height + 10f);
                 Vector2 delta = Vector2.Scale(Vector2.one * 0.5f - parent.pivot, parent.rect.size);
                 SetIfChanged(
                     slot.Rect,
