@@ -487,9 +487,9 @@ internal static class PaperdollSkin
             float lift = hasTitle ? plaque.height * k * NameLift : 0f;
             // Shift by the centre of the drawn letters, so the ink rather than the line box
             // sits centred in the field.
-            float descender = s.NameText != null ? NameInkOffset(s) : 0f;
+            float inkCentre = s.NameText != null ? NameInkOffset(s) : 0f;
             Vector2 namePosition = CentredOn(plaque, artW, artH, k) + new Vector2(0f, lift) -
-                                   new Vector2(0f, descender);
+                                   new Vector2(0f, inkCentre);
             SetIfChanged(
                 s.Name,
                 anchorMin: Vector2.one * 0.5f,
@@ -567,9 +567,9 @@ internal static class PaperdollSkin
                 s.PlayerBkg.GetWorldCorners(corners);
                 Vector3 lower = parent.InverseTransformPoint(corners[0]);
                 Vector3 upper = parent.InverseTransformPoint(corners[2]);
-                float redLeft = Mathf.Min(lower.x, upper.x);
-                float redBottom = Mathf.Min(lower.y, upper.y);
-                float redTop = Mathf.Max(lower.y, upper.y);
+                float neighbourLeft = Mathf.Min(lower.x, upper.x);
+                float neighbourBottom = Mathf.Min(lower.y, upper.y);
+                float neighbourTop = Mathf.Max(lower.y, upper.y);
                 float craftingLeft;
                 if (gui != null && gui.m_crafting != null)
                 {
@@ -583,12 +583,12 @@ internal static class PaperdollSkin
                     craftingLeft = -parent.rect.width * parent.pivot.x;
                 }
 
-                areaLeft = redLeft + AreaInset;
+                areaLeft = neighbourLeft + AreaInset;
                 areaRight = craftingLeft - AreaGap;
                 // 96 and 46 units are kept clear below and above, measured from the neighbour
                 // panel's bottom and top.
-                areaBottom = redBottom + 96f;
-                areaTop = redTop - 46f;
+                areaBottom = neighbourBottom + 96f;
+                areaTop = neighbourTop - 46f;
             }
             else
             {
