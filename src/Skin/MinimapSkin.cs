@@ -282,8 +282,8 @@ namespace VelriRen.Skin
             for (int y = 0; y < PictureSize; y++)
             {
                 // Picture rows run from the top, which is north.
-                float north2 = north - (y + 0.5f) * metresPerPx + half;
-                int row = Mathf.FloorToInt(north2 / pixelZ);
+                float fromNorth = north - (y + 0.5f) * metresPerPx + half;
+                int row = Mathf.FloorToInt(fromNorth / pixelZ);
                 if (row < 0 || row >= ch) continue;   // off the map, not drawn there: ocean colour
                 // Source rows count from the bottom, so row 0, the northernmost, reads the last
                 // row of the source array.
@@ -294,8 +294,8 @@ namespace VelriRen.Skin
                 {
                     // The pixel's world x is measured from the west edge to give a column from the
                     // left.
-                    float west2 = (x + 0.5f) * metresPerPx - half - west;
-                    int column = Mathf.FloorToInt(west2 / pixelX);
+                    float fromWest = (x + 0.5f) * metresPerPx - half - west;
+                    int column = Mathf.FloorToInt(fromWest / pixelX);
                     if (column < 0 || column >= cw) continue;
                     Color32 land = src[srcRow + column];
                     // Transparent and half-transparent source pixels become ocean, so the RGB24
