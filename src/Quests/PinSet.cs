@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 namespace VelriRen.Quests
 {
     /// <summary>
-    /// The quests a player has pinned to the on-screen tracker (QOL-2, CONTENT.md §3.3): a bounded set of quest ids, not an
+    /// The quests a player has pinned to the on-screen tracker: a bounded set of quest ids, not an
     /// open-ended one, stored as a JSON array of ids.
     /// </summary>
     internal sealed class PinSet
@@ -62,7 +62,7 @@ namespace VelriRen.Quests
         }
 
         /// <summary>
-        /// Drops every pin whose id is not in <paramref name="keep"/> — the §3.5 "when content is removed" case, where a
+        /// Drops every pin whose id is not in <paramref name="keep"/> — the "when content is removed" case, where a
         /// quest's JSON disappears and its pin must go rather than point at nothing. Returns how many were dropped.
         /// </summary>
         public int Prune(IEnumerable<string> keep)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace VelriRen.Quests
 {
     /// <summary>
-    /// Builds the tracker's blocks from the live journal and the pinned set (QOL-2): the quests the player has pinned, in their
+    /// Builds the tracker's blocks from the live journal and the pinned set: the quests the player has pinned, in their
     /// current (most-advanced) order, capped so the on-screen block stays a block rather than a wall. A pinned id that is no
     /// longer active — the quest is long-complete, or retired by a config change — contributes nothing; the pin itself is kept
     /// (quests come back).
