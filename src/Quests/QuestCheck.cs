@@ -29,9 +29,7 @@ namespace VelriRen.Quests
                 + OnOff(ConfigManager.hudQuestTracker) + ", journal key "
                 + ConfigManager.questJournalKey.Value);
 
-            // Describe is held in a local before printing.
-            var windows = QuestWindows.Describe();
-            say("  windows      : " + windows);
+            say("  windows      : " + QuestWindows.Describe());
 
             // Live values are read only when the facade is bound.
             if (IxtalixQuestBridge.Bound)
