@@ -45,8 +45,8 @@ namespace VelriRen.Quests
                 case "item":
                     // A readable label is preferred over the prefab name. Count is always at least
                     // 1 from the parser.
-                    var who = r.Label.Length > 0 ? r.Label : r.Prefab;
-                    what = who.Length == 0 ? "an item" : r.Count.ToString(CultureInfo.InvariantCulture) + " " + who;
+                    var itemName = r.Label.Length > 0 ? r.Label : r.Prefab;
+                    what = itemName.Length == 0 ? "an item" : r.Count.ToString(CultureInfo.InvariantCulture) + " " + itemName;
                     break;
                 case "skill_xp":
                     var skill = r.Label.Length > 0 ? r.Label : r.Skill;
