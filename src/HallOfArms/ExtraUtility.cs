@@ -197,15 +197,15 @@ namespace VelriRen.HallOfArms
                 // the player.
                 foreach (var status in _ours)
                     if (!wanted.Contains(status) && !__instance.m_equipmentStatusEffects.Contains(status))
-                        ((Character)__instance).m_seman.RemoveStatusEffect(status.NameHash(), false);
+                        __instance.m_seman.RemoveStatusEffect(status.NameHash(), false);
                 _ours.Clear();
                 foreach (var status in wanted)
                 {
                     if (!__instance.m_equipmentStatusEffects.Contains(status))
                     {
                         // An effect already active, from any source, is not added again.
-                        if (!((Character)__instance).m_seman.HaveStatusEffect(status.NameHash()))
-                            ((Character)__instance).m_seman.AddStatusEffect(status, false, 0, 0f, MagicSkill.None);
+                        if (!__instance.m_seman.HaveStatusEffect(status.NameHash()))
+                            __instance.m_seman.AddStatusEffect(status, false, 0, 0f, MagicSkill.None);
                         _ours.Add(status);
                     }
                 }
