@@ -145,7 +145,7 @@ namespace VelriRen.Trading
         {
             // The loop works on a snapshot of the items, so what it checks does not change while
             // the test runs.
-            List<ItemDrop.ItemData> all = new List<ItemDrop.ItemData>(((Humanoid)Player.m_localPlayer).GetInventory().GetAllItems());
+            List<ItemDrop.ItemData> all = new List<ItemDrop.ItemData>(Player.m_localPlayer.GetInventory().GetAllItems());
             report.Line(string.Format("roundtrip: {0} item(s) in your inventory.", all.Count));
 
             int tested = 0, skipped = 0;
@@ -253,7 +253,7 @@ namespace VelriRen.Trading
         static void RunSwap(TestReport report, int count, bool alsoTestDupe)
         {
             Player player = Player.m_localPlayer;
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             long self = ZNet.GetUID();
 
             // Escrow tells the two sides apart only by uid. If ours equals PartnerUid, Find(self)
@@ -374,7 +374,7 @@ namespace VelriRen.Trading
         static void Refund(TestReport report, int count)
         {
             Player player = Player.m_localPlayer;
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             long self = ZNet.GetUID();
 
             string note;
@@ -439,7 +439,7 @@ namespace VelriRen.Trading
         static void Claim(TestReport report)
         {
             Player player = Player.m_localPlayer;
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             Dictionary<string, int> before = Signature(inventory);
 
             report.Line(string.Format("claim: escrow is holding {0} deposit(s) before the ask.", TradeEscrow.Count));
