@@ -150,7 +150,7 @@ namespace VelriRen.HallOfArms
             _standalone = alone;
             ReturnCells(gui);
 
-            Transform root = alone ? (Transform)HallOfArmsWindow.CanvasTransform
+            Transform root = alone ? HallOfArmsWindow.CanvasTransform
                                    : gui.m_inventoryRoot;
             if (root != null && _panel.parent != root) _panel.SetParent(root, false);
 
@@ -641,10 +641,10 @@ namespace VelriRen.HallOfArms
             RefreshHand(_off, p.m_leftItem ?? p.m_hiddenLeftItem, dragging,
                 glow && bodyFits && IsLeftHanded(dragging));
 
-            string func = p.GetPlayerName();
+            string playerName = p.GetPlayerName();
             _title.text = "HALL OF ARMS";
 
-            _name.text = func;
+            _name.text = playerName;
             string title = Skin.IxtalixTitle.LocalTitle();
             _subtitle.text = string.IsNullOrEmpty(title) ? "" : title;
 
@@ -705,12 +705,12 @@ namespace VelriRen.HallOfArms
             ItemDrop.ItemData item = gui.m_dragItem;
 
             ArmsEngine.Box box = ArmsEngine.PlayerBox;
-            SlotDef socket = SlotRegistry.HomeOf(item);
-            if (socket == null)
+            SlotDef home = SlotRegistry.HomeOf(item);
+            if (home == null)
                 foreach (SlotDef def in SlotRegistry.All)
-                    if (def.Kind == SlotKind.Holder && SlotRegistry.CanHold(def, item)) { socket = def; break; }
+                    if (def.Kind == SlotKind.Holder && SlotRegistry.CanHold(def, item)) { home = def; break; }
             int cell;
-            if (socket != null && box != null && box.Cells.TryGet(socket.Key, out cell))
+            if (home != null && box != null && box.Cells.TryGet(home.Key, out cell))
             {
                 Vector2i pos = box.PosOf(cell);
                 ItemDrop.ItemData held = p.GetInventory().GetItemAt(pos.x, pos.y);
@@ -797,10 +797,10 @@ namespace VelriRen.HallOfArms
         {
             if (root == null || gui.m_player == null || gui.m_crafting == null) return;
 
-            Rect pouch = RectIn(root, gui.m_player);
-            Rect grid = RectIn(root, gui.m_crafting);
+            Rect inventoryRect = RectIn(root, gui.m_player);
+            Rect craftingRect = RectIn(root, gui.m_crafting);
 
-            float space = grid.xMin - pouch.xMax - 24f;
+            float space = craftingRect.xMin - inventoryRect.xMax - 24f;
             if (space < 310f) return;
 
             Rect wr = root.rect;
@@ -810,7 +810,7 @@ namespace VelriRen.HallOfArms
 
             _panel.anchorMin = _panel.anchorMax = new Vector2(0.5f, 0.5f);
             _panel.pivot = new Vector2(0.5f, 0.5f);
-            _panel.anchoredPosition = new Vector2((pouch.xMax + grid.xMin) / 2f - wr.center.x, -20f);
+            _panel.anchoredPosition = new Vector2((inventoryRect.xMax + craftingRect.xMin) / 2f - wr.center.x, -20f);
         }
 
         static Rect RectIn(RectTransform root, RectTransform rt)
