@@ -103,14 +103,14 @@ namespace VelriRen.HallOfArms
                 var player = __instance as Player;
                 if (player == null || player != Player.m_localPlayer) return;
                 var inv = player.GetInventory();
-                if (ArmsEngine.Wanted && ArmsEngine.CurrentPlayer == player && ArmsEngine.PlayerBox is ArmsEngine.Box game)
+                if (ArmsEngine.Wanted && ArmsEngine.CurrentPlayer == player && ArmsEngine.PlayerBox is ArmsEngine.Box box)
                 {
                     // The frame is widened to bag plus three slot rows before vanilla checks it;
                     // with bag 4 the height becomes at least 7.
-                    if (inv.GetHeight() < game.BagRows + 3) inv.SetHeight(game.BagRows + 3);
+                    if (inv.GetHeight() < box.BagRows + 3) inv.SetHeight(box.BagRows + 3);
                     // Items beyond row bagRows+3 are moved into the bag; the slot rows themselves
                     // are left alone.
-                    Rescue(inv, game.BagRows, game.BagRows + 3);
+                    Rescue(inv, box.BagRows, box.BagRows + 3);
                 }
                 else if (!ArmsEngine.AzuEpiInstalled && player.m_customData.ContainsKey("VikingOS.SlotLayout"))
                     Rescue(inv, inv.GetHeight(), inv.GetHeight());
@@ -166,9 +166,9 @@ namespace VelriRen.HallOfArms
         private static bool FindEmptySlot_Prefix(Inventory __instance, bool topFirst, ref Vector2i __result)
         {
             // Inventories not governed by the engine keep vanilla behaviour.
-            if (!ArmsEngine.Governs(__instance, out var game)) return true;
+            if (!ArmsEngine.Governs(__instance, out var box)) return true;
             // Empty cells in the slot rows never count, so picked-up items land only in the bag.
-            __result = ArmsEngine.FindBagCell(__instance, game, topFirst);
+            __result = ArmsEngine.FindBagCell(__instance, box, topFirst);
             return false;
         }
 
@@ -177,14 +177,14 @@ namespace VelriRen.HallOfArms
         private static void HaveEmptySlot_Postfix(Inventory __instance, ref bool __result)
         {
             // Overrides vanilla so a free slot cell alone never reports room.
-            if (ArmsEngine.Governs(__instance, out var game)) __result = ArmsEngine.BagFreeCells(__instance, game) > 0;
+            if (ArmsEngine.Governs(__instance, out var box)) __result = ArmsEngine.BagFreeCells(__instance, box) > 0;
         }
 
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.GetEmptySlots))]
         [HarmonyPostfix]
         private static void GetEmptySlots_Postfix(Inventory __instance, ref int __result)
         {
-            if (ArmsEngine.Governs(__instance, out var game)) __result = ArmsEngine.BagFreeCells(__instance, game);
+            if (ArmsEngine.Governs(__instance, out var box)) __result = ArmsEngine.BagFreeCells(__instance, box);
         }
 
         // The space an item can take: free room on stacks of the same name plus the free bag cells.
@@ -192,14 +192,14 @@ namespace VelriRen.HallOfArms
         [HarmonyPostfix]
         private static void CanAddItem_Postfix(Inventory __instance, ItemDrop.ItemData item, int stack, ref bool __result)
         {
-            if (item == null || !ArmsEngine.Governs(__instance, out var game)) return;
+            if (item == null || !ArmsEngine.Governs(__instance, out var box)) return;
             // A stack of 0 or less means the whole item stack.
             if (stack <= 0) stack = item.m_stack;
 
             // Example: 5 of room on partial stacks plus 2 free bag cells at max stack 50 gives 105
             // space.
             int space = __instance.FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel)
-                + ArmsEngine.BagFreeCells(__instance, game) * item.m_shared.m_maxStackSize;
+                + ArmsEngine.BagFreeCells(__instance, box) * item.m_shared.m_maxStackSize;
             __result = space >= stack;
         }
 
@@ -226,13 +226,13 @@ namespace VelriRen.HallOfArms
         {
             // Only adds made by MoveAll into a governed inventory are checked; every other add is
             // left to vanilla.
-            if (_moveAllInto != __instance || !ArmsEngine.Governs(__instance, out var game)) return true;
+            if (_moveAllInto != __instance || !ArmsEngine.Governs(__instance, out var box)) return true;
 
-            int index = game.CellAt(new Vector2i(x, y));
+            int index = box.CellAt(new Vector2i(x, y));
             // Cells outside the slot rows, such as the bag, pass through unchanged.
-            if (index < 0 && !game.InRows(new Vector2i(x, y))) return true;
+            if (index < 0 && !box.InRows(new Vector2i(x, y))) return true;
             // A slot that can hold the item lets the add go ahead.
-            if (index >= 0 && SlotRegistry.CanHold(game.SlotAt(index), item)) return true;
+            if (index >= 0 && SlotRegistry.CanHold(box.SlotAt(index), item)) return true;
 
             // A slot cell that cannot hold the item, or a cell in the rows with no slot:
             // the add is refused and the item stays where it was.
@@ -254,10 +254,10 @@ namespace VelriRen.HallOfArms
 
                 // A drop target in the rows with no slot gives a null def; CanHold on null decides
                 // whether it is refused.
-                if (ArmsEngine.Governs(inv, out var game) && game.InRows(pos))
+                if (ArmsEngine.Governs(inv, out var box) && box.InRows(pos))
                 {
-                    int index = game.CellAt(pos);
-                    var def = index >= 0 ? game.SlotAt(index) : null;
+                    int index = box.CellAt(pos);
+                    var def = index >= 0 ? box.SlotAt(index) : null;
                     if (!SlotRegistry.CanHold(def, item)) return Refuse(def, item, ref __result);
                 }
 
@@ -309,10 +309,10 @@ namespace VelriRen.HallOfArms
                 // ignored.
                 if (player == null || __instance.m_dragGo == null || __instance.m_dragItem == null) return;
                 if (__instance.m_dragInventory != player.GetInventory()) return;
-                if (!ArmsEngine.Governs(player.GetInventory(), out var game)) return;
+                if (!ArmsEngine.Governs(player.GetInventory(), out var box)) return;
 
-                int index = game.CellAt(__instance.m_dragItem.m_gridPos);
-                var def = index >= 0 ? game.SlotAt(index) : null;
+                int index = box.CellAt(__instance.m_dragItem.m_gridPos);
+                var def = index >= 0 ? box.SlotAt(index) : null;
                 // Only an equipped item taken out of a gear cell is recorded; bag and non-gear
                 // cells do nothing.
                 if (def == null || def.Kind != SlotKind.Gear || !player.IsItemEquiped(__instance.m_dragItem)) return;
@@ -342,8 +342,8 @@ namespace VelriRen.HallOfArms
                 // it.
                 if (player == null || item == null || !player.IsItemEquiped(item)) return;
 
-                int index = ArmsEngine.Governs(inv, out var game) ? game.CellAt(__state.Pos) : -1;
-                var def = index >= 0 ? game.SlotAt(index) : null;
+                int index = ArmsEngine.Governs(inv, out var box) ? box.CellAt(__state.Pos) : -1;
+                var def = index >= 0 ? box.SlotAt(index) : null;
                 if (def != null && def.Kind == SlotKind.Gear) return;   // a gear cell keeps its item equipped
 
                 // Passes true so the unequip effects play, then marks the board for redraw.
