@@ -39,16 +39,16 @@ internal static class Loadouts
             // The loop index is copied so each button closure keeps its own row.
             var index = i;
             // Each row is 60 units tall and starts 40 below the intro text; row 2 starts at 160.
-            var d = 40f + i * 60f;
-            HallPage.Text(page, 0f, d, 120f, 22f, 17f,
+            var rowY = 40f + i * 60f;
+            HallPage.Text(page, 0f, rowY, 120f, 22f, 17f,
                 TextAlignmentOptions.Left, HallPage.Ink(true), Names[i]);
-            _summaries[i] = HallPage.Text(page, 0f, d + 22f, 0f, 16f, 12f,
+            _summaries[i] = HallPage.Text(page, 0f, rowY + 22f, 0f, 16f, 12f,
                 TextAlignmentOptions.Left, HallPage.Ink(false), "");
             // The buttons count in from the right: Keep, Wear and Clear end 118, 64 and 16 units
             // from the right edge.
-            HallPage.Button(page, -168f, d + 2f, 50f, 24f, "Keep", () => Keep(index));
-            HallPage.Button(page, -114f, d + 2f, 50f, 24f, "Wear", () => Wear(index));
-            HallPage.Button(page, -60f, d + 2f, 44f, 24f, "Clear", () => Save(index, null));
+            HallPage.Button(page, -168f, rowY + 2f, 50f, 24f, "Keep", () => Keep(index));
+            HallPage.Button(page, -114f, rowY + 2f, 50f, 24f, "Wear", () => Wear(index));
+            HallPage.Button(page, -60f, rowY + 2f, 44f, 24f, "Clear", () => Save(index, null));
         }
 
         Refresh();
@@ -73,8 +73,8 @@ internal static class Loadouts
     private static void Keep(int index)
     {
         var player = Player.m_localPlayer;
-        var strip = ArmsEngine.PlayerBox;
-        if (player == null || strip == null)
+        var box = ArmsEngine.PlayerBox;
+        if (player == null || box == null)
         {
             return;
         }
@@ -84,11 +84,11 @@ internal static class Loadouts
         // Every registry slot that has a cell on the player's box.
         foreach (var s in SlotRegistry.All)
         {
-            if (!strip.Cells.TryGet(s.Key, out var cell))
+            if (!box.Cells.TryGet(s.Key, out var cell))
             {
                 continue;
             }
-            var p = strip.PosOf(cell);
+            var p = box.PosOf(cell);
             var item = player.GetInventory().GetItemAt(p.x, p.y);
             if (item?.m_dropPrefab == null)
             {
