@@ -55,13 +55,13 @@ internal static class HallOfArmsWindow
             // The window may stay open only while the local player is alive, is the player the
             // arms engine tracks, has a player box, and the panel setting is on; a missing setting
             // counts as on.
-            var strip = player != null && !player.IsDead() &&
+            var canOpen = player != null && !player.IsDead() &&
                         ReferenceEquals(ArmsEngine.CurrentPlayer, player) &&
                         ArmsEngine.PlayerBox != null &&
                         (ConfigManager.hallOfArmsPanel?.Value ?? true);
             // Losing the open conditions closes the window before any key is read, so a key press
             // in that frame cannot reopen it.
-            if (_open && (!strip || InventoryGui.IsVisible() || Menu.IsVisible()))
+            if (_open && (!canOpen || InventoryGui.IsVisible() || Menu.IsVisible()))
             {
                 Close();
             }
@@ -69,7 +69,7 @@ internal static class HallOfArmsWindow
             {
                 Close();
             }
-            else if (!_open && strip && Pressed() &&
+            else if (!_open && canOpen && Pressed() &&
                      player!.TakeInput() && !InventoryGui.IsVisible())
             {
                 _open = true;
@@ -83,7 +83,7 @@ internal static class HallOfArmsWindow
 
             // Called every frame, so the focus requests always match the open state, even if
             // something else reset them.
-            Draw(_open);
+            ClaimFocus(_open);
         }
         catch (Exception ex)
         {
@@ -107,10 +107,10 @@ internal static class HallOfArmsWindow
         }
 
         _open = false;
-        Draw(false);
+        ClaimFocus(false);
     }
 
-    private static void Draw(bool on)
+    private static void ClaimFocus(bool on)
     {
         UIFocus.SetWantsCursor(WindowId, on);
         UIFocus.SetBlocksGameInput(WindowId, on);
