@@ -412,9 +412,9 @@ namespace VelriRen.Trading
             if (deposit == null || to == 0) return;
 
             var items = TradeEscrow.ItemsOf(deposit);
-            long forParty = TradeEscrow.PartyOf(deposit);
+            long fromParty = TradeEscrow.PartyOf(deposit);
             ZRoutedRpc.instance.InvokeRoutedRPC(to, RpcDeliver, TradeEscrow.IdOf(deposit),
-                forParty, TradeEscrow.NameOf(deposit), TradeItem.Write(items));
+                fromParty, TradeEscrow.NameOf(deposit), TradeItem.Write(items));
             TradeEscrow.MarkSent(deposit);
             Log.LogInfo($"trade: sent {items.Count} item(s) from {TradeEscrow.NameOf(deposit)} to {to:x}.");
         }
@@ -590,8 +590,8 @@ namespace VelriRen.Trading
                 var built = new List<ItemDrop.ItemData>(items.Count);
                 foreach (var t in items)
                 {
-                    var original = t.Rebuild();
-                    if (original != null) built.Add(original);
+                    var rebuilt = t.Rebuild();
+                    if (rebuilt != null) built.Add(rebuilt);
                     else
                     {
                         Log.LogError($"trade: cannot rebuild \"{t.PrefabName}\" on this client, so the whole delivery is left in escrow.");
