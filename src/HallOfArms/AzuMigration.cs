@@ -96,20 +96,20 @@ namespace VelriRen.HallOfArms
                 var item = c.Item;
                 string key = c.Key;
                 var from = c.From;
-                string who = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name;
+                string itemName = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name;
 
                 if (TryTarget(inv, box, item, key, out var target, out var where))
                 {
                     item.m_gridPos = target;
                     rehoused++;
-                    say?.Invoke(who + ": " + where);
+                    say?.Invoke(itemName + ": " + where);
                 }
                 else
                 {
                     // No free cell anywhere: put it back where she had it, or, when an earlier item
                     // was sent there, into the cell that item left.
                     item.m_gridPos = FreeFromCell(inv, carried, from);
-                    say?.Invoke(who + ": no free cell anywhere, left where AzuEPI had it");
+                    say?.Invoke(itemName + ": no free cell anywhere, left where AzuEPI had it");
                 }
             }
             // A single Changed call follows every move, and it runs even when no item found a new
