@@ -330,8 +330,8 @@ namespace VelriRen.Trading
 
         private static bool CarryingItem()
         {
-            var inv = InventoryGui.instance;
-            return inv != null && inv.m_dragGo != null;
+            var gui = InventoryGui.instance;
+            return gui != null && gui.m_dragGo != null;
         }
 
         /// <summary>
