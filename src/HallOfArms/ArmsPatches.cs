@@ -107,10 +107,10 @@ namespace VelriRen.HallOfArms
                 {
                     // The frame is widened to bag plus three slot rows before vanilla checks it;
                     // with bag 4 the height becomes at least 7.
-                    if (inv.GetHeight() < box.BagRows + 3) inv.SetHeight(box.BagRows + 3);
+                    if (inv.GetHeight() < box.BagRows + ArmsEngine.ArmRows) inv.SetHeight(box.BagRows + ArmsEngine.ArmRows);
                     // Items beyond row bagRows+3 are moved into the bag; the slot rows themselves
                     // are left alone.
-                    Rescue(inv, box.BagRows, box.BagRows + 3);
+                    Rescue(inv, box.BagRows, box.BagRows + ArmsEngine.ArmRows);
                 }
                 else if (!ArmsEngine.AzuEpiInstalled && player.m_customData.ContainsKey("VikingOS.SlotLayout"))
                     Rescue(inv, inv.GetHeight(), inv.GetHeight());
