@@ -855,8 +855,8 @@ namespace VelriRen.Configuration
         public static void ApplyTheme()
         {
             ThemeOptions o = ThemeOptions.Default;
-            // The cast goes through the enum's number. Unbound, it gives style 0.
-            o.Frame = (global::SharedUI.FrameStyle)(frameStyle != null ? (int)frameStyle.Value : 0);
+            // Unbound, it gives the Gilt style.
+            o.Frame = frameStyle != null ? frameStyle.Value : SharedUI.FrameStyle.Gilt;
             o.Metal = uiGoldColour.Value;
             // Treated as on when unbound, so the shadow and highlight are then worked out from
             // Metal Colour.
