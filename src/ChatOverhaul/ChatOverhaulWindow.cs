@@ -1227,7 +1227,7 @@ namespace VelriRen.ChatOverhaul
             // Only while the pointer is inside the chat window, unless clipping is turned off.
             if (ConfigManager.chatLogClipped == null || ConfigManager.chatLogClipped.Value)
             {
-                if (!ChatWindowFix.TryGetChatGuiRect(out Rect day) || !day.Contains(GuiMousePosition())) return;
+                if (!ChatWindowFix.TryGetChatGuiRect(out Rect chatRect) || !chatRect.Contains(GuiMousePosition())) return;
             }
 
             // Input.mousePosition is passed directly because TMP hit tests use bottom-left screen
@@ -1362,7 +1362,7 @@ namespace VelriRen.ChatOverhaul
 
             if (ConfigManager.chatLogClipped == null || ConfigManager.chatLogClipped.Value)
             {
-                if (!ChatWindowFix.TryGetChatGuiRect(out Rect day) || !day.Contains(GuiMousePosition()))
+                if (!ChatWindowFix.TryGetChatGuiRect(out Rect chatRect) || !chatRect.Contains(GuiMousePosition()))
                 {
                     ClearZoom();
                     return;
