@@ -241,8 +241,8 @@ namespace VelriRen.ChatOverhaul
         {
             LayoutTarget target = ChatTarget();
             if (target == null) return;
-            Rect unity; Vector2 cellUnits;
-            if (!LayoutEngine.TryGetScreenRect(target, out unity, out cellUnits)) return;
+            Rect unity; Vector2 unitsPerPixel;
+            if (!LayoutEngine.TryGetScreenRect(target, out unity, out unitsPerPixel)) return;
             Rect gui = new Rect(unity.x, Screen.height - unity.y - unity.height, unity.width, unity.height);
 
             Rect grip = new Rect(gui.xMax - GripSize - 2f, gui.yMax - GripSize - 2f, GripSize, GripSize);
@@ -261,15 +261,15 @@ namespace VelriRen.ChatOverhaul
                 // change since the last drag event, not since the press.
                 _startMouse = e.mousePosition;
 
-                Vector2 anchor, pivot;
-                if (!LayoutEngine.TryGetRectInfo(target, out anchor, out pivot)) return;
-                float newW = delta.x * cellUnits.x;
-                float newH = delta.y * cellUnits.y;
-                // The second vector is passed according to the anchor, so the window grows right
+                Vector2 pivot, size;
+                if (!LayoutEngine.TryGetRectInfo(target, out pivot, out size)) return;
+                float deltaW = delta.x * unitsPerPixel.x;
+                float deltaH = delta.y * unitsPerPixel.y;
+                // The second vector is passed according to the pivot, so the window grows right
                 // and down from a fixed top-left corner. The y sign is flipped because GUI y
                 // points down.
-                Vector2 create = new Vector2(anchor.x * newW, -(1f - anchor.y) * newH);
-                LayoutEngine.Resize(target, new Vector2(newW, newH), create);
+                Vector2 anchorCompensation = new Vector2(pivot.x * deltaW, -(1f - pivot.y) * deltaH);
+                LayoutEngine.Resize(target, new Vector2(deltaW, deltaH), anchorCompensation);
                 e.Use();
                 return;
             }
