@@ -465,14 +465,13 @@ namespace VelriRen.ChatOverhaul
                     };
                     texture.filterMode = FilterMode.Bilinear;
                     texture.wrapMode = TextureWrapMode.Clamp;
-                    Texture2D t = texture;
                     // Rows are already flipped on the worker; this is the only
                     // main-thread cost a frame pays, and there are at most a few
                     // of these per Pump.
-                    t.SetPixels32(src.Frames[job.Next].Pixels);
+                    texture.SetPixels32(src.Frames[job.Next].Pixels);
                     // Apply(false, true): the CPU copy goes and the GPU copy
                     // stays, so no frame is held in memory twice.
-                    t.Apply(false, true);
+                    texture.Apply(false, true);
                     job.Textures[job.Next++] = texture;
                 }
                 // Not done yet; State stays Loading until every frame is uploaded.
