@@ -230,18 +230,18 @@ namespace VelriRen.ChatOverhaul
                 int fitW = FitWidth(gifW, gifH, cellH, maxW);
 
                 // each kept frame is resized straight from its decoded source frame
-                List<Color32[]> out_ = new List<Color32[]>(count);
+                List<Color32[]> resized = new List<Color32[]>(count);
                 for (int i = 0; i < count; i++)
                 {
                     // Sample kept frames evenly across the whole GIF: with 30 frames and 14 kept,
                     // frame i maps to i*30/14, so i=13 takes frame 27. The long cast keeps i*Count
                     // from overflowing int.
                     GifDecoder.Frame f = frames[(int)((long)i * frames.Count / count)];
-                    out_.Add(GifEncoder.Resize(f.Pixels, gifW, gifH, fitW, cellH));
+                    resized.Add(GifEncoder.Resize(f.Pixels, gifW, gifH, fitW, cellH));
                 }
                 return new Prepared
                 {
-                    Name = source.Name, Frames = out_, W = fitW,
+                    Name = source.Name, Frames = resized, W = fitW,
                     Fps = count > 1 ? Mathf.Clamp(count / total, 1f, 30f) : 1f,
                 };
             }
