@@ -26,7 +26,7 @@ namespace VelriRen.ChatOverhaul
         private static int _cursorY;
         private static bool _full;
         // Sprite name -> sprite name when baked, null when baking failed.
-        private static readonly Dictionary<string, string> _markup = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> _bakedNames = new Dictionary<string, string>();
 
         public static bool TryGetSpriteName(ItemShareEntry entry, out string spriteName)
         {
@@ -40,14 +40,14 @@ namespace VelriRen.ChatOverhaul
                 string name = SpriteNameFor(entry);
                 // A failed bake is cached as null, so an icon that fails is not retried and falls
                 // back to text.
-                if (_markup.TryGetValue(name, out string known))
+                if (_bakedNames.TryGetValue(name, out string known))
                 {
                     spriteName = known;
                     EnsureAttached();
                     return known != null;
                 }
                 bool baked = Bake(name, entry.Icon);
-                _markup[name] = baked ? name : null;
+                _bakedNames[name] = baked ? name : null;
                 if (baked)
                 {
                     spriteName = name;
@@ -96,7 +96,7 @@ namespace VelriRen.ChatOverhaul
             if (_cursorY + Cell > PageSize)
             {
                 _full = true;
-                Log.LogWarning("item icon page is full after " + _markup.Count
+                Log.LogWarning("item icon page is full after " + _bakedNames.Count
                     + " icons - further shares show as text only this session.");
                 return false;
             }
@@ -234,7 +234,7 @@ namespace VelriRen.ChatOverhaul
             }
             _asset = null;
             _atlas = null;
-            _markup.Clear();
+            _bakedNames.Clear();
             _cursorX = 0;
             _cursorY = 0;
             _full = false;
