@@ -140,7 +140,7 @@ namespace VelriRen.ChatOverhaul
             {
                 index = (uint)_asset.spriteGlyphTable.Count,
                 glyphRect = new GlyphRect(cellX, PageSize - cellY - Cell, Cell, Cell),
-                metrics = new GlyphMetrics(48f, 48f, 0f, 39.36f, 50f),
+                metrics = new GlyphMetrics(Cell, Cell, 0f, 39.36f, 50f),
                 scale = 1f
             };
             _asset.spriteGlyphTable.Add(glyph);
