@@ -198,7 +198,7 @@ namespace VelriRen.ChatOverhaul
 
             string message;
             // A parse failure keeps the previous results but switches to the error state.
-            if (!GifKlipy.TryParse(Encoding.UTF8.GetString(bytes), out List<GifResult> page1, out bool hasNext, out message))
+            if (!GifKlipy.TryParse(Encoding.UTF8.GetString(bytes), out List<GifResult> pageResults, out bool hasNext, out message))
             {
                 State = Phase.Error;
                 Error = "KLIPY sent something unexpected (" + message + ").";
@@ -207,7 +207,7 @@ namespace VelriRen.ChatOverhaul
 
             // A new search replaces the results, while More appends to them.
             if (!append) Results.Clear();
-            Results.AddRange(page1);
+            Results.AddRange(pageResults);
             ResultsQuery = query;
             HasNext = hasNext;
             // A good answer clears any earlier key rejection.
@@ -215,7 +215,7 @@ namespace VelriRen.ChatOverhaul
             _page = page;
             State = Phase.Ready;
 
-            Diagnostics.Trace(() => $"gif: \"{query}\" page {page} -> {page1.Count} result(s), more={hasNext}.");
+            Diagnostics.Trace(() => $"gif: \"{query}\" page {page} -> {pageResults.Count} result(s), more={hasNext}.");
         }
 
         /// <summary>
