@@ -75,7 +75,7 @@ namespace VelriRen.ChatOverhaul
             get
             {
                 // A missing entry counts as 2. Any value not listed falls to "high".
-                switch ((ConfigManager.GifContentFilter)(ConfigManager.gifContentFilter == null ? 2 : (int)ConfigManager.gifContentFilter.Value))
+                switch (ConfigManager.gifContentFilter == null ? ConfigManager.GifContentFilter.High : ConfigManager.gifContentFilter.Value)
                 {
                     case ConfigManager.GifContentFilter.Low: return "low";
                     case ConfigManager.GifContentFilter.Medium: return "medium";
