@@ -221,7 +221,7 @@ namespace VelriRen.ChatOverhaul
                 return;
             }
 
-            ((Terminal)chat).AddString("<color=" + Colour + ">" + tag + "</color> " + text);
+            chat.AddString("<color=" + Colour + ">" + tag + "</color> " + text);
 
             // Reset the hide timer so the line does not flash by.
             chat.m_hideTimer = 0f;
@@ -236,7 +236,7 @@ namespace VelriRen.ChatOverhaul
                 return;
             }
 
-            ((Terminal)chat).AddString("<color=" + Colour + ">" + text + "</color>");
+            chat.AddString("<color=" + Colour + ">" + text + "</color>");
             // Zero on the hide timer keeps the chat window visible for its full time.
             chat.m_hideTimer = 0f;
         }
