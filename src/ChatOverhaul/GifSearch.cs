@@ -74,7 +74,7 @@ namespace VelriRen.ChatOverhaul
         {
             get
             {
-                // A missing entry counts as 2. Any value not listed falls to "high".
+                // A missing entry counts as High. Any value not listed falls to "high".
                 switch (ConfigManager.gifContentFilter == null ? ConfigManager.GifContentFilter.High : ConfigManager.gifContentFilter.Value)
                 {
                     case ConfigManager.GifContentFilter.Low: return "low";
