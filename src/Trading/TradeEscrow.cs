@@ -78,9 +78,8 @@ namespace VelriRen.Trading
 
             Deposit mine;
             if (!_deposits.TryGetValue(party, out mine)) return false;
-            Deposit theirs;
-            if (!_deposits.TryGetValue(mine.Partner, out theirs)) return false;
-            if (theirs.Partner != party) return false;
+            Deposit theirs = CounterOf(mine);
+            if (theirs == null) return false;
 
             // forParty is what `party` receives: the OTHER player's items.
             forParty = theirs;
@@ -101,11 +100,18 @@ namespace VelriRen.Trading
                 // and we must not let the receiver leave with it.
                 if (deposit.Partner != party) continue;
                 if (deposit.Collected) continue;
-                Deposit own;
-                if (!_deposits.TryGetValue(deposit.Partner, out own) || own.Partner != deposit.Party) continue;
+                if (CounterOf(deposit) == null) continue;
                 result.Add(deposit);
             }
             return result;
+        }
+
+        /// <summary>The partner's deposit when it is addressed back to this deposit's party, else
+        /// null. A refund is its own counter.</summary>
+        private static Deposit CounterOf(Deposit deposit)
+        {
+            Deposit other;
+            return _deposits.TryGetValue(deposit.Partner, out other) && other.Partner == deposit.Party ? other : null;
         }
 
         public static void MarkSent(Deposit deposit) { if (deposit != null) { deposit.Sent = true; Save(); } }
@@ -166,8 +172,7 @@ namespace VelriRen.Trading
             foreach (KeyValuePair<long, Deposit> entry in _deposits)
             {
                 Deposit deposit = entry.Value;
-                Deposit other;
-                if (_deposits.TryGetValue(deposit.Partner, out other) && other.Partner == deposit.Party) continue; // matched - the normal path
+                if (CounterOf(deposit) != null) continue; // matched - the normal path
                 if ((now - new DateTime(deposit.DepositedAtUtcTicks)).TotalSeconds < UnmatchedTimeoutSeconds) continue;
 
                 (expired ?? (expired = new List<long>())).Add(entry.Key);
