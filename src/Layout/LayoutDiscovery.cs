@@ -118,7 +118,6 @@ internal static class LayoutDiscovery
 
     private static readonly List<LayoutTarget> _found = new();
     private static bool _discovered = false;
-    private static Func<Transform> _walkingRoot;
 
     public static void Discover()
     {
@@ -133,15 +132,14 @@ internal static class LayoutDiscovery
             catch { continue; }
             if (root == null) continue;
             // The root itself is never listed, only its descendants, starting at depth 0.
-            _walkingRoot = resolve;
-            Walk(root, category, root.name, depth: 0);
+            Walk(root, resolve, category, root.name, depth: 0);
         }
 
         _discovered = true;
         Diagnostics.Trace(() => $"layout: discovered {_found.Count} adjustable elements");
     }
 
-    private static void Walk(Transform parent, string category, string pathSoFar, int depth)
+    private static void Walk(Transform parent, Func<Transform> rootResolver, string category, string pathSoFar, int depth)
     {
         // Three levels by default: a panel, its rows, and a row's contents.
         // Beyond that the list stops being a choice and becomes decoration the
@@ -163,7 +161,6 @@ internal static class LayoutDiscovery
             // root for Transform.Find.
             string id = pathSoFar + "/" + child.name;
             string localPath = id.Substring(id.IndexOf('/') + 1);
-            var rootResolver = _walkingRoot ?? RootResolverFor(category);
             _found.Add(new LayoutTarget
             {
                 Id = id,
@@ -181,7 +178,7 @@ internal static class LayoutDiscovery
 
             // Recursion stops through the depth check at the top of Walk. With MaxDepth 2, depths
             // 0, 1 and 2 are listed.
-            Walk(child, category, id, depth + 1);
+            Walk(child, rootResolver, category, id, depth + 1);
         }
     }
 
@@ -203,13 +200,5 @@ internal static class LayoutDiscovery
     // setting when there is one.
     private static int MaxDepth => Configuration.ConfigManager.layoutDepth == null
         ? 2 : Configuration.ConfigManager.layoutDepth.Value;
-
-    private static Func<Transform> RootResolverFor(string category)
-    {
-        // Returns the first resolver registered under the category.
-        foreach (var (c, resolve) in Roots)
-            if (c == category) return resolve;
-        return () => null;
-    }
 }
 }
