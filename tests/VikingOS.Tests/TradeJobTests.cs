@@ -50,7 +50,7 @@ namespace VikingOS.Tests
         [Fact]
         public void TheTradeWindowCancelsSettlesIntoEscrowAndAnUncounteredDepositComesBackOnJoin()
         {
-            const long ghost = 777000111222L;
+            const long ghost = 777000111222L, ghost2 = 777000111333L;
             ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Ghost", m_characterID = new ZDOID(ghost, 1U) });
             try
             {
@@ -106,7 +106,6 @@ namespace VikingOS.Tests
                 Assert.Contains(id, File.ReadAllText(Path.Combine(Dir, "trade-inbox.json")));
 
                 // Ghost's deposit for us comes while ours is held for Ghost2: it is not ours to take, and after the timeout it goes back to Ghost.
-                const long ghost2 = 777000111333L;
                 ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = "Ghost2", m_characterID = new ZDOID(ghost2, 1U) });
                 long self = ZNet.GetUID();
                 _game.Run("spawn Stone 2");
@@ -145,7 +144,7 @@ namespace VikingOS.Tests
             }
             finally
             {
-                ZNet.instance.m_players.RemoveAll(p => p.m_characterID.UserID == ghost || p.m_characterID.UserID == 777000111333L);
+                ZNet.instance.m_players.RemoveAll(p => p.m_characterID.UserID == ghost || p.m_characterID.UserID == ghost2);
                 if (TradeRpc.Busy) TradeRpc.ResetSession();
                 _game.CloseInventory();
             }
